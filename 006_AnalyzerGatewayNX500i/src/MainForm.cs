@@ -17,7 +17,7 @@ using AnalyzerGateway.NX500i.Communication;
 using AnalyzerGateway.NX500i.Configuration;
 using AnalyzerGateway.NX500i.Core.Configuration;
 using AnalyzerGateway.NX500i.Core.Data;
-using AnalyzerGateway.NX500i.Core.Logging;
+using EasyAnalyzerGateway.Core.Logging;
 using AnalyzerGateway.NX500i.Models;
 
 namespace AnalyzerGateway.NX500i

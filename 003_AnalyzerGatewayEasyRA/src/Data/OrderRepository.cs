@@ -1,4 +1,4 @@
-using AnalyzerGateway.EasyRA.Core.Data;
+using EasyAnalyzerGateway.Core.Data;
 using AnalyzerGateway.EasyRA.Models;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using AnalyzerGateway.EasyRA.Astm;
 using AnalyzerGateway.EasyRA.Clients;
 using AnalyzerGateway.EasyRA.Configuration;
 using AnalyzerGateway.EasyRA.Communication;
-using AnalyzerGateway.EasyRA.Core.Data;
+using EasyAnalyzerGateway.Core.Data;
 using EasyAnalyzerGateway.Core.Logging;
 using AnalyzerGateway.EasyRA.Models;
 using AnalyzerGateway.EasyRA.Data;

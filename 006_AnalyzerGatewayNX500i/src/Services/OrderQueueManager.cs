@@ -28,11 +28,11 @@ namespace AnalyzerGateway.NX500i.Services
         private readonly Dictionary<long, OrderItem> _orders = new Dictionary<long, OrderItem>();
         private readonly object _lock = new object();
         private readonly IOrderRepository _orderRepository;
-        private readonly AnalyzerGateway.NX500i.Core.Logging.ErrorLogger _errorLogger;
+        private readonly EasyAnalyzerGateway.Core.Logging.ErrorLogger _errorLogger;
 
         public OrderQueueManager(
             IOrderRepository orderRepository = null,
-            AnalyzerGateway.NX500i.Core.Logging.ErrorLogger errorLogger = null)
+            EasyAnalyzerGateway.Core.Logging.ErrorLogger errorLogger = null)
         {
             _orderRepository = orderRepository;
             _errorLogger = errorLogger;

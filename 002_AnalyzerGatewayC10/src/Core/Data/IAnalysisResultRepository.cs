@@ -1,3 +1,5 @@
+using EasyAnalyzerGateway.Core.Data;
+
 namespace AnalyzerGateway.C10.Core.Data
 {
     /// <summary>

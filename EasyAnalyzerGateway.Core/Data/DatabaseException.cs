@@ -1,6 +1,6 @@
 using System;
 
-namespace AnalyzerGateway.EasyRA.Core.Data
+namespace EasyAnalyzerGateway.Core.Data
 {
     /// <summary>
     /// Расширенное исключение базы данных с информацией о SQL запросе и параметрах

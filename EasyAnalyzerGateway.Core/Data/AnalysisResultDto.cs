@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace AnalyzerGateway.NX500i.Core.Data
+namespace EasyAnalyzerGateway.Core.Data
 {
     /// <summary>
     /// Analysis Result main record from database

@@ -2,21 +2,23 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using AnalyzerGateway.NX500i.Core.Data;
-using AnalyzerGateway.NX500i.Core.Models;
+using EasyAnalyzerGateway.Core.Data;
+using EasyAnalyzerGateway.Core.Models;
 
-namespace AnalyzerGateway.NX500i.Core.Logging
+namespace EasyAnalyzerGateway.Core.Logging
 {
     public class ErrorLogger
     {
         private readonly string _logDirectory;
         private readonly int _retentionDays;
         private readonly string _equipmentId;
+        private readonly string _filePrefix;
         private readonly object _lockObject = new object();
         private DateTime _lastCleanupDate = DateTime.MinValue;
 
-        public ErrorLogger(string equipmentId, string logDirectory = "logs", int retentionDays = 90)
+        public ErrorLogger(string equipmentId, string logDirectory = "logs", int retentionDays = 90, string filePrefix = "pridetra")
         {
+            _filePrefix = filePrefix;
             // A null id still yields a valid file name such as pridetra_UNKNOWN_20240101.log
             // instead of pridetra__....
             _equipmentId = equipmentId ?? "UNKNOWN";
@@ -45,6 +47,22 @@ namespace AnalyzerGateway.NX500i.Core.Logging
         public void LogError(string message)
         {
             WriteLog("ERROR", message);
+        }
+
+        /// <summary>
+        /// Logs a warning message with its error code
+        /// </summary>
+        public void LogWarning(string message, string errorCode)
+        {
+            WriteLog("WARNING", $"[{errorCode}] {message}");
+        }
+
+        /// <summary>
+        /// Logs an error message with its error code
+        /// </summary>
+        public void LogError(string message, string errorCode)
+        {
+            WriteLog("ERROR", $"[{errorCode}] {message}");
         }
 
         /// <summary>
@@ -231,7 +249,7 @@ namespace AnalyzerGateway.NX500i.Core.Logging
                 // The pattern matches every equipment's files in the directory, not only this
                 // logger's, so one logger's cleanup also prunes files written by others sharing
                 // the folder.
-                var logFiles = Directory.GetFiles(_logDirectory, "pridetra_*.log");
+                var logFiles = Directory.GetFiles(_logDirectory, $"{_filePrefix}_*.log");
                 int deletedCount = 0;
 
                 foreach (var logFile in logFiles)
@@ -306,7 +324,7 @@ namespace AnalyzerGateway.NX500i.Core.Logging
 
                 // The date in the name is taken per write, so entries roll to a new file at local
                 // midnight without any explicit rotation.
-                var logFileName = $"pridetra_{_equipmentId}_{DateTime.Now:yyyyMMdd}.log";
+                var logFileName = $"{_filePrefix}_{_equipmentId}_{DateTime.Now:yyyyMMdd}.log";
                 var logFilePath = Path.Combine(_logDirectory, logFileName);
                 
                 // The timestamp is read separately from the file name, so a write straddling
