@@ -1,0 +1,35 @@
+/* Stand-in for a UART's modem control lines (DTR/RTS out, CTS/DSR/CD in) on a pseudo-terminal.
+ * A socat pty pair has no modem lines, so the TIOCM* ioctls fail with ENOTTY and Mono's
+ * SerialPort.Open (which sets RTS, and DTR when enabled) throws. Loaded with LD_PRELOAD, this
+ * library passes every ioctl to the C library and, only when a TIOCM* request fails with ENOTTY,
+ * keeps the line state itself: the lines set are remembered, CTS/DSR/CD read as on (the
+ * analyzer is connected). Build: gcc -shared -fPIC -o libmodemlines.so modemlines.c -ldl */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdarg.h>
+#include <sys/ioctl.h>
+
+static int lines = TIOCM_CTS | TIOCM_DSR | TIOCM_CAR;
+
+int ioctl(int fd, unsigned long request, ...)
+{
+    static int (*real_ioctl)(int, unsigned long, void *);
+    va_list ap;
+    va_start(ap, request);
+    void *arg = va_arg(ap, void *);
+    va_end(ap);
+    if (!real_ioctl)
+        real_ioctl = (int (*)(int, unsigned long, void *))dlsym(RTLD_NEXT, "ioctl");
+    int rc = real_ioctl(fd, request, arg);
+    if (rc == 0 || errno != ENOTTY)
+        return rc;
+    int *bits = arg;
+    switch (request) {
+    case TIOCMGET: *bits = lines; return 0;
+    case TIOCMSET: lines = *bits; return 0;
+    case TIOCMBIS: lines |= *bits; return 0;
+    case TIOCMBIC: lines &= ~*bits; return 0;
+    }
+    return rc;
+}
