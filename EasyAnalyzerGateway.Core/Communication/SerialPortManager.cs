@@ -33,7 +33,7 @@ namespace EasyAnalyzerGateway.Core.Communication
             Stop();
             _serialPort = new SerialPort(portName, baudRate, parity, openWithBit9Workaround ? 8 : dataBits, stopBits) { ReadTimeout = 200 };
             _serialPort.Open();
-            _serialPort.DataBits = dataBits;
+            if (openWithBit9Workaround) _serialPort.DataBits = dataBits;
             Log($"OPEN {portName} {baudRate} {dataBits}{parity.ToString()[0]}{(int)stopBits}");
 
             _stopping = false;

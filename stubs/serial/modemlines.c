@@ -3,12 +3,15 @@
  * SerialPort.Open (which sets RTS, and DTR when enabled) throws. Loaded with LD_PRELOAD, this
  * library passes every ioctl to the C library and, only when a TIOCM* request fails with ENOTTY,
  * keeps the line state itself: the lines set are remembered, CTS/DSR/CD read as on (the
- * analyzer is connected). Build: gcc -shared -fPIC -o libmodemlines.so modemlines.c -ldl */
+ * analyzer is connected). A pty also carries only 8-bit bytes without parity: when tcsetattr is
+ * refused for another character size or parity, the settings are applied as 8 bits, no parity
+ * (glibc reports the pty's silent change as EINVAL). Build: gcc -shared -fPIC -o libmodemlines.so modemlines.c -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <termios.h>
 
 static int lines = TIOCM_CTS | TIOCM_DSR | TIOCM_CAR;
 
@@ -32,4 +35,17 @@ int ioctl(int fd, unsigned long request, ...)
     case TIOCMBIC: lines &= ~*bits; return 0;
     }
     return rc;
+}
+
+int tcsetattr(int fd, int actions, const struct termios *t)
+{
+    static int (*real_tcsetattr)(int, int, const struct termios *);
+    if (!real_tcsetattr)
+        real_tcsetattr = (int (*)(int, int, const struct termios *))dlsym(RTLD_NEXT, "tcsetattr");
+    int rc = real_tcsetattr(fd, actions, t);
+    if (rc == 0 || errno != EINVAL)
+        return rc;
+    struct termios as_pty = *t;
+    as_pty.c_cflag = (as_pty.c_cflag & ~(CSIZE | PARENB)) | CS8;
+    return real_tcsetattr(fd, actions, &as_pty);
 }
