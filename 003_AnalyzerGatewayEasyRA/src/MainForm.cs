@@ -253,7 +253,6 @@ namespace AnalyzerGateway.EasyRA
             _serialLink?.Stop();
             _notificationPolling?.Stop();
             UpdateUI();
-            AddLog("Рабочий процесс остановлен");
         }
 
         private async void BtnRequestOrders_Click(object sender, EventArgs e)
