@@ -367,7 +367,6 @@ namespace AnalyzerGateway.EasyRA
                 return;
             }
 
-            _workflowService?.Stop();
             DisposeServices();
             if (_notifyIcon != null)
             {
