@@ -15,6 +15,8 @@ using EasyAnalyzerGateway.ClientNotifications.Logging;
 using EasyAnalyzerGateway.ClientNotifications.Services;
 using Xunit;
 
+#pragma warning disable xUnit1031 // polls are waited for on purpose, see the class comment
+
 namespace AnalyzerGateway.Tests.Notifications
 {
     /// <summary>
