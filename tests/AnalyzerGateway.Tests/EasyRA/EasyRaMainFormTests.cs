@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using AnalyzerGateway.EasyRA;
+using AnalyzerGateway.EasyRA.Configuration;
+using Xunit;
+
+namespace AnalyzerGateway.Tests.EasyRA
+{
+    [Collection("WinForms")]
+    public class EasyRaMainFormTests
+    {
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+        private static void Pump(System.Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 15000)
+                Application.DoEvents();
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void FirstRunSavesTheSettingsThenTheFormRunsOrdersAndNotifications()
+        {
+            var configPath = EasyRaConfigurationManager.GetConfigFilePath();
+            File.Delete(configPath);
+            using (var rig = new EasyRaRig("[{\"uuid\":\"u-9\",\"uritId\":9,\"researchRequest\":[\"ALB\"]}]",
+                       "[{\"id\":\"n-1\",\"title\":\"Сервер\",\"message\":\"Плановые работы\"}]"))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var settings = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (settings == null) return;
+                    timer.Stop();
+                    Field<TextBox>(settings, "txtAdapterHost").Text = "127.0.0.1";
+                    Field<TextBox>(settings, "txtServerBaseUrl").Text = rig.ServerUrl;
+                    Field<TextBox>(settings, "txtPollingInterval").Text = "5";
+                    Field<TextBox>(settings, "txtEquipmentId").Text = "EQ-00001";
+                    var ports = Field<ComboBox>(settings, "cmbComPort");
+                    ports.SelectedIndex = ports.Items.Add("COM7"); // Mono never lists COMn; the link then fails to open it
+                    settings.GetConfiguration().DatabasePath = Path.Combine(rig.Dir, "main.db");
+                    Field<Button>(settings, "btnOK").PerformClick();
+                };
+                timer.Start();
+                try
+                {
+                    using (var form = new MainForm())
+                    {
+                        timer.Stop();
+                        Assert.Equal(rig.ServerUrl, EasyRaConfigurationManager.LoadConfiguration().ServerBaseUrl);
+                        form.Show();
+                        Pump(() => Field<TextBox>(form, "txtLog").Text.Contains("[RAErr021]") && Field<Button>(form, "btnNotifications").Text == "Уведомления (1)");
+                        // the next timer poll (5 s) reports the queue
+                        Pump(() => Field<Label>(form, "lblQueueInfo").Text.Contains("Всего=1, Новых=0, Отправлено=0, Подтверждено=0, Ошибок=1"));
+
+                        Field<Button>(form, "btnStop").PerformClick();
+                        Assert.False(Field<Button>(form, "btnStop").Enabled);
+                        Assert.True(Field<Button>(form, "btnStart").Enabled);
+                        typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+                        form.Close();
+                    }
+                }
+                finally
+                {
+                    File.Delete(configPath);
+                }
+            }
+        }
+    }
+}
