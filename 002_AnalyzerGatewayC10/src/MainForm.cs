@@ -6,7 +6,7 @@ using AnalyzerGateway.C10.Clients;
 using AnalyzerGateway.C10.Communication;
 using AnalyzerGateway.C10.Configuration;
 using AnalyzerGateway.C10.Core.Configuration;
-using AnalyzerGateway.C10.Core.Logging;
+using EasyAnalyzerGateway.Core.Logging;
 using AnalyzerGateway.C10.Core.Data;
 using AnalyzerGateway.C10.Data;
 using AnalyzerGateway.C10.Services;
@@ -840,10 +840,10 @@ namespace AnalyzerGateway.C10
                 ex, 
                 errorCode: context?.ErrorCode,
                 uuid: context?.Uuid,
-                talrolioId: context?.TalrolioId,
-                serverIpAddress: serverHost,
+                uritId: context?.UritId,
+                serverHost: serverHost,
                 serverPort: serverPort,
-                analyzerIpAddress: analyzerIpAddress,
+                analyzerHost: analyzerIpAddress,
                 analyzerPort: analyzerPort,
                 hl7Message: context?.Hl7Message);
             

@@ -117,7 +117,7 @@ namespace AnalyzerGateway.C10.Communication
 
                         if (message == null || message.Length == 0)
                         {
-                            continue;
+                            break; // Соединение закрыто (или в данных нет HL7)
                         }
 
                         string content = RemoveMllpWrapper(message);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AnalyzerGateway.C10.Core.Configuration;
+using ValidationResult = EasyAnalyzerGateway.Core.Configuration.ValidationResult;
 
 namespace AnalyzerGateway.C10.Configuration
 {

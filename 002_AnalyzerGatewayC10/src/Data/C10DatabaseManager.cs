@@ -1,5 +1,5 @@
 using System.Data.SQLite;
-using AnalyzerGateway.C10.Core.Data;
+using EasyAnalyzerGateway.Core.Data;
 
 namespace AnalyzerGateway.C10.Data
 {

@@ -1,3 +1,5 @@
+using EasyAnalyzerGateway.Core.Configuration;
+
 namespace AnalyzerGateway.C10.Core.Configuration
 {
     /// <summary>
