@@ -196,8 +196,7 @@ namespace AnalyzerGateway.C10.Hl7
                         }
                         break;
 
-                    // The guard skips ORC once UritId is set; ORC-2 is read as decimal, unlike the
-                    // hex written by BuildOmlO33.
+                    // The guard skips ORC once UritId is set; ORC-2 is the hex written by BuildOmlO33.
                     case "ORC" when result.UritId == 0:
                         // ORC|AF|{urit_id_hex}|12345^IHE_OM_OP^1.3.6.1.4.1.12559.11.1.2.2.4.4^ISO|||jt5||||05B12200
                         // ORC-3 (индекс 2) содержит URIT_ID
@@ -213,7 +212,7 @@ namespace AnalyzerGateway.C10.Hl7
                             var orc3 = fields[2];
                             System.Diagnostics.Debug.WriteLine($"  Checking ORC-3: '{orc3}'");
                             
-                            if (!string.IsNullOrEmpty(orc3) && long.TryParse(orc3, out var uritId))
+                            if (!string.IsNullOrEmpty(orc3) && long.TryParse(orc3, System.Globalization.NumberStyles.HexNumber, null, out var uritId))
                             {
                                 result.UritId = uritId;
                                 System.Diagnostics.Debug.WriteLine($"✅ Extracted uritId from ORC-3: {result.UritId}");
