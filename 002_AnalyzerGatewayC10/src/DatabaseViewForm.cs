@@ -107,7 +107,8 @@ namespace AnalyzerGateway.C10
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, "Ошибка загрузки результатов: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (!IsDisposed) // форма могла закрыться, пока шёл запрос
+                    MessageBox.Show(this, "Ошибка загрузки результатов: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -122,7 +123,8 @@ namespace AnalyzerGateway.C10
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, "Ошибка загрузки элементов результата: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (!IsDisposed) // форма могла закрыться, пока шёл запрос
+                    MessageBox.Show(this, "Ошибка загрузки элементов результата: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -145,7 +147,8 @@ namespace AnalyzerGateway.C10
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, "Ошибка загрузки заказов: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (!IsDisposed) // форма могла закрыться, пока шёл запрос
+                    MessageBox.Show(this, "Ошибка загрузки заказов: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
     }

@@ -31,13 +31,13 @@ namespace AnalyzerGateway.Tests.C10
         public readonly OrderQueueManager Queue;
         public readonly C10WorkflowService Workflow;
 
-        public C10Gateway(int serverPort = 1, int analyzerPort = 0)
+        public C10Gateway(int serverPort = 1, int analyzerPort = 0, int timeoutMs = 5000)
         {
             Config = new C10Configuration
             {
                 ServerBaseUrl = $"http://127.0.0.2:{serverPort}", AdapterHost = "127.0.0.2", EquipmentId = EquipmentId,
                 AnalyzerHost = "127.0.0.2", AnalyzerPort = analyzerPort == 0 ? FreePort() : analyzerPort,
-                PollingIntervalSeconds = 300, TimeoutMs = 1000, AnalyzerReadTimeoutMs = 2000
+                PollingIntervalSeconds = 300, TimeoutMs = timeoutMs, AnalyzerReadTimeoutMs = timeoutMs
             };
             Database = new C10DatabaseManager(Path.Combine(Dir, "c10.db"));
             Database.InitializeDatabase();
@@ -129,10 +129,13 @@ namespace AnalyzerGateway.Tests.C10
         /// until the peer gives up when it is null) and returns what it received.</summary>
         public async Task<string> ServeOnce(string end, Func<string, string?> reply)
         {
+            while (true)
             using (var client = await _listener.AcceptTcpClientAsync())
             using (var stream = client.GetStream())
             {
                 var received = await C10Gateway.ReadUntil(stream, end);
+                if (received == "")
+                    continue; // a probe that connects and closes carries no message
                 var answer = reply(received);
                 var bytes = Encoding.UTF8.GetBytes(answer ?? "");
                 await stream.WriteAsync(bytes, 0, bytes.Length);

@@ -128,7 +128,7 @@ namespace AnalyzerGateway.Tests.C10
         public async Task ServerStatus_FollowsPollResponse(int status, C10WorkflowService.ServerConnectionStatus expected, string? message, int? code)
         {
             using (var server = new Peer())
-            using (var gateway = new C10Gateway(server.Port))
+            using (var gateway = new C10Gateway(server.Port, timeoutMs: status == 0 ? 500 : 5000))
             {
                 C10WorkflowService.ServerStatusInfo? info = null;
                 gateway.Workflow.ServerStatusChanged += (s, e) => info = e;

@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using AnalyzerGateway.C10;
+using AnalyzerGateway.C10.Configuration;
+using AnalyzerGateway.C10.Data;
+using AnalyzerGateway.C10.Hl7;
+using AnalyzerGateway.C10.Models;
+using Xunit;
+using static AnalyzerGateway.Tests.C10.C10Gateway;
+
+namespace AnalyzerGateway.Tests.C10
+{
+    [Collection("WinForms")]
+    public class C10FormTests
+    {
+        private static IEnumerable<T> All<T>(Control control) =>
+            control.Controls.Cast<Control>().SelectMany(c => c is T t ? new[] { t }.Concat(All<T>(c)) : All<T>(c));
+
+        private static Button ButtonOf(Control form, string text) => All<Button>(form).First(b => b.Text == text);
+
+        [Fact] // C1 first run: dialog, OK saves c10_config.json; C3 Start/Stop; C7 server status and log; C9 close hides
+        public void MainForm_FirstRunSavesSettingsStartsAndHidesOnClose()
+        {
+            using (var gateway = new C10Gateway())
+            {
+                C10ConfigurationManager.DeleteConfiguration();
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (dialog == null)
+                        return;
+                    timer.Stop();
+                    var boxes = All<TextBox>(dialog).ToArray(); // server URL, result port, analyzer host, analyzer port, polling, equipment, log days, DB path
+                    boxes[0].Text = "http://127.0.0.2:1";
+                    boxes[2].Text = "127.0.0.2";
+                    boxes[3].Text = gateway.Config.AnalyzerPort.ToString();
+                    boxes[5].Text = EquipmentId;
+                    boxes[7].Text = Path.Combine(gateway.Dir, "c10client.db");
+                    ButtonOf(dialog, "OK").PerformClick();
+                };
+                timer.Start();
+                var form = new MainForm();
+                try
+                {
+                    var saved = C10ConfigurationManager.LoadConfiguration();
+                    Assert.Equal((EquipmentId, gateway.Config.AnalyzerPort, 30, 90), (saved.EquipmentId, saved.AnalyzerPort, saved.PollingIntervalSeconds, saved.LogRetentionDays));
+                    Assert.True(saved.TimeoutMs > 0 && saved.AnalyzerTimeoutMs > 0 && saved.AnalyzerReadTimeoutMs > 0);
+                    Assert.True(File.Exists(saved.DatabasePath));
+
+                    form.Show();
+                    ButtonOf(form, "Запустить").PerformClick();
+                    var serverLabel = All<Label>(form).First(l => l.Text.StartsWith("Серверная часть") || l.Text.StartsWith("Сервер:"));
+                    WaitUntil(() => serverLabel.Text == "Сервер: Оффлайн", pump: true);
+                    Assert.Contains("Рабочий процесс запущен", All<TextBox>(form).Single().Text);
+                    Assert.False(ButtonOf(form, "Запустить").Enabled);
+                    ButtonOf(form, "Остановить").PerformClick();
+                    Assert.True(ButtonOf(form, "Запустить").Enabled);
+
+                    form.Close();
+                    Assert.False(form.Visible || form.IsDisposed);
+                }
+                finally
+                {
+                    form.Dispose();
+                    C10ConfigurationManager.DeleteConfiguration();
+                }
+            }
+        }
+
+        [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
+        public void DatabaseView_ShowsResultsItemsAndOrders()
+        {
+            using (var gateway = new C10Gateway())
+            {
+                var oul = new OulR22Result { Uuid = "U-1", UritId = 4660, MessageControlId = "M1", Results = new Dictionary<string, string> { ["ALB"] = "3.2", ["GLU"] = "98" } };
+                new C10ResultRepository(gateway.Results, gateway.Database).SaveC10ResultAsync(oul, EquipmentId, new byte[] { 77 }, null).Wait();
+                gateway.Orders.SaveOrderAsync(new RequestPost { UritId = 4660, Uuid = "U-1", ResearchRequest = new List<string> { "ALB" } }).Wait();
+
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); // awaits in the form resume on its thread, as under Application.Run
+                using (var form = new DatabaseViewForm(gateway.Results, gateway.Orders, gateway.Config))
+                try
+                {
+                    form.Show();
+                    var grids = All<DataGridView>(form).ToArray(); // results, items, orders
+                    All<TabControl>(form).Single().SelectedIndex = 1;
+                    WaitUntil(() => grids[2].Rows.Count == 1, pump: true);
+                    All<TabControl>(form).Single().SelectedIndex = 0;
+                    WaitUntil(() => grids[0].Rows.Count == 1 && grids[1].Rows.Count == 2, pump: true);
+                    Assert.Equal("U-1", grids[0].Rows[0].Cells[1].Value);
+                    Assert.Equal("GLU", grids[1].Rows[1].Cells[0].Value);
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
+            }
+        }
+    }
+}
