@@ -112,7 +112,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
         private bool ShowInitialSettings()
         {
             var config = new MindrayBC2800VetAdapterConfiguration();
-            using (var settingsForm = new SettingsForm(config, isInitialSetup: true, _analysisResultRepository))
+            using (var settingsForm = new SettingsForm(config, isFirstRun: true, _analysisResultRepository))
             {
                 if (settingsForm.ShowDialog() == DialogResult.OK)
                 {

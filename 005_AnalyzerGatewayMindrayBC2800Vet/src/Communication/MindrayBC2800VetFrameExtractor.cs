@@ -65,22 +65,22 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
         {
             // Runs before the search for EOT, so a handshake sent ahead of a body is acknowledged
             // even when no complete body has arrived yet.
-            while (_buffer.Count > 0 && _buffer[0] == BC2800Constants.ENQ)
+            while (_buffer.Count > 0 && _buffer[0] == MindrayBC2800VetSerial.Enq)
             {
-                _sendControl(BC2800Constants.ACK);
+                _sendControl(MindrayBC2800VetSerial.Ack);
                 _buffer.RemoveAt(0);
                 Log("[BC-2800] ENQ -> ACK");
             }
 
             // ACK/NAK от анализатора на наши кадры и мусор вне протокола - в сторону.
-            while (_buffer.Count > 0 && (_buffer[0] == BC2800Constants.ACK
-                                         || _buffer[0] == BC2800Constants.NAK
+            while (_buffer.Count > 0 && (_buffer[0] == MindrayBC2800VetSerial.Ack
+                                         || _buffer[0] == MindrayBC2800VetSerial.Nack
                                          || _buffer[0] == 0x00))
             {
                 _buffer.RemoveAt(0);
             }
 
-            int eotIndex = IndexOf(_buffer, BC2800Constants.EOT);
+            int eotIndex = IndexOf(_buffer, MindrayBC2800VetSerial.Eot);
             if (eotIndex < 0)
                 return null;
 
@@ -88,7 +88,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
             if (eotIndex + 1 >= _buffer.Count)
                 return null;
 
-            if (_buffer[eotIndex + 1] != BC2800Constants.ETX)
+            if (_buffer[eotIndex + 1] != MindrayBC2800VetSerial.Etx)
             {
                 // EOT без ожидаемого за ним ETX - не наш кадр, выкидываем EOT.
                 _buffer.RemoveAt(eotIndex);
@@ -102,7 +102,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
             // Example: EOT at index 10 drops 12 bytes.
             _buffer.RemoveRange(0, eotIndex + 2);
             // The ACK goes out only after the body has been removed from the buffer.
-            _sendControl(BC2800Constants.ACK);
+            _sendControl(MindrayBC2800VetSerial.Ack);
 
             Log("[BC-2800] EOT+ETX -> ACK, body " + body.Length.ToString() + " bytes");
             // An empty body yields an empty string, not null, so it is still returned as a frame.
@@ -111,7 +111,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
 
         private string TryExtractWithoutConfirmation()
         {
-            int stx = IndexOf(_buffer, BC2800Constants.STX, 0);
+            int stx = IndexOf(_buffer, MindrayBC2800VetSerial.Stx, 0);
             if (stx < 0)
             {
                 // Without an STX nothing can start a frame, so a buffer over 4096 bytes is dropped
@@ -127,7 +127,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
                 _buffer.RemoveRange(0, stx);
 
             // The search starts at 1 to skip the STX itself.
-            int eof = IndexOf(_buffer, BC2800Constants.EOF_CHAR, 1);
+            int eof = IndexOf(_buffer, MindrayBC2800VetSerial.Eof, 1);
             if (eof < 0)
                 return null;
 
@@ -173,15 +173,15 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
             {
                 switch (value)
                 {
-                    case BC2800Constants.STX: builder.Append("[STX]"); break;
-                    case BC2800Constants.ETX: builder.Append("[ETX]"); break;
-                    case BC2800Constants.EOT: builder.Append("[EOT]"); break;
-                    case BC2800Constants.ENQ: builder.Append("[ENQ]"); break;
-                    case BC2800Constants.ACK: builder.Append("[ACK]"); break;
-                    case BC2800Constants.NAK: builder.Append("[NAK]"); break;
-                    case BC2800Constants.EOF_CHAR: builder.Append("[EOF]"); break;
-                    case BC2800Constants.CR: builder.Append("[CR]"); break;
-                    case BC2800Constants.LF: builder.Append("[LF]"); break;
+                    case MindrayBC2800VetSerial.Stx: builder.Append("[STX]"); break;
+                    case MindrayBC2800VetSerial.Etx: builder.Append("[ETX]"); break;
+                    case MindrayBC2800VetSerial.Eot: builder.Append("[EOT]"); break;
+                    case MindrayBC2800VetSerial.Enq: builder.Append("[ENQ]"); break;
+                    case MindrayBC2800VetSerial.Ack: builder.Append("[ACK]"); break;
+                    case MindrayBC2800VetSerial.Nack: builder.Append("[NAK]"); break;
+                    case MindrayBC2800VetSerial.Eof: builder.Append("[EOF]"); break;
+                    case MindrayBC2800VetSerial.Cr: builder.Append("[CR]"); break;
+                    case MindrayBC2800VetSerial.Lf: builder.Append("[LF]"); break;
                     default:
                         if (value >= 32 && value <= 126)
                             builder.Append((char)value);

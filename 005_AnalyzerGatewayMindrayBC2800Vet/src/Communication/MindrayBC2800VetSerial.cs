@@ -36,5 +36,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
         public const byte Etx = 0x03;
         public const byte Eot = 0x04;
         public const byte Eof = 0x1A;
+        public const byte Cr = 0x0D;
+        public const byte Lf = 0x0A;
     }
 }
