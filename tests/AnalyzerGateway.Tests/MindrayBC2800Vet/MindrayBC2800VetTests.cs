@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AnalyzerGateway.MindrayBC2800Vet;
+using AnalyzerGateway.MindrayBC2800Vet.Communication;
+using AnalyzerGateway.MindrayBC2800Vet.Configuration;
+using EasyAnalyzerGateway.Core.Adapters;
+using EasyAnalyzerGateway.Core.Data;
+using Xunit;
+
+namespace AnalyzerGateway.Tests.MindrayBC2800Vet
+{
+    /// <summary>
+    /// MainForm reads adapter_config.json beside the test assembly, so every test that uses it lives in this class
+    /// (xunit runs one class's tests one after another).
+    /// </summary>
+    public class MindrayBC2800VetTests : IDisposable
+    {
+        private const string Header = "AS00000011011520251030"; // 'A', ID S0000001, mode 1, 01/15/2025 10:30
+        private const string Cbc = "0712165034006800231145484";  // RBC HGB MCHC MCV MCH RDW HCT
+        private static readonly string Skip21 = new string(' ', 21);
+
+        private static readonly Dictionary<string, string> Samples = new Dictionary<string, string>
+        {
+            ["Diff"] = Header + "0123002500080090203065732" + Cbc + "0250085160021" + "    012       " + "00",
+            ["Reduced"] = Header + "0123" + Skip21 + Cbc + "0250085160021" + new string(' ', 14) + "03",
+            ["Goat"] = Header + "0123" + Skip21 + "0712165034006800231" + "1450484" + new string(' ', 27) + "06",
+        };
+
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
+        private readonly TcpListener _adapter = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
+
+        public void Dispose()
+        {
+            _adapter.Stop();
+            MindrayBC2800VetConfigurationManager.DeleteConfiguration();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        /// <summary>The adapter: answers every MLLP message with MSA|AA|its MSH-10; connections without data are checks.</summary>
+        private int StartAdapter()
+        {
+            _adapter.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        using (var client = _adapter.AcceptTcpClient())
+                        using (var stream = client.GetStream())
+                        {
+                            var message = new StringBuilder();
+                            int b;
+                            while (!message.ToString().EndsWith("\x1c\r") && (b = stream.ReadByte()) >= 0)
+                                message.Append((char)b);
+                            if (message.Length == 0) continue;
+                            _received.Enqueue(message.ToString());
+                            var ack = Encoding.ASCII.GetBytes($"\vMSH|^~\\&|hl7hc|Adapter|||20250101||ACK|A1|P|2.5.1\rMSA|AA|{message.ToString().Split('|')[9]}\r\x1c\r");
+                            stream.Write(ack, 0, ack.Length);
+                        }
+                    }
+                    catch (Exception) when (!_adapter.Server.IsBound) { return; }
+                    catch (IOException) { }
+                }
+            });
+            return ((IPEndPoint)_adapter.LocalEndpoint).Port;
+        }
+
+        private MainForm StartGateway(int adapterPort, bool confirmation)
+        {
+            MindrayBC2800VetConfigurationManager.SaveConfiguration(new MindrayBC2800VetAdapterConfiguration
+            {
+                AdapterHost = "127.0.0.1", AdapterPort = adapterPort, EquipmentId = "EQ-00001", ComPort = "COM7", TimeoutMs = 5000,
+                DatabasePath = Path.Combine(_dir, "mindray.db"), NotificationsEnabled = false, ConfirmationEnabled = confirmation
+            });
+            return new MainForm();
+        }
+
+        private static T Field<T>(MainForm form, string name) =>
+            (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        /// <summary>What MainForm does once its port is open (host-bound here): an immediate adapter check.</summary>
+        private static void CheckAdapter(MainForm form, bool online)
+        {
+            Field<AdapterMonitor>(form, "_adapterMonitor").CheckAvailability();
+            WaitFor(() => form.Controls.OfType<Label>().Any(l => l.Text == (online ? "Адаптер (online)" : "Адаптер (offline)")));
+        }
+
+        /// <summary>The bytes reach the handler MainForm attaches to its SerialPortManager.DataReceived, in two chunks.</summary>
+        private static void Receive(MainForm form, byte[] frame)
+        {
+            var handler = typeof(MainForm).GetMethod("PortManager_DataReceived", BindingFlags.NonPublic | BindingFlags.Instance);
+            handler.Invoke(form, new object[] { null, frame.Take(frame.Length - 1).ToArray() });
+            handler.Invoke(form, new object[] { null, frame.Skip(frame.Length - 1).ToArray() });
+        }
+
+        private static byte[] Frame(bool confirmation, string body) => confirmation
+            ? new[] { MindrayBC2800VetSerial.Enq }.Concat(Encoding.ASCII.GetBytes(body)).Concat(new[] { MindrayBC2800VetSerial.Eot, MindrayBC2800VetSerial.Etx }).ToArray()
+            : new[] { MindrayBC2800VetSerial.Stx }.Concat(Encoding.ASCII.GetBytes(body)).Concat(new[] { MindrayBC2800VetSerial.Eof }).ToArray();
+
+        private AnalysisResultDto Saved(string dbFile = "mindray.db")
+        {
+            var repository = new AnalysisResultRepository(new DatabaseManager(Path.Combine(_dir, dbFile)));
+            WaitFor(() => repository.GetTotalCountAsync().Result > 0);
+            var saved = repository.GetAnalysisResultsAsync(1, 1).Result.Single();
+            saved.Items = repository.GetAnalysisResultItemsAsync(saved.Id).Result;
+            return saved;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        [Theory]
+        [InlineData("Diff", true, "OBX|2|NM|LYM#||2.5|", "Dog", 19)]
+        [InlineData("Reduced", false, "OBX|2|NM|RBC||7.12|", "Pig", 12)]
+        [InlineData("Goat", true, "OBX|7|NM|RDW||14.50|", "Goat", 8)]
+        public void FramedSampleReachesTheAdapterAsHl7AndIsSavedWithAA(string layout, bool confirmation, string obx, string species, int items)
+        {
+            using (var form = StartGateway(StartAdapter(), confirmation))
+            {
+                CheckAdapter(form, online: true);
+                Receive(form, Frame(confirmation, Samples[layout]));
+                var saved = Saved();
+                var hl7 = Assert.Single(_received);
+                Assert.StartsWith("\vMSH|^~\\&|EQ-00001|", hl7);
+                Assert.Contains("\rOBR|1|S0000001||||20250115103000|", hl7);
+                Assert.Contains("\r" + obx, hl7);
+                Assert.Contains("MSA|AA|S0000001_20250115103000", saved.AckResponse);
+                Assert.NotNull(saved.SentDateTime);
+                Assert.Equal("Mode=1;Species=" + species, saved.SampleType);
+                Assert.Equal(items, saved.Items.Count);
+                Assert.Equal(Samples[layout], saved.RawData);
+            }
+        }
+
+        [Fact]
+        public void SampleArrivingAfterTheAdapterIsLostIsSavedAsNotSent()
+        {
+            using (var form = StartGateway(StartAdapter(), false))
+            {
+                CheckAdapter(form, online: true);
+                _adapter.Stop();
+                CheckAdapter(form, online: false);
+                Assert.Equal("Адаптер ЕНОТ недоступен", Field<NotifyIcon>(form, "_notifyIcon").BalloonTipTitle);
+                Receive(form, Frame(false, Samples["Diff"]));
+                var saved = Saved();
+                Assert.Null(saved.SentDateTime);
+                Assert.Null(saved.AckResponse);
+                Assert.Contains("\rOBX|1|NM|WBC||12.3|", saved.Hl7Message);
+                Assert.Empty(_received);
+            }
+        }
+
+        [Fact]
+        public void ExtractorAcknowledgesEnqAndEachBodyOnlyInConfirmationMode()
+        {
+            var sent = new List<byte>();
+            var extractor = new MindrayBC2800VetFrameExtractor(sent.Add);
+            extractor.Append(new byte[] { 0x05, 0x15, 0x00, (byte)'A', (byte)'B', 0x04, 0x03, 0x05 });
+            Assert.Equal(new[] { "AB" }, extractor.ExtractCompletedFrames());
+            Assert.Equal(new byte[] { 0x06, 0x06, 0x06 }, sent); // ENQ, the body, the next ENQ
+
+            sent.Clear();
+            extractor.Clear();
+            extractor.ConfirmationEnabled = false;
+            extractor.Append(new byte[] { (byte)'x', 0x02, (byte)'C', 0x1A, 0x02, (byte)'D' });
+            Assert.Equal(new[] { "C" }, extractor.ExtractCompletedFrames());
+            Assert.Empty(sent);
+        }
+
+        [Fact]
+        public void SettingsConnectionCheckSendsTestHl7AndStoresTheExchange()
+        {
+            var database = new DatabaseManager(Path.Combine(_dir, "settings.db"));
+            database.InitializeDatabase();
+            var config = new MindrayBC2800VetAdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = StartAdapter(), EquipmentId = "EQ-00001" };
+            using (var form = new SettingsForm(config, false, new AnalysisResultRepository(database)))
+            {
+                form.Show();
+                form.Controls.OfType<Button>().Single(b => b.Text == "Проверить соединение").PerformClick();
+                WaitFor(() => form.Controls.OfType<Label>().Any(l => l.Text.StartsWith("✓ Соединение с 127.0.0.1:")));
+            }
+            var saved = Saved("settings.db");
+            Assert.Contains("MSA|AA|TEST_", saved.AckResponse);
+            Assert.StartsWith("\vMSH|^~\\&|EQ-00001|", saved.Hl7Message);
+            Assert.Equal(saved.Hl7Message, Assert.Single(_received));
+            Assert.NotNull(saved.SentDateTime);
+        }
+
+        [Theory]
+        [InlineData("AdapterHost", "", "Адрес адаптера не указан")]
+        [InlineData("AdapterHost", "10.0.0.01", "Адрес адаптера имеет неверный формат (ожидается IPv4 или hostname)")]
+        [InlineData("AdapterPort", 65536, "Порт адаптера должен быть от 1 до 65535")]
+        [InlineData("EquipmentId", "EQ-1", "Код оборудования должен быть от 5 до 128 символов")]
+        [InlineData("EquipmentId", "EQ 00001", "Код оборудования содержит недопустимые символы (разрешены только A-Z, a-z, 0-9, -, _)")]
+        [InlineData("LogRetentionDays", -1, "Срок хранения логов не может быть отрицательным")]
+        [InlineData("LogRetentionDays", 366, "Срок хранения логов не может превышать 365 дней (0 = без автоочистки)")]
+        [InlineData("ComPort", "/dev/ttyS0", "COM-порт должен начинаться с 'COM' (например, COM3)")]
+        [InlineData("BaudRate", 38400, "Скорость передачи данных должна быть одной из: 1200, 2400, 4800, 9600, 19200")]
+        public void ValidatorReportsTheBrokenField(string property, object value, string error)
+        {
+            MindrayBC2800VetAdapterConfiguration Valid() => new MindrayBC2800VetAdapterConfiguration
+                { AdapterHost = "lab-adapter.local", AdapterPort = 5067, EquipmentId = "EQ-00001", LogRetentionDays = 0, ComPort = "com3" };
+            Assert.True(new MindrayBC2800VetConfigValidator(Valid()).Validate().IsValid);
+            var config = Valid();
+            typeof(MindrayBC2800VetAdapterConfiguration).GetProperty(property).SetValue(config, value);
+            Assert.Equal(new[] { error }, new MindrayBC2800VetConfigValidator(config).Validate().Errors);
+        }
+
+        [Fact]
+        public void LegacyBaseUrlBecomesAdapterHostAndPort()
+        {
+            File.WriteAllText(MindrayBC2800VetConfigurationManager.GetConfigFilePath(),
+                "{\"BaseUrl\":\"http://127.0.0.2:5067/api\",\"EquipmentId\":\"EQ-00001\",\"NotificationServerBaseUrl\":\"http://127.0.0.2:5067/\"}");
+            var config = MindrayBC2800VetConfigurationManager.LoadConfiguration();
+            Assert.Equal("127.0.0.2", config.AdapterHost);
+            Assert.Equal(5067, config.AdapterPort);
+            Assert.Null(config.NotificationServerBaseUrl); // it named the HL7 port, so it is derived again
+            config.AdapterHttpPort = 8080;
+            MindrayBC2800VetConfigurationManager.SaveConfiguration(config);
+            Assert.Equal(8080, MindrayBC2800VetConfigurationManager.LoadConfiguration().AdapterHttpPort);
+        }
+    }
+}
