@@ -40,6 +40,18 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
         private readonly TcpListener _adapter = new TcpListener(IPAddress.Loopback, 0);
         private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
+        private readonly UiThread _ui = new UiThread();
+
+        /// <summary>
+        /// Runs the forms' await continuations on the test thread while it waits. Mono's WinForms context posts them to
+        /// one control made by whichever thread touched WinForms first, which may be another test's thread.
+        /// </summary>
+        private sealed class UiThread : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<Action> _posted = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue(() => d(state));
+            public void Run() { while (_posted.TryDequeue(out var action)) action(); }
+        }
 
         public void Dispose()
         {
@@ -85,14 +97,16 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
                 AdapterHost = "127.0.0.1", AdapterPort = adapterPort, EquipmentId = "EQ-00001", ComPort = "COM7", TimeoutMs = 5000,
                 DatabasePath = Path.Combine(_dir, "mindray.db"), NotificationsEnabled = false, ConfirmationEnabled = confirmation
             });
-            return new MainForm();
+            var form = new MainForm();
+            SynchronizationContext.SetSynchronizationContext(_ui);
+            return form;
         }
 
         private static T Field<T>(MainForm form, string name) =>
             (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
         /// <summary>What MainForm does once its port is open (host-bound here): an immediate adapter check.</summary>
-        private static void CheckAdapter(MainForm form, bool online)
+        private void CheckAdapter(MainForm form, bool online)
         {
             Field<AdapterMonitor>(form, "_adapterMonitor").CheckAvailability();
             WaitFor(() => form.Controls.OfType<Label>().Any(l => l.Text == (online ? "Адаптер (online)" : "Адаптер (offline)")));
@@ -119,13 +133,14 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             return saved;
         }
 
-        private static void WaitFor(Func<bool> condition)
+        private void WaitFor(Func<bool> condition)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
                 Application.DoEvents();
+                _ui.Run();
                 Thread.Sleep(20);
             }
         }
@@ -197,6 +212,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             using (var form = new SettingsForm(config, false, new AnalysisResultRepository(database)))
             {
                 form.Show();
+                SynchronizationContext.SetSynchronizationContext(_ui);
                 form.Controls.OfType<Button>().Single(b => b.Text == "Проверить соединение").PerformClick();
                 WaitFor(() => form.Controls.OfType<Label>().Any(l => l.Text.StartsWith("✓ Соединение с 127.0.0.1:")));
             }
