@@ -81,10 +81,10 @@ namespace AnalyzerGateway.Tests.C10
                 gateway.Orders.SaveOrderAsync(new RequestPost { UritId = 4660, Uuid = "U-1", ResearchRequest = new List<string> { "ALB" } }).Wait();
 
                 var context = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); // awaits in the form resume on its thread, as under Application.Run
                 using (var form = new DatabaseViewForm(gateway.Results, gateway.Orders, gateway.Config))
                 try
                 {
+                    SynchronizationContext.SetSynchronizationContext(new UiQueue());
                     form.Show();
                     var grids = All<DataGridView>(form).ToArray(); // results, items, orders
                     All<TabControl>(form).Single().SelectedIndex = 1;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -107,6 +108,7 @@ namespace AnalyzerGateway.Tests.C10
                 Assert.True(DateTime.Now < deadline, "condition not reached in 10 s");
                 if (pump)
                     Application.DoEvents();
+                (SynchronizationContext.Current as UiQueue)?.Run();
                 Thread.Sleep(20);
             }
         }
@@ -143,6 +145,23 @@ namespace AnalyzerGateway.Tests.C10
                     await C10Gateway.ReadUntil(stream, "\0");
                 return received;
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs a form's await continuations on the test thread while WaitUntil waits: Mono's WinForms context posts them to
+    /// the thread that touched WinForms first in the process, which may be another test's.
+    /// </summary>
+    internal sealed class UiQueue : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback, object)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+        public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
+
+        public void Run()
+        {
+            while (_posted.TryDequeue(out var posted))
+                posted.Item1(posted.Item2);
         }
     }
 }
