@@ -57,7 +57,7 @@ namespace AnalyzerGateway.C10
             AllowUserToAddRows = false,
             MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells
+            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace AnalyzerGateway.C10
             try
             {
                 var result = _gridResults.CurrentRow == null ? null : _results.ElementAtOrDefault(_gridResults.CurrentRow.Index);
-                _txtRawData.Text = result?.RawData ?? "";
+                _txtRawData.Text = (result?.RawData ?? "").Replace("\r", Environment.NewLine); // сегменты HL7 - по строкам
                 var items = result == null ? new List<AnalysisResultItemDto>() : await _resultRepository.GetAnalysisResultItemsAsync(result.Id);
                 _gridItems.DataSource = items.Select(i => new { Код = i.AnalyteCode, Значение = i.AnalyteValue, Номер = i.SequenceNumber }).ToList();
             }

@@ -238,8 +238,7 @@ namespace AnalyzerGateway.C10
         }
 
         /// <summary>
-        /// This is also re-run after settings change. It builds new clients and services without
-        /// stopping or unsubscribing the previous ones.
+        /// This is also re-run after settings change, once the previous workflow has been disposed.
         /// </summary>
         private void InitializeComponents()
         {
@@ -394,6 +393,7 @@ namespace AnalyzerGateway.C10
                 var newConfig = settingsForm.GetConfiguration();
                 C10ConfigurationManager.SaveConfiguration(newConfig);
                 _config = newConfig;
+                _workflowService?.Dispose(); // прежний процесс держит порт и работает со старыми настройками
                 InitializeComponents();
                 UpdateUI();
             }

@@ -145,10 +145,8 @@ namespace AnalyzerGateway.C10.Services
 
             // Запускаем таймер опроса серверной части
             var intervalMs = _config.PollingIntervalSeconds * 1000;
-            // Due time of zero fires the first poll immediately, and Start also queues a
-            // PollServerAsync, so two polls can run at startup; ContainsOrder filters most
-            // duplicate orders, but the check and the add are not atomic across concurrent polls.
-            _pollingTimer = new Timer(OnPollingTimer, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
+            // The first poll is queued below, so the timer's first tick comes one interval later.
+            _pollingTimer = new Timer(OnPollingTimer, null, TimeSpan.FromMilliseconds(intervalMs), TimeSpan.FromMilliseconds(intervalMs));
             OnStatusChanged("Опрос серверной части запущен");
 
             // Запускаем таймер проверки статуса анализатора (каждые 30 секунд)
