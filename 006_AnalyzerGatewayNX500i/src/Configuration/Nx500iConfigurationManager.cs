@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.NX500i.Core.Configuration;
+using ValidationResult = EasyAnalyzerGateway.Core.Configuration.ValidationResult;
 
 namespace AnalyzerGateway.NX500i.Configuration
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Nx500iProtocol = AnalyzerGateway.NX500i.Constants.Nx500iConstants;
 
 namespace AnalyzerGateway.NX500i.Protocol
 {

@@ -1,3 +1,5 @@
+using EasyAnalyzerGateway.Core.Configuration;
+
 namespace AnalyzerGateway.NX500i.Core.Configuration
 {
     public interface IConfigurationValidator
