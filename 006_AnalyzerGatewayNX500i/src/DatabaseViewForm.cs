@@ -23,9 +23,9 @@ namespace AnalyzerGateway.NX500i
         private readonly OrderQueueManager _orderQueue;
         private readonly ErrorLogger _errorLogger;
         private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
-        private readonly DataGridView _gridResults = CreateGrid();
-        private readonly DataGridView _gridItems = CreateGrid();
-        private readonly DataGridView _gridOrders = CreateGrid();
+        private readonly DataGridView _gridResults = CreateGrid("results");
+        private readonly DataGridView _gridItems = CreateGrid("items");
+        private readonly DataGridView _gridOrders = CreateGrid("orders");
         private readonly Label _lblPage = new Label { AutoSize = true, Margin = new Padding(10, 8, 0, 0) };
         private readonly int[] _pages = { 1, 1 };
 
@@ -62,10 +62,11 @@ namespace AnalyzerGateway.NX500i
             Load += async (s, e) => await LoadPageAsync(0);
         }
 
-        private static DataGridView CreateGrid()
+        private static DataGridView CreateGrid(string name)
         {
             return new DataGridView
             {
+                Name = name,
                 Dock = DockStyle.Fill,
                 ReadOnly = true,
                 AllowUserToAddRows = false,

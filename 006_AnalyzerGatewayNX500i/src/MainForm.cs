@@ -90,9 +90,9 @@ namespace AnalyzerGateway.NX500i
                 // Показываем окно инициализации при первом запуске
                 if (!ShowInitialSettings())
                 {
-                    // Application.Exit here does not stop the constructor's caller from showing
-                    // the form; the return only skips the rest of the setup, so everything below
-                    // must tolerate an unfinished form.
+                    // Application.Exit here does not stop the constructor's caller; Program does
+                    // not run the form while no configuration file exists, and the return skips
+                    // the rest of the setup.
                     Application.Exit();
                     return;
                 }
