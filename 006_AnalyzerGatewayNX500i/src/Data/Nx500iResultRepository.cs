@@ -7,8 +7,6 @@ using AnalyzerGateway.NX500i.Core.Data;
 using AnalyzerGateway.NX500i.Core.Models;
 using AnalyzerGateway.NX500i.Hl7;
 using AnalyzerGateway.NX500i.Protocol;
-using AnalysisResult = EasyAnalyzerGateway.Core.Models.AnalysisResult;
-using DatabaseException = EasyAnalyzerGateway.Core.Data.DatabaseException;
 
 namespace AnalyzerGateway.NX500i.Data
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Models;
-using EasyAnalyzerGateway.Core.Data;
+using AnalyzerGateway.NX500i.Core.Data;
 
 namespace AnalyzerGateway.NX500i.Data
 {

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using AnalyzerGateway.NX500i.Core.Models;
-using AnalysisResult = EasyAnalyzerGateway.Core.Models.AnalysisResult;
 
 namespace AnalyzerGateway.NX500i.Core.Data
 {

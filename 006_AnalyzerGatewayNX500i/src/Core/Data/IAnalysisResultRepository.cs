@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using AnalyzerGateway.NX500i.Core.Models;
-using AnalysisResult = EasyAnalyzerGateway.Core.Models.AnalysisResult;
 using EasyAnalyzerGateway.Core.Data;
 
 namespace AnalyzerGateway.NX500i.Core.Data
