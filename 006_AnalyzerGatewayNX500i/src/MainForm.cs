@@ -115,7 +115,7 @@ namespace AnalyzerGateway.NX500i
                 this,
                 _notifyIcon,
                 () => ApplicationVersion,
-                AddLog,
+                LogToUi,
                 RefreshTrayIconAndNotificationsUi);
             UpdateUI();
             RefreshTrayIconAndNotificationsUi();
@@ -681,7 +681,7 @@ namespace AnalyzerGateway.NX500i
                         this,
                         _notifyIcon,
                         () => ApplicationVersion,
-                        AddLog,
+                        LogToUi,
                         RefreshTrayIconAndNotificationsUi);
 
                     // Restart service if it was running before
