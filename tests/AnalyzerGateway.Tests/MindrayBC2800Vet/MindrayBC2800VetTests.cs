@@ -24,6 +24,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
     /// MainForm reads adapter_config.json beside the test assembly, so every test that uses it lives in this class
     /// (xunit runs one class's tests one after another).
     /// </summary>
+    [Collection("WinForms")]
     public class MindrayBC2800VetTests : IDisposable
     {
         private const string Header = "AS00000011011520251030"; // 'A', ID S0000001, mode 1, 01/15/2025 10:30

@@ -20,7 +20,9 @@ using Xunit;
 
 namespace AnalyzerGateway.Tests.NX500i
 {
-    /// <summary>Settings and database dialogs (run under xvfb), and the worklist's patient names.</summary>
+    /// <summary>Settings and database dialogs (run under xvfb), and the worklist's patient names. Forms of other
+    /// tests must not draw at the same time (libgdiplus text drawing is not thread-safe): collection "WinForms".</summary>
+    [Collection("WinForms")]
     public class Nx500iFormsTests : IDisposable
     {
         private readonly UiThreadContext _uiContext = new UiThreadContext();

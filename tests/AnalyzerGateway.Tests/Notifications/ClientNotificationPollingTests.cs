@@ -24,6 +24,7 @@ namespace AnalyzerGateway.Tests.Notifications
     /// against a one-answer-per-connection HTTP listener on 127.0.0.1. Polls are waited for, not
     /// awaited: the WinForms controls install a synchronization context that has no message loop here.
     /// </summary>
+    [Collection("WinForms")]
     public class ClientNotificationPollingTests : IDisposable, IClientNotificationsDatabase, IClientNotificationAppConfiguration
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
