@@ -41,18 +41,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
         private readonly TcpListener _adapter = new TcpListener(IPAddress.Loopback, 0);
         private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
-        private readonly UiThread _ui = new UiThread();
-
-        /// <summary>
-        /// Runs the forms' await continuations on the test thread while it waits. Mono's WinForms context posts them to
-        /// one control made by whichever thread touched WinForms first, which may be another test's thread.
-        /// </summary>
-        private sealed class UiThread : SynchronizationContext
-        {
-            private readonly ConcurrentQueue<Action> _posted = new ConcurrentQueue<Action>();
-            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue(() => d(state));
-            public void Run() { while (_posted.TryDequeue(out var action)) action(); }
-        }
+        private readonly UiQueue _ui = new UiQueue();
 
         public void Dispose()
         {

@@ -25,7 +25,7 @@ namespace AnalyzerGateway.Tests.NX500i
     [Collection("WinForms")]
     public class Nx500iFormsTests : IDisposable
     {
-        private readonly UiThreadContext _uiContext = new UiThreadContext();
+        private readonly UiQueue _uiContext = new UiQueue();
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-nx500i-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
@@ -118,16 +118,8 @@ namespace AnalyzerGateway.Tests.NX500i
             while (!done() && watch.ElapsedMilliseconds < 10000)
             {
                 Application.DoEvents();
-                while (_uiContext.Posted.TryDequeue(out var continuation))
-                    continuation();
+                _uiContext.Run();
             }
-        }
-
-        private sealed class UiThreadContext : SynchronizationContext
-        {
-            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
-
-            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
         }
     }
 }
