@@ -1,4 +1,4 @@
-// Stand-in for the BioNote VCheck C10 analyzer (a device) on its HL7/MLLP TCP link. Not part of the product.
+// Stand-in for the C10 analyzer (a device) on its HL7/MLLP TCP link. Not part of the product.
 //   listen <address> <port>          answers each MLLP order (OML^O33) with ORL^O34: MSA-1 AA and MSA-2 = the order's
 //                                    MSH-10; AE with an ERR segment when the message is not an OML^O33 order
 //   send <host> <port> <file.hl7>... sends each file (one HL7 message, e.g. an OUL^R22 result) to the gateway's
