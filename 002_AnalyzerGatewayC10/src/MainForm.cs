@@ -6,7 +6,7 @@ using AnalyzerGateway.C10.Clients;
 using AnalyzerGateway.C10.Communication;
 using AnalyzerGateway.C10.Configuration;
 using AnalyzerGateway.C10.Core.Configuration;
-using AnalyzerGateway.C10.Core.Logging;
+using EasyAnalyzerGateway.Core.Logging;
 using AnalyzerGateway.C10.Core.Data;
 using AnalyzerGateway.C10.Data;
 using AnalyzerGateway.C10.Services;
@@ -238,8 +238,7 @@ namespace AnalyzerGateway.C10
         }
 
         /// <summary>
-        /// This is also re-run after settings change. It builds new clients and services without
-        /// stopping or unsubscribing the previous ones.
+        /// This is also re-run after settings change, once the previous workflow has been disposed.
         /// </summary>
         private void InitializeComponents()
         {
@@ -394,6 +393,7 @@ namespace AnalyzerGateway.C10
                 var newConfig = settingsForm.GetConfiguration();
                 C10ConfigurationManager.SaveConfiguration(newConfig);
                 _config = newConfig;
+                _workflowService?.Dispose(); // прежний процесс держит порт и работает со старыми настройками
                 InitializeComponents();
                 UpdateUI();
             }
@@ -840,10 +840,10 @@ namespace AnalyzerGateway.C10
                 ex, 
                 errorCode: context?.ErrorCode,
                 uuid: context?.Uuid,
-                talrolioId: context?.TalrolioId,
-                serverIpAddress: serverHost,
+                uritId: context?.UritId,
+                serverHost: serverHost,
                 serverPort: serverPort,
-                analyzerIpAddress: analyzerIpAddress,
+                analyzerHost: analyzerIpAddress,
                 analyzerPort: analyzerPort,
                 hl7Message: context?.Hl7Message);
             
