@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 
@@ -13,7 +14,10 @@ namespace EasyAnalyzerGateway.Core.Communication
 
         public static List<PortInfo> GetAvailablePorts()
         {
-            return SerialPort.GetPortNames().Distinct().Select(name => new PortInfo { PortName = name }).ToList();
+            // Mono opens a port name as a path: COMn names in the working directory are ports too
+            var names = SerialPort.GetPortNames().Concat(Directory.GetFiles(".", "COM*").Select(Path.GetFileName)
+                .Where(name => name.Length > 3 && name.Skip(3).All(char.IsDigit)));
+            return names.Distinct().Select(name => new PortInfo { PortName = name }).ToList();
         }
 
         public override string ToString() => PortName;
