@@ -159,10 +159,10 @@ namespace AnalyzerGateway.NX500i.Services
 
             if (_config.PollingIntervalSeconds > 0)
             {
-                // Seconds become milliseconds for the timer, for example 30 gives 30000; a due
-                // time of 0 fires the first tick at once.
+                // Seconds become milliseconds for the timer, for example 30 gives 30000; the first
+                // poll is queued below, so the timer's first tick comes one interval later.
                 var interval = _config.PollingIntervalSeconds * 1000;
-                _pollingTimer = new Timer(OnPollingTimer, null, 0, interval);
+                _pollingTimer = new Timer(OnPollingTimer, null, interval, interval);
                 OnStatusChanged("Опрос серверной части запущен");
             }
             else
