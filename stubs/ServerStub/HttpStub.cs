@@ -66,13 +66,22 @@ namespace ServerStub
                 ["result"] = result ?? new object[0]
             });
             var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            if (status == 401)
-                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"server-stub\"");
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                if (status == 401)
+                    context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"server-stub\"");
+                context.Response.ContentType = "application/json; charset=utf-8";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                // The client's connection is already gone: this one request ends, the stand-in goes on serving.
+                Console.WriteLine($"HTTP {request.HttpMethod} {request.Url.PathAndQuery} -> ответ не отправлен: {ex.Message}");
+                return;
+            }
             Console.WriteLine($"HTTP {request.HttpMethod} {request.Url.PathAndQuery} equipment={equipmentId ?? "-"} -> {status} {message}");
         }
 
