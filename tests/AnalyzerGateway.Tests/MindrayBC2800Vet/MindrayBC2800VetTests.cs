@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,6 +15,7 @@ using System.Windows.Forms;
 using AnalyzerGateway.MindrayBC2800Vet;
 using AnalyzerGateway.MindrayBC2800Vet.Communication;
 using AnalyzerGateway.MindrayBC2800Vet.Configuration;
+using EasyAnalyzerGateway.ClientNotifications.Data;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.Core.Data;
 using Xunit;
@@ -40,12 +42,14 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
         private readonly TcpListener _adapter = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener _server = new TcpListener(IPAddress.Loopback, 0);
         private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
         private readonly UiQueue _ui = new UiQueue();
 
         public void Dispose()
         {
             _adapter.Stop();
+            _server.Stop();
             MindrayBC2800VetConfigurationManager.DeleteConfiguration();
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
@@ -80,20 +84,21 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             return ((IPEndPoint)_adapter.LocalEndpoint).Port;
         }
 
-        private MainForm StartGateway(int adapterPort, bool confirmation)
+        private MainForm StartGateway(int adapterPort, bool confirmation, string notificationUrl = null)
         {
             MindrayBC2800VetConfigurationManager.SaveConfiguration(new MindrayBC2800VetAdapterConfiguration
             {
                 AdapterHost = "127.0.0.1", AdapterPort = adapterPort, EquipmentId = "EQ-00001", ComPort = "COM7", TimeoutMs = 5000,
-                DatabasePath = Path.Combine(_dir, "mindray.db"), NotificationsEnabled = false, ConfirmationEnabled = confirmation
+                DatabasePath = Path.Combine(_dir, "mindray.db"), ConfirmationEnabled = confirmation,
+                NotificationsEnabled = notificationUrl != null, NotificationServerBaseUrl = notificationUrl, NotificationsPollingIntervalSeconds = 1
             });
             var form = new MainForm();
             SynchronizationContext.SetSynchronizationContext(_ui);
             return form;
         }
 
-        private static T Field<T>(MainForm form, string name) =>
-            (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
         /// <summary>What MainForm does once its port is open (host-bound here): an immediate adapter check.</summary>
         private void CheckAdapter(MainForm form, bool online)
@@ -167,12 +172,95 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
                 _adapter.Stop();
                 CheckAdapter(form, online: false);
                 Assert.Equal("Адаптер ЕНОТ недоступен", Field<NotifyIcon>(form, "_notifyIcon").BalloonTipTitle);
+                Assert.Equal(Color.Red.ToArgb(), Field<NotifyIcon>(form, "_notifyIcon").Icon.ToBitmap().GetPixel(8, 8).ToArgb()); // icon_offline.ico
                 Receive(form, Frame(false, Samples["Diff"]));
                 var saved = Saved();
                 Assert.Null(saved.SentDateTime);
                 Assert.Null(saved.AckResponse);
                 Assert.Contains("\rOBX|1|NM|WBC||12.3|", saved.Hl7Message);
                 Assert.Empty(_received);
+            }
+        }
+
+        [Fact]
+        public void NoticeFromTheServerIsStoredOnceAndCountedOnTheButton()
+        {
+            var requests = new ConcurrentQueue<string>();
+            _server.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                    using (var client = _server.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream);
+                        var request = new StringBuilder();
+                        for (string line; !string.IsNullOrEmpty(line = reader.ReadLine()); ) request.AppendLine(line);
+                        requests.Enqueue(request.ToString());
+                        var body = Encoding.UTF8.GetBytes("{\"status\":\"success\",\"result\":[{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 2.2\"}]}");
+                        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+                        stream.Write(head.Concat(body).ToArray(), 0, head.Length + body.Length);
+                    }
+            });
+            using (var form = StartGateway(StartAdapter(), false, "http://127.0.0.1:" + ((IPEndPoint)_server.LocalEndpoint).Port))
+            {
+                WaitFor(() => requests.Count >= 3); // the service polls every second
+                Assert.StartsWith("GET /api/notifications/pending/?appVersion=2.1.3 HTTP/1.1", requests.First());
+                Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("EQ-00001:EQ-00001")), requests.First());
+                WaitFor(() => Field<Button>(form, "btnNotifications").Text == "Уведомления (1)");
+                Assert.Equal("Вышла версия 2.2", Assert.Single(Field<ClientNotificationRepository>(form, "_clientNotificationRepository").GetVisualHistory()).Message);
+            }
+        }
+
+        [Fact]
+        public void DatabaseViewListsTheSavedResultWithItsItems()
+        {
+            string[] row = null, item = null;
+            var count = 0;
+            var clock = Stopwatch.StartNew();
+            using (var form = StartGateway(StartAdapter(), false))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                CheckAdapter(form, online: true);
+                Receive(form, Frame(false, Samples["Diff"]));
+                Saved();
+                timer.Tick += (s, e) =>
+                {
+                    _ui.Run();
+                    var view = Application.OpenForms.OfType<DatabaseViewForm>().SingleOrDefault();
+                    if (view == null) return;
+                    ListView results = Field<ListView>(view, "_listResults"), items = Field<ListView>(view, "_listItems");
+                    if (results.Items.Count == 1 && !results.Items[0].Selected) results.Items[0].Selected = true;
+                    if (items.Items.Count == 0 && clock.Elapsed < TimeSpan.FromSeconds(20)) return;
+                    row = results.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
+                    item = items.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
+                    count = items.Items.Count;
+                    view.Close();
+                };
+                timer.Start();
+                var data = (ToolStripMenuItem)form.MainMenuStrip.Items[0];
+                data.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Просмотр базы данных").PerformClick();
+            }
+            Assert.Equal(new[] { "S0000001", "Mode=1;Species=Dog", "AA" }, new[] { row[1], row[2], row[5] });
+            Assert.Equal(new[] { "1", "WBC", "12.3" }, item);
+            Assert.Equal(19, count);
+        }
+
+        [Fact]
+        public void ClosingHidesTheWindowAndExitEndsTheProgram()
+        {
+            using (var form = StartGateway(StartAdapter(), false))
+            {
+                var tray = Field<NotifyIcon>(form, "_notifyIcon");
+                form.Show();
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                Assert.True(tray.Visible);
+                tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Выход").PerformClick();
+                Assert.True(form.IsDisposed);
+                Assert.False(tray.Visible);
+                Application.DoEvents(); // takes the quit message Application.Exit posts, which would end the next modal dialog at once
             }
         }
 
