@@ -67,8 +67,7 @@ namespace AnalyzerGateway.C10
             if (!C10ConfigurationManager.ConfigFileExists())
             {
                 // If the first-run dialog is cancelled, the constructor returns without creating
-                // services or the tray icon. Application.Exit only posts the shutdown, so the form
-                // object still exists with those fields left null.
+                // services or the tray icon; Program.Main then finds no config file and runs no form.
                 if (!ShowInitialSettings())
                 {
                     Application.Exit();

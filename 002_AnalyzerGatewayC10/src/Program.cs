@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using AnalyzerGateway.C10.Configuration;
 
 namespace AnalyzerGateway.C10
 {
@@ -13,7 +14,10 @@ namespace AnalyzerGateway.C10
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            var mainForm = new MainForm();
+            // First-run settings cancelled: no config file, so the main form is not run.
+            if (C10ConfigurationManager.ConfigFileExists())
+                Application.Run(mainForm);
         }
     }
 }

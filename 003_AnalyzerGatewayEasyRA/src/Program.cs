@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using AnalyzerGateway.EasyRA.Configuration;
 
 namespace AnalyzerGateway.EasyRA
 {
@@ -18,7 +19,10 @@ namespace AnalyzerGateway.EasyRA
             // ahead of constructing the main form.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            var mainForm = new MainForm();
+            // First-run settings cancelled: no config file, so the main form is not run.
+            if (EasyRaConfigurationManager.ConfigFileExists())
+                Application.Run(mainForm);
         }
     }
 }

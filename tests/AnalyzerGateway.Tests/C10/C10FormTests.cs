@@ -71,6 +71,26 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
+        [Fact] // C1 first run cancelled: nothing saved, Program.Main runs no main form
+        public void FirstRunCancelLeaves()
+        {
+            C10ConfigurationManager.DeleteConfiguration();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (dialog != null)
+                        ButtonOf(dialog, "Отмена").PerformClick();
+                };
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+            Assert.False(C10ConfigurationManager.ConfigFileExists());
+        }
+
         [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
         public void DatabaseView_ShowsResultsItemsAndOrders()
         {

@@ -23,6 +23,26 @@ namespace AnalyzerGateway.Tests.EasyRA
             Assert.True(condition());
         }
 
+        [Fact] // E1 first run: «Выход» in the settings saves nothing and Program.Main runs no main form
+        public void FirstRunExitLeaves()
+        {
+            File.Delete(EasyRaConfigurationManager.GetConfigFilePath());
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (dialog != null)
+                        Field<Button>(dialog, "btnCancel").PerformClick();
+                };
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+            Assert.False(EasyRaConfigurationManager.ConfigFileExists());
+        }
+
         [Fact]
         public void FirstRunSavesTheSettingsThenTheFormRunsOrdersAndNotifications()
         {
