@@ -2,10 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using AnalyzerGateway.EasyRA.Clients;
 using AnalyzerGateway.EasyRA.Communication;
@@ -14,7 +11,6 @@ using AnalyzerGateway.EasyRA.Constants;
 using AnalyzerGateway.EasyRA.Data;
 using AnalyzerGateway.EasyRA.Parsers;
 using AnalyzerGateway.EasyRA.Services;
-using EasyAnalyzerGateway.ClientNotifications.Api;
 using EasyAnalyzerGateway.ClientNotifications.Data;
 using EasyAnalyzerGateway.ClientNotifications.Logging;
 using EasyAnalyzerGateway.ClientNotifications.Services;
@@ -43,11 +39,9 @@ namespace AnalyzerGateway.EasyRA
         private RemoteAdapterClient _adapterClient;
         private EasyRaSerialLink _serialLink;
         private EasyRaWorkflowService _workflowService;
-        private HttpClient _notificationHttpClient;
         private ClientNotificationRepository _clientNotificationRepository;
         private ClientNotificationPollingService _notificationPolling;
         private NotifyIcon _notifyIcon;
-        private bool _isClosing = false;
 
         // UI Controls
         private Label lblStatus;
@@ -72,7 +66,7 @@ namespace AnalyzerGateway.EasyRA
                 return;
             }
 
-            InitializeNotifyIcon();
+            _notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = APPLICATION_NAME, Visible = true };
             InitializeComponents();
             UpdateUI();
         }
@@ -179,14 +173,10 @@ namespace AnalyzerGateway.EasyRA
                 LogToUi($"ОШИБКА [{args.Context.ErrorCode}]: {args.Exception.Message}");
 
             // Уведомления: тот же сервер и та же Basic-авторизация, что у заданий
-            _notificationHttpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(_config.TimeoutMs > 0 ? _config.TimeoutMs : 30000) };
-            if (!string.IsNullOrEmpty(_config.EquipmentId))
-                _notificationHttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_config.EquipmentId}:{_config.EquipmentId}")));
             _clientNotificationRepository = new ClientNotificationRepository(_databaseManager, "easyra");
             _notificationPolling = new ClientNotificationPollingService(
                 _config,
-                new ClientNotificationTransport(_notificationHttpClient, _config.ServerBaseUrl),
+                _serverClient.CreateNotificationTransport(),
                 _clientNotificationRepository,
                 new DelegateClientNotificationLog(m => _errorLogger?.LogWarning(m), (m, ex, c) => _errorLogger?.LogError(m, ex, c)),
                 this,
@@ -195,26 +185,6 @@ namespace AnalyzerGateway.EasyRA
                 LogToUi,
                 RefreshNotificationsUi);
             RefreshNotificationsUi();
-        }
-
-        private void InitializeNotifyIcon()
-        {
-            var trayMenu = new ContextMenuStrip();
-            trayMenu.Items.Add("Показать", null, (s, e) => ShowFromTray());
-            trayMenu.Items.Add("Настройки", null, (s, e) => ShowSettings());
-            trayMenu.Items.Add("Выход", null, (s, e) =>
-            {
-                _isClosing = true;
-                Application.Exit();
-            });
-            _notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = APPLICATION_NAME, ContextMenuStrip = trayMenu, Visible = true };
-            _notifyIcon.DoubleClick += (s, e) => ShowFromTray();
-        }
-
-        private void ShowFromTray()
-        {
-            Show();
-            WindowState = FormWindowState.Normal;
         }
 
         /// <summary>
@@ -273,7 +243,7 @@ namespace AnalyzerGateway.EasyRA
         }
 
         /// <summary>
-        /// Из кнопки и из трея; после сохранения службы пересоздаются и запускаются, если работали
+        /// После сохранения службы пересоздаются и запускаются, если работали
         /// </summary>
         private void ShowSettings()
         {
@@ -296,11 +266,9 @@ namespace AnalyzerGateway.EasyRA
         {
             _notificationPolling?.Dispose();
             _notificationPolling = null;
-            _notificationHttpClient?.Dispose();
             _workflowService?.Dispose();
             _workflowService = null;
             _serialLink?.Dispose();
-            _adapterClient?.Dispose();
             _databaseManager?.Dispose();
         }
 
@@ -359,14 +327,6 @@ namespace AnalyzerGateway.EasyRA
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Закрытие окна прячет его в трей; выход — из меню трея
-            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Hide();
-                return;
-            }
-
             DisposeServices();
             if (_notifyIcon != null)
             {

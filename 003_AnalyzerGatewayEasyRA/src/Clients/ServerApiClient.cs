@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.EasyRA.Configuration;
 using AnalyzerGateway.EasyRA.Models;
+using EasyAnalyzerGateway.ClientNotifications.Api;
 
 namespace AnalyzerGateway.EasyRA.Clients
 {
@@ -30,6 +31,14 @@ namespace AnalyzerGateway.EasyRA.Clients
             if (!string.IsNullOrEmpty(config.EquipmentId))
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
                     Convert.ToBase64String(Encoding.UTF8.GetBytes($"{config.EquipmentId}:{config.EquipmentId}")));
+        }
+
+        /// <summary>
+        /// Транспорт уведомлений клиента на том же HttpClient (авторизация и таймаут те же)
+        /// </summary>
+        public ClientNotificationTransport CreateNotificationTransport()
+        {
+            return new ClientNotificationTransport(_httpClient, _baseUrl);
         }
 
         /// <summary>

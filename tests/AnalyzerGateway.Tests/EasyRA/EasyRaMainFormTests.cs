@@ -81,8 +81,8 @@ namespace AnalyzerGateway.Tests.EasyRA
                         Field<Button>(form, "btnStop").PerformClick();
                         Assert.False(Field<Button>(form, "btnStop").Enabled);
                         Assert.True(Field<Button>(form, "btnStart").Enabled);
-                        typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
                         form.Close();
+                        Assert.True(form.IsDisposed); // closing ends the program, no hiding to the tray
                     }
                 }
                 finally
