@@ -91,6 +91,44 @@ namespace AnalyzerGateway.Tests.C10
             Assert.False(C10ConfigurationManager.ConfigFileExists());
         }
 
+        [Fact] // C2: a settings save rebuilds the services: Start then polls the newly saved server
+        public void SettingsSaveRebuildsTheServices()
+        {
+            using (var gateway = new C10Gateway())
+            using (var server = new Peer())
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                gateway.Config.DatabasePath = Path.Combine(gateway.Dir, "c10.db");
+                C10ConfigurationManager.SaveConfiguration(gateway.Config);
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (dialog == null)
+                        return;
+                    timer.Stop();
+                    All<TextBox>(dialog).First().Text = $"http://127.0.0.2:{server.Port}";
+                    ButtonOf(dialog, "OK").PerformClick();
+                };
+                var form = new MainForm();
+                try
+                {
+                    form.Show();
+                    timer.Start();
+                    ButtonOf(form, "Настройки").PerformClick();
+                    var request = server.ServeOnce("\r\n\r\n", _ => Http(200, "{\"result\":[]}"));
+                    ButtonOf(form, "Запустить").PerformClick();
+                    WaitUntil(() => request.IsCompleted, pump: true);
+                    Assert.StartsWith("GET /api/research/pending/ ", request.Result);
+                    ButtonOf(form, "Остановить").PerformClick();
+                }
+                finally
+                {
+                    form.Dispose();
+                    C10ConfigurationManager.DeleteConfiguration();
+                }
+            }
+        }
+
         [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
         public void DatabaseView_ShowsResultsItemsAndOrders()
         {

@@ -62,7 +62,7 @@ namespace AnalyzerGateway.Tests.EasyRA
                     Field<TextBox>(settings, "txtPollingInterval").Text = "5";
                     Field<TextBox>(settings, "txtEquipmentId").Text = "EQ-00001";
                     var ports = Field<ComboBox>(settings, "cmbComPort");
-                    ports.SelectedIndex = ports.Items.Add("COM7"); // Mono never lists COMn; the link then fails to open it
+                    ports.SelectedIndex = ports.Items.Add("COM7"); // no COM7 in the working directory (the rig's is in rig.Dir): not listed, and the link fails to open it
                     settings.GetConfiguration().DatabasePath = Path.Combine(rig.Dir, "main.db");
                     Field<Button>(settings, "btnOK").PerformClick();
                 };

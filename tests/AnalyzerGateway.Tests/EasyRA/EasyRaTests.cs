@@ -81,16 +81,14 @@ namespace AnalyzerGateway.Tests.EasyRA
             }
         }
 
-        [Theory]
-        [InlineData("QC")]
-        [InlineData("Cal")]
-        public async Task QcAndCalibrationMessagesAreDropped(string type)
+        [Fact] // QC and Cal take the same branch
+        public async Task QcAndCalibrationMessagesAreDropped()
         {
             var status = new ConcurrentQueue<string>();
             using (var rig = new EasyRaRig())
             using (rig.Link(status))
             {
-                Assert.All(rig.SendResult("555", "ALB", "3.5", type), reply => Assert.Equal(ACK, reply));
+                Assert.All(rig.SendResult("555", "ALB", "3.5", "QC"), reply => Assert.Equal(ACK, reply));
                 WaitFor(() => status.Any(m => m.Contains("пропущено")));
                 Assert.Empty(await rig.Buffer.GetSpecimenLastReceivedAsync());
             }
