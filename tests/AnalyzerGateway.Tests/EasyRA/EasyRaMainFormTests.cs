@@ -23,6 +23,26 @@ namespace AnalyzerGateway.Tests.EasyRA
             Assert.True(condition());
         }
 
+        [Fact] // E1 first run: «Выход» in the settings saves nothing and Program.Main runs no main form
+        public void FirstRunExitLeaves()
+        {
+            File.Delete(EasyRaConfigurationManager.GetConfigFilePath());
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                    if (dialog != null)
+                        Field<Button>(dialog, "btnCancel").PerformClick();
+                };
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+            Assert.False(EasyRaConfigurationManager.ConfigFileExists());
+        }
+
         [Fact]
         public void FirstRunSavesTheSettingsThenTheFormRunsOrdersAndNotifications()
         {
@@ -42,7 +62,7 @@ namespace AnalyzerGateway.Tests.EasyRA
                     Field<TextBox>(settings, "txtPollingInterval").Text = "5";
                     Field<TextBox>(settings, "txtEquipmentId").Text = "EQ-00001";
                     var ports = Field<ComboBox>(settings, "cmbComPort");
-                    ports.SelectedIndex = ports.Items.Add("COM7"); // Mono never lists COMn; the link then fails to open it
+                    ports.SelectedIndex = ports.Items.Add("COM7"); // no COM7 in the working directory (the rig's is in rig.Dir): not listed, and the link fails to open it
                     settings.GetConfiguration().DatabasePath = Path.Combine(rig.Dir, "main.db");
                     Field<Button>(settings, "btnOK").PerformClick();
                 };
@@ -61,8 +81,8 @@ namespace AnalyzerGateway.Tests.EasyRA
                         Field<Button>(form, "btnStop").PerformClick();
                         Assert.False(Field<Button>(form, "btnStop").Enabled);
                         Assert.True(Field<Button>(form, "btnStart").Enabled);
-                        typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
                         form.Close();
+                        Assert.True(form.IsDisposed); // closing ends the program, no hiding to the tray
                     }
                 }
                 finally
