@@ -11,7 +11,7 @@ namespace EasyAnalyzerGateway.Core.Adapters
     /// <summary>
     /// Клиент адаптера: ORU^R01 по TCP в MLLP-обёртке, ответ - ACK (MSA)
     /// </summary>
-    public class RemoteAdapterClient : IRemoteAdapterClient, IDisposable
+    public class RemoteAdapterClient : IRemoteAdapterClient
     {
         private readonly AdapterConfiguration _config;
 
@@ -82,10 +82,6 @@ namespace EasyAnalyzerGateway.Core.Adapters
                 break;
             }
             return sendResult;
-        }
-
-        public void Dispose()
-        {
         }
     }
 }
