@@ -78,16 +78,13 @@ namespace AnalyzerGateway.NX500i.Data
                 }
             }
 
-            // Convert byte[] to string for hl7_message
-            var hl7Str = hl7Message != null ? System.Text.Encoding.UTF8.GetString(hl7Message) : null;
-            
             // Create OulResult for universal method
             var oulResult = new OulR22Result
             {
                 Uuid = uritId > 0 ? uritId.ToString() : message.SampleId,
                 UritId = uritId,
                 Results = results,
-                MessageControlId = Nx500iHl7Helper.ExtractMessageId(hl7Str ?? string.Empty)
+                MessageControlId = Nx500iHl7Helper.ExtractMessageId(Nx500iHl7Helper.RemoveMllpWrapper(hl7Message))
             };
             
             // Use universal method
