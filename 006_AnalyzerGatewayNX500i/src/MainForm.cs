@@ -117,6 +117,9 @@ namespace AnalyzerGateway.NX500i
                 () => ApplicationVersion,
                 LogToUi,
                 RefreshTrayIconAndNotificationsUi);
+            // Mono raises Load from inside window creation, before InvokeRequired knows the UI thread;
+            // the handle made here lets the auto-started workflow's first events marshal to it.
+            CreateHandle();
             UpdateUI();
             RefreshTrayIconAndNotificationsUi();
         }
