@@ -70,7 +70,7 @@ namespace EasyAnalyzerGateway.ClientNotifications.Services
         /// Один опрос (его же вызывает таймер Start). Ошибки уходят в журнал, наружу не выходят;
         /// опрос, начатый во время предыдущего, пропускается.
         /// </summary>
-        public async Task PollOnceAsync()
+        private async Task PollOnceAsync()
         {
             if (!_config.NotificationsEnabled || Interlocked.Exchange(ref _polling, 1) == 1)
                 return;

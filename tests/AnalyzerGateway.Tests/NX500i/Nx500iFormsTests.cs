@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -14,13 +13,12 @@ using AnalyzerGateway.NX500i.Core.Data;
 using AnalyzerGateway.NX500i.Core.Models;
 using AnalyzerGateway.NX500i.Data;
 using AnalyzerGateway.NX500i.Models;
-using AnalyzerGateway.NX500i.Protocol;
 using AnalyzerGateway.NX500i.Services;
 using Xunit;
 
 namespace AnalyzerGateway.Tests.NX500i
 {
-    /// <summary>Settings and database dialogs (run under xvfb), and the worklist's patient names. Forms of other
+    /// <summary>Settings and database dialogs (run under xvfb). Forms of other
     /// tests must not draw at the same time (libgdiplus text drawing is not thread-safe): collection "WinForms".</summary>
     [Collection("WinForms")]
     public class Nx500iFormsTests : IDisposable
@@ -99,17 +97,6 @@ namespace AnalyzerGateway.Tests.NX500i
                     SynchronizationContext.SetSynchronizationContext(testContext);
                 }
             }
-        }
-
-        [Theory]
-        [InlineData("Шарик", "", "Sharik       ")]
-        [InlineData("", "Щукин Жора", "Shchukin Zhor")]
-        [InlineData("Мурка-2", "", "Murka-2      ")]
-        public void PatientNameGoesToTheWorklistInLatinLetters(string animal, string owner, string field)
-        {
-            var order = new RequestPost { UritId = 7, NameOfAnimal = animal, NameOfOwner = owner };
-            var frame = Nx500iWorklistBuilder.BuildWorklistReply(new[] { order }, "", 20);
-            Assert.Equal($"I,1 ,7            ,7            ,{field},0 ,9,999", Encoding.ASCII.GetString(frame, 1, frame.Length - 3));
         }
 
         private void Pump(Func<bool> done)

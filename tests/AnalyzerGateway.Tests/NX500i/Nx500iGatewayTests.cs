@@ -1,289 +1,266 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using AnalyzerGateway.NX500i.Clients;
-using AnalyzerGateway.NX500i.Communication;
+using System.Windows.Forms;
+using AnalyzerGateway.NX500i;
 using AnalyzerGateway.NX500i.Configuration;
-using AnalyzerGateway.NX500i.Core.Data;
-using AnalyzerGateway.NX500i.Data;
 using AnalyzerGateway.NX500i.Protocol;
-using AnalyzerGateway.NX500i.Services;
-using EasyAnalyzerGateway.ClientNotifications.Data;
+using AnalyzerGateway.Tests.C10;
 using Xunit;
+using static AnalyzerGateway.Tests.C10.C10Gateway;
 
 namespace AnalyzerGateway.Tests.NX500i
 {
     /// <summary>
-    /// The gateway joined as MainForm joins it (ServerApiClient, OrderQueueManager, Nx500iAnalyzerServer,
-    /// Nx500iWorkflowService, repositories on a temp database); the test plays the server (HTTP and MLLP
-    /// listeners on 127.0.0.1) and the analyzer (frames over TCP).
+    /// The gateway as MainForm builds and starts it from nx500i_config.json (temp database); the test plays the server
+    /// (HTTP and MLLP peers on 127.0.0.2) and the analyzer (frames to the port the form listens on, sent off the test
+    /// thread while it pumps the form's messages: the workflow's events wait for the form).
     /// </summary>
+    [Collection("WinForms")]
     public class Nx500iGatewayTests : IDisposable
     {
-        private const string Orders = "{\"status\":\"success\",\"result\":[{\"uuid\":\"u-5001\",\"uritId\":\"5001\",\"nameOfAnimal\":\"Шарик\"," +
-                                      "\"nameOfOwner\":\"Иванов\",\"researchRequest\":[\"GLU\",\"BUN\",\"CRE\"]}]}";
+        private const string Order = "[{\"uuid\":\"u-5001\",\"uritId\":\"5001\",\"nameOfAnimal\":\"Шарик\",\"researchRequest\":[\"GLU\",\"BUN\",\"CRE\"]}]";
         private const string Result = "R,0,14-12-2026,9:24,5001,Sharik,,,,,,,GLU,=,5.6 mmol/L,,3.9,6.1,,,BUN,=,9.2 mmol/L,,2.5,8.9,H,";
 
-        private static readonly string Auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("NX-TEST-1:NX-TEST-1"));
-
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-nx500i-" + Guid.NewGuid().ToString("N"));
-        private readonly TcpListener _http = new TcpListener(IPAddress.Loopback, 0);
-        private readonly TcpListener _mllp = new TcpListener(IPAddress.Loopback, 0);
-        private readonly ConcurrentQueue<string> _httpRequests = new ConcurrentQueue<string>();
-        private readonly BlockingCollection<string> _hl7 = new BlockingCollection<string>();
-        private readonly ConcurrentQueue<string> _errorCodes = new ConcurrentQueue<string>();
+        private readonly Peer _http = new Peer(), _mllp = new Peer();
+        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>(), _hl7 = new ConcurrentQueue<string>();
         private readonly Nx500iConfiguration _config;
-        private readonly Nx500iDatabaseManager _db;
-        private readonly OrderRepository _orders;
-        private readonly OrderQueueManager _queue;
-        private readonly Nx500iWorkflowService _workflow;
-        private string _httpStatus = "200 OK", _ordersBody = Orders, _notificationsBody, _ack = "AA";
+        private MainForm _form;
+        private string _orders = Http(200, Envelope(Order)), _notices = Http(200, Envelope("[]")), _ack = "AA";
 
         public Nx500iGatewayTests()
         {
-            _http.Start();
-            _mllp.Start();
-            _ = ServeHttpAsync();
-            _ = ServeMllpAsync();
-            var freePort = new TcpListener(IPAddress.Loopback, 0);
-            freePort.Start();
+            Serve(_http, "\r\n\r\n", request =>
+            {
+                var answer = request.Contains("/api/notifications/") ? _notices : _orders;
+                _requests.Enqueue(request);
+                return answer;
+            });
+            Serve(_mllp, "\x1c\r", hl7 =>
+            {
+                _hl7.Enqueue(hl7);
+                return Mllp($"MSH|^~\\&|hl7hc|Adapter|||20261214||ACK|1|P|2.5.1\rMSA|{_ack}|1\r");
+            });
             _config = new Nx500iConfiguration
             {
-                ServerBaseUrl = $"http://127.0.0.1:{((IPEndPoint)_http.LocalEndpoint).Port}/",
-                ResultServerPort = ((IPEndPoint)_mllp.LocalEndpoint).Port,
-                Nx500iListenPort = ((IPEndPoint)freePort.LocalEndpoint).Port,
-                EquipmentId = "NX-TEST-1",
-                TimeoutMs = 5000,
-                DatabasePath = Path.Combine(_dir, "nx500i.db")
+                ServerBaseUrl = "http://127.0.0.2:" + _http.Port, ResultServerPort = _mllp.Port, Nx500iListenPort = FreePort(),
+                NotificationsPollingIntervalSeconds = 3600, EquipmentId = "NX-" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                TimeoutMs = 5000, DatabasePath = Path.Combine(_dir, "nx500i.db")
             };
-            freePort.Stop();
-
-            _db = new Nx500iDatabaseManager(_config.DatabasePath);
-            _db.InitializeDatabase();
-            _orders = new OrderRepository(_db);
-            _queue = new OrderQueueManager(_orders);
-            var client = new ServerApiClient(_config);
-            // as MainForm's fetchNewOrders: poll the server, queue new orders, answer with the queue's new orders
-            var server = new Nx500iAnalyzerServer(_config, async () =>
-            {
-                await _workflow.RequestOrdersAsync();
-                return _queue.GetNewOrders();
-            });
-            _workflow = new Nx500iWorkflowService(_config, client, server, _queue,
-                new Nx500iResultRepository(new AnalysisResultRepository(_db), _db));
-            _workflow.ErrorOccurredWithContext += (s, e) => _errorCodes.Enqueue(e.Context.ErrorCode + " " + e.Exception.Message);
-            _workflow.Start();
-            // the start poll stores the server's order; analyzer queries come after it
-            System.Threading.SpinWait.SpinUntil(() => _queue.ContainsOrder(5001), 10000);
         }
 
         public void Dispose()
         {
-            _workflow.Dispose();
-            _http.Stop();
-            _mllp.Stop();
+            if (_form != null)
+            {
+                // as the tray's "Выход": the form stops the workflow and releases the tray icon and database
+                typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, true);
+                _form.Close();
+            }
+            Nx500iConfigurationManager.DeleteConfiguration();
+            _http.Dispose();
+            _mllp.Dispose();
+            File.Delete(ErrorLogPath);
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        [Fact]
-        public void StopClosesTheAnalyzerPortAndStartOpensItAgain()
+        [Fact] // N2: the form starts the gateway on load (listener, start poll); Stop closes the analyzer port, Start opens it again
+        public void FormStartsItselfStopClosesTheAnalyzerPortAndStartOpensIt()
         {
-            using (new TcpClient("127.0.0.1", _config.Nx500iListenPort)) { }
-            _workflow.Stop();
+            Start();
+            WaitUntil(() => Log.Contains("Добавлено задание: u-5001"), pump: true);
+            Assert.Contains("Рабочий процесс запущен автоматически", Log);
+            ConnectAnalyzer();
+            Button("Остановить").PerformClick();
+            Assert.Equal("Анализатор: Неизвестно", AnalyzerLabel);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", _config.Nx500iListenPort));
-            _workflow.Start();
-            using (new TcpClient("127.0.0.1", _config.Nx500iListenPort)) { }
+            Button("Запустить").PerformClick();
+            ConnectAnalyzer();
         }
 
-        [Fact]
-        public async Task PollStoresTheOrderAndIndexQueryPollsAgainAndListsIt()
+        [Fact] // N3 + N4: an order the server lists after the start poll is fetched on the I query, stored, queued and listed
+        public void IndexQueryPollsTheServerAndListsTheNewOrderInLatinLetters()
         {
-            var polls = _httpRequests.Count;
-            using (var analyzer = new Analyzer(_config.Nx500iListenPort))
-                Assert.Equal("I,1 ,5001         ,5001         ,Sharik       ,0 ,9,999", analyzer.Ask("I,             ,20"));
-            Assert.Equal("GET /api/research/pending/ HTTP/1.1|" + Auth, _httpRequests.Skip(polls).First());
-            var stored = await _orders.GetOrderByUritIdAsync(5001);
-            Assert.Equal(("u-5001", "new"), (stored.Uuid, stored.Status));
-            Assert.Equal(new[] { "GLU", "BUN", "CRE" }, stored.ResearchRequest);
+            _orders = Http(200, Envelope("[]"));
+            Start();
+            WaitUntil(() => _requests.Any(r => r.StartsWith("GET /api/research/pending/ ")), pump: true);
+            _orders = Http(200, Envelope(Order));
+
+            Assert.Equal("I,1 ,5001         ,5001         ,Sharik       ,0 ,9,999", Analyzer("I,             ,20")[0]);
+            Assert.Equal(2, _requests.Count(r => r.StartsWith("GET /api/research/pending/ ") && r.Contains(Auth)));
+            Assert.Equal("u-5001 new GLU,BUN,CRE", Sql("SELECT uuid || ' ' || status || ' ' || (SELECT group_concat(test_code) FROM nx500i_order_tests) FROM nx500i_orders"));
         }
 
-        [Fact]
-        public async Task SampleQueryListsTheOrderTestsAndMarksItAnalyzing()
+        [Fact] // N5: the W query gets the order's tests and the order turns "analyzing"
+        public void SampleQueryListsTheOrderTestsAndMarksItAnalyzing()
         {
-            using (var analyzer = new Analyzer(_config.Nx500iListenPort))
-                Assert.Equal("W,5001         ,5001         ,Sharik       ,3 ,GLU     ,BUN     ,CRE     ",
-                    analyzer.Ask("W,5001         ,5001         ,Sharik       "));
-            Assert.True(await Eventually(async () => (await _orders.GetOrderByUritIdAsync(5001))?.Status == "analyzing"));
+            Start();
+            WaitUntil(() => Log.Contains("Добавлено задание: u-5001"), pump: true);
+            Assert.Equal("W,5001         ,5001         ,Sharik       ,3 ,GLU     ,BUN     ,CRE     ",
+                Analyzer("W,5001         ,5001         ,Sharik       ")[0]);
+            WaitUntil(() => Sql("SELECT status FROM nx500i_orders") == "analyzing", pump: true);
         }
 
-        [Theory]
-        [InlineData("AA", "sent to server", 1)]
-        [InlineData("AE", "results received", 0)]
-        public async Task ResultIsSavedSentAsOruAndTheOrderClosedOnlyOnAccept(string ack, string orderStatus, int acked)
+        [Theory] // N6: R frame -> ORU^R01 to the result port -> saved with its items and MSH-10 -> order closed only on AA
+        [InlineData("AA", "sent to server", "Результаты отправлены: uritId=5001")]
+        [InlineData("AE", "results received", "ОШИБКА: ACK статус: AE")]
+        public void ResultGoesToTheServerAsOruIsSavedAndClosesTheOrderOnlyOnAccept(string ack, string status, string logLine)
         {
             _ack = ack;
-            await _workflow.RequestOrdersAsync();
-            using (var analyzer = new Analyzer(_config.Nx500iListenPort))
-                analyzer.Send(Result);
+            Start();
+            WaitUntil(() => Log.Contains("Добавлено задание: u-5001"), pump: true);
+            Analyzer(Result);
+            WaitUntil(() => Log.Contains(logLine) && Sql("SELECT status FROM nx500i_orders") == status, pump: true);
 
-            Assert.True(_hl7.TryTake(out var hl7, 10000));
-            Assert.Contains("|ORU^R01|5001_20261214092400|", hl7);
-            Assert.Contains("\rOBX|1|NM|GLU^mmol/L||5.6|mmol/L|3.9-6.1||||F\rOBX|2|NM|BUN^mmol/L||9.2|mmol/L|2.5-8.9|H|||F\r", hl7);
-            Assert.True(await Eventually(async () => (await _orders.GetOrderByUritIdAsync(5001)).Status == orderStatus));
-            Assert.Equal(acked, (await _queue.GetStatisticsAsync()).Acked);
-            Assert.True(await Eventually(() => Task.FromResult(_errorCodes.Any(c => c.StartsWith("BWSErr002")) == (acked == 0))));
-
-            var results = new AnalysisResultRepository(_db);
-            var saved = Assert.Single(await results.GetAnalysisResultsAsync(1, 10));
-            Assert.Equal("5001", saved.SpecimenId);
-            Assert.Equal(new[] { "GLU=5.6", "BUN=9.2" }, (await results.GetAnalysisResultItemsAsync(saved.Id)).Select(i => i.AnalyteCode + "=" + i.AnalyteValue));
+            var oru = Assert.Single(_hl7);
+            Assert.Contains("|ORU^R01|5001_20261214092400|", oru);
+            Assert.Contains("\rOBX|1|NM|GLU^mmol/L||5.6|mmol/L|3.9-6.1||||F\rOBX|2|NM|BUN^mmol/L||9.2|mmol/L|2.5-8.9|H|||F\r", oru);
+            Assert.Equal("5001 GLU=5.6,BUN=9.2", Sql("SELECT specimen_id || ' ' || (SELECT group_concat(analyte_code || '=' || analyte_value) FROM analysis_result_items) FROM analysis_results"));
+            Assert.Equal(oru.Split('|')[9], Sql("SELECT message_control_id FROM nx500i_result_metadata"));
         }
 
-        [Fact]
-        public async Task NoticesComeThroughTheServerClientIntoTheProgramDatabase()
+        [Fact] // N7: a notice shows on the button until the history is read; polled again it is not stored twice
+        public void NoticeShowsOnTheButtonUntilTheHistoryIsReadAndIsStoredOnce()
         {
-            _notificationsBody = "{\"status\":\"success\",\"result\":[{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 1.1\"}]}";
-            List<ClientNotification> notices;
-            using (var client = new ServerApiClient(_config))
-                notices = await client.CreateNotificationTransport().GetPendingAsync("1.0.4");
+            const string notices = "{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 1.1\"},{\"id\":9,\"title\":\"служебное\",\"isVisual\":false}";
+            _notices = Http(200, Envelope("[" + notices + "]"));
+            Start();
+            WaitUntil(() => Button("Уведомления").Text == "Уведомления (1)", pump: true);
+            var version = typeof(MainForm).Assembly.GetName().Version.ToString(3);
+            Assert.Contains(_requests, r => r.StartsWith($"GET /api/notifications/pending/?appVersion={version} ") && r.Contains(Auth));
 
-            var notice = Assert.Single(notices);
-            Assert.Contains(_httpRequests, r => r.StartsWith("GET /api/notifications/pending/?appVersion=1.0.4 ") && r.EndsWith(Auth));
-            var repository = new ClientNotificationRepository(_db, "nx500i");
-            Assert.True(repository.AddIfNew(notice));
-            Assert.Equal(1, repository.CountPendingVisualUnread());
-        }
-
-        [Fact]
-        public async Task ServerRefusalIsReportedWithItsMessage()
-        {
-            (_httpStatus, _ordersBody) = ("401 Unauthorized", "{\"status\":\"error\",\"message\":\"Неверные учётные данные\"}");
-            var response = await _workflow.RequestOrdersAsync();
-            Assert.Equal((false, 401, "Неверные учётные данные"), (response.IsSuccess, response.StatusCode, response.Message));
-        }
-
-        [Fact]
-        public void UnknownCommandIsReportedAndSampleWithoutOrderGetsEmptyReply()
-        {
-            using (var analyzer = new Analyzer(_config.Nx500iListenPort))
+            string history = null;
+            using (var timer = new Timer { Interval = 50 })
             {
-                analyzer.Send("X,1");
-                Assert.Equal("W,9999         ,9999         ,NOBODY       ,0 ", analyzer.Ask("W,9999         ,9999         ,NOBODY       "));
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Уведомления");
+                    history = dialog?.Controls[0].Text;
+                    dialog?.Close();
+                };
+                timer.Start();
+                Button("Уведомления").PerformClick();
             }
-            Assert.Contains("BASErr001 Unsupported Fujifilm command: X", _errorCodes);
+            Assert.Equal("●   Обновление\r\nВышла версия 1.1", history);
+            Assert.Equal("Уведомления", Button("Уведомления").Text);
+
+            _notices = Http(200, Envelope("[{\"id\":\"n-2\",\"title\":\"Работы\",\"message\":\"Сервер недоступен ночью\"}," + notices + "]"));
+            Button("Остановить").PerformClick();
+            Button("Запустить").PerformClick(); // polls the notices again at once
+            WaitUntil(() => Button("Уведомления").Text != "Уведомления", pump: true);
+            Assert.Equal("Уведомления (1)", Button("Уведомления").Text);
+            Assert.Contains("[Уведомления] новых уведомлений: 1", Log);
         }
 
-        [Fact]
-        public async Task ResultThatDoesNotParseIsSavedRaw()
+        [Fact] // N7: a notice server that fails is written to the error log
+        public void NoticeServerFailureGoesToTheErrorLog()
         {
-            using (var analyzer = new Analyzer(_config.Nx500iListenPort))
-                analyzer.Send("R,0,bad");
+            _notices = Http(500, "{\"status\":\"error\",\"message\":\"база недоступна\",\"result\":null}");
+            Start();
+            WaitUntil(() => ErrorLog.Contains("[WARNING] [Уведомления] не удалось получить уведомления с сервера: HTTP 500: база недоступна"), pump: true);
+        }
 
-            var results = new AnalysisResultRepository(_db);
-            Assert.True(await Eventually(async () => await results.GetTotalCountAsync() == 1));
-            var saved = (await results.GetAnalysisResultsAsync(1, 1))[0];
-            Assert.StartsWith("PARSE_ERROR_", saved.SpecimenId);
-            Assert.Contains("\u0002R,0,bad\u0003", saved.RawData);
-            Assert.Contains(_errorCodes, c => c.StartsWith("BHPErr001"));
+        [Fact] // a refusal of the server: the I query gets an empty worklist and the failed fetch is shown
+        public void ServerRefusalGivesAnEmptyWorklistAndIsShown()
+        {
+            _orders = Http(401, "{\"status\":\"error\",\"message\":\"Неверные учётные данные\"}");
+            Start();
+            Assert.Equal("I,0 ,             ", Analyzer("I,             ,20")[0]);
+            WaitUntil(() => Log.Contains("Сбой при получении заданий с сервера (127.0.0.2): Неверные учётные данные"), pump: true);
+        }
+
+        [Fact] // an unknown command is logged (BASErr001); a W query for a sample without order gets the empty reply
+        public void UnknownCommandIsLoggedAndSampleWithoutOrderGetsEmptyReply()
+        {
+            Start();
+            Assert.Equal("W,9999         ,9999         ,NOBODY       ,0 ", Analyzer("X,1", "W,9999         ,9999         ,NOBODY       ")[1]);
+            WaitUntil(() => ErrorLog.Contains("[BASErr001] Ошибка: Unsupported Fujifilm command: X"), pump: true);
+        }
+
+        [Fact] // a result frame that does not parse is saved raw and logged (BHPErr001); nothing goes to the server
+        public void ResultThatDoesNotParseIsSavedRaw()
+        {
+            Start();
+            Analyzer("R,0,bad");
+            WaitUntil(() => Sql("SELECT raw_data FROM analysis_results WHERE specimen_id LIKE 'PARSE_ERROR_%'")?.Contains("\u0002R,0,bad\u0003") == true, pump: true);
+            Assert.Contains("[BHPErr001]", ErrorLog);
             Assert.Empty(_hl7);
         }
 
-        private static async Task<bool> Eventually(Func<Task<bool>> condition)
+        private string Auth => "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(_config.EquipmentId + ":" + _config.EquipmentId));
+
+        private string Log => _form.Controls.OfType<TextBox>().Single().Text;
+
+        private string AnalyzerLabel => _form.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Анализатор")).Text;
+
+        private string ErrorLogPath => Path.Combine("logs", $"pridetra_{_config.EquipmentId}_{DateTime.Now:yyyyMMdd}.log");
+
+        private string ErrorLog => File.Exists(ErrorLogPath) ? File.ReadAllText(ErrorLogPath) : "";
+
+        private static string Envelope(string result) => "{\"status\":\"success\",\"message\":\"\",\"result\":" + result + "}";
+
+        private static void Serve(Peer peer, string end, Func<string, string> reply) =>
+            Task.Run(async () => { while (true) await peer.ServeOnce(end, reply); });
+
+        private void Start()
         {
-            for (var i = 0; i < 200 && !await condition(); i++)
-                await Task.Delay(50);
-            return await condition();
+            Nx500iConfigurationManager.SaveConfiguration(_config);
+            _form = new MainForm();
+            _form.Show();
         }
 
-        private async Task ServeHttpAsync()
+        private Button Button(string text) => _form.Controls.OfType<Button>().First(b => b.Text.StartsWith(text));
+
+        private void ConnectAnalyzer()
         {
-            while (true)
-            {
-                using (var client = await _http.AcceptTcpClientAsync())
-                using (var stream = client.GetStream())
-                {
-                    var reader = new StreamReader(stream, Encoding.ASCII);
-                    var request = await reader.ReadLineAsync();
-                    for (var line = await reader.ReadLineAsync(); !string.IsNullOrEmpty(line); line = await reader.ReadLineAsync())
-                        if (line.StartsWith("Authorization:"))
-                            request += "|" + line.Substring(14).Trim();
-                    _httpRequests.Enqueue(request);
-                    var body = Encoding.UTF8.GetBytes(request.Contains("/api/notifications/") ? _notificationsBody : _ordersBody);
-                    var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {_httpStatus}\r\nContent-Type: application/json; charset=utf-8\r\n" +
-                                                       $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n");
-                    await stream.WriteAsync(head, 0, head.Length);
-                    await stream.WriteAsync(body, 0, body.Length);
-                }
-            }
+            using (new TcpClient("127.0.0.1", _config.Nx500iListenPort))
+                WaitUntil(() => AnalyzerLabel == "Анализатор: Подключено", pump: true);
         }
 
-        private async Task ServeMllpAsync()
+        private string Sql(string query)
         {
-            while (true)
+            using (var connection = new SQLiteConnection("Data Source=" + _config.DatabasePath))
+            using (var command = new SQLiteCommand(query, connection.OpenAndReturn()))
+                return command.ExecuteScalar()?.ToString();
+        }
+
+        /// <summary>One analyzer connection: each payload goes as a frame (the program's frame writer); I and W get the
+        /// reply frame's payload (its frame reader).</summary>
+        private string[] Analyzer(params string[] payloads)
+        {
+            var exchange = Task.Run(() =>
             {
-                using (var client = await _mllp.AcceptTcpClientAsync())
-                using (var stream = client.GetStream())
+                using (var client = new TcpClient("127.0.0.1", _config.Nx500iListenPort))
                 {
-                    var message = new MemoryStream();
-                    var buffer = new byte[4096];
-                    while (Array.IndexOf(message.ToArray(), (byte)0x1C) < 0)
+                    var stream = client.GetStream();
+                    stream.ReadTimeout = 10000;
+                    var reader = new Nx500iFrameReader();
+                    return payloads.Select(payload =>
                     {
-                        var read = await stream.ReadAsync(buffer, 0, buffer.Length);
-                        if (read == 0) break;
-                        message.Write(buffer, 0, read);
-                    }
-                    _hl7.Add(Encoding.UTF8.GetString(message.ToArray()));
-                    var ack = Encoding.UTF8.GetBytes($"\u000bMSH|^~\\&|hl7hc|Adapter|||20261214||ACK|1|P|2.5.1\rMSA|{_ack}|1\r\u001c\r");
-                    await stream.WriteAsync(ack, 0, ack.Length);
+                        var frame = Nx500iFrameWriter.BuildFrame(payload);
+                        stream.Write(frame, 0, frame.Length);
+                        var buffer = new byte[4096];
+                        Nx500iFrame reply = null;
+                        while (payload[0] is 'I' or 'W' && reply == null)
+                        {
+                            var read = stream.Read(buffer, 0, buffer.Length);
+                            if (read == 0)
+                                throw new IOException("connection closed");
+                            reply = reader.Push(buffer.Take(read).ToArray()).FirstOrDefault();
+                        }
+                        return reply?.Payload;
+                    }).ToArray();
                 }
-            }
-        }
-
-        /// <summary>The analyzer's side of the link: frames written and read with the program's own frame writer and reader.</summary>
-        private sealed class Analyzer : IDisposable
-        {
-            private readonly TcpClient _client;
-            private readonly NetworkStream _stream;
-            private readonly Nx500iFrameReader _reader = new Nx500iFrameReader();
-
-            public Analyzer(int port)
-            {
-                _client = new TcpClient("127.0.0.1", port);
-                _stream = _client.GetStream();
-                _stream.ReadTimeout = 10000;
-            }
-
-            public void Send(string payload)
-            {
-                var frame = Nx500iFrameWriter.BuildFrame(payload);
-                _stream.Write(frame, 0, frame.Length);
-            }
-
-            public string Ask(string payload)
-            {
-                Send(payload);
-                var buffer = new byte[4096];
-                while (true)
-                {
-                    var read = _stream.Read(buffer, 0, buffer.Length);
-                    if (read == 0)
-                        throw new IOException("connection closed");
-                    var frame = _reader.Push(buffer.Take(read).ToArray()).FirstOrDefault();
-                    if (frame != null)
-                        return frame.Payload;
-                }
-            }
-
-            public void Dispose()
-            {
-                _client.Dispose();
-            }
+            });
+            WaitUntil(() => exchange.IsCompleted, pump: true);
+            return exchange.Result;
         }
     }
 }
