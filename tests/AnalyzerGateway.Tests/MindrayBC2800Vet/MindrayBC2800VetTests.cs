@@ -238,8 +238,12 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
                     view.Close();
                 };
                 timer.Start();
+                // Mono's WindowsFormsSynchronizationContext posts to the thread of the first one made: the view's
+                // awaits stay on this test's UiQueue
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 var data = (ToolStripMenuItem)form.MainMenuStrip.Items[0];
                 data.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Просмотр базы данных").PerformClick();
+                WindowsFormsSynchronizationContext.AutoInstall = true;
             }
             Assert.Equal(new[] { "S0000001", "Mode=1;Species=Dog", "AA" }, new[] { row[1], row[2], row[5] });
             Assert.Equal(new[] { "1", "WBC", "12.3" }, item);
