@@ -146,5 +146,9 @@ namespace AnalyzerGateway.Tests.C10
                 return received;
             }
         }
+
+        /// <summary>Serves every connection as <see cref="ServeOnce"/> does, until the listener stops.</summary>
+        public void ServeAll(string end, Func<string, string?> reply) =>
+            Task.Run(async () => { while (true) await ServeOnce(end, reply); });
     }
 }

@@ -15,6 +15,7 @@ using System.Windows.Forms;
 using AnalyzerGateway.MindrayBC2800Vet;
 using AnalyzerGateway.MindrayBC2800Vet.Communication;
 using AnalyzerGateway.MindrayBC2800Vet.Configuration;
+using AnalyzerGateway.Tests.C10;
 using EasyAnalyzerGateway.ClientNotifications.Data;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.Core.Data;
@@ -42,14 +43,12 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
         private readonly TcpListener _adapter = new TcpListener(IPAddress.Loopback, 0);
-        private readonly TcpListener _server = new TcpListener(IPAddress.Loopback, 0);
         private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
         private readonly UiQueue _ui = new UiQueue();
 
         public void Dispose()
         {
             _adapter.Stop();
-            _server.Stop();
             MindrayBC2800VetConfigurationManager.DeleteConfiguration();
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
@@ -186,24 +185,11 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
         public void NoticeFromTheServerIsStoredOnceAndCountedOnTheButton()
         {
             var requests = new ConcurrentQueue<string>();
-            _server.Start();
-            Task.Run(() =>
+            const string notices = "{\"status\":\"success\",\"result\":[{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 2.2\"}]}";
+            using (var server = new Peer())
+            using (var form = StartGateway(StartAdapter(), false, "http://127.0.0.2:" + server.Port))
             {
-                while (true)
-                    using (var client = _server.AcceptTcpClient())
-                    using (var stream = client.GetStream())
-                    {
-                        var reader = new StreamReader(stream);
-                        var request = new StringBuilder();
-                        for (string line; !string.IsNullOrEmpty(line = reader.ReadLine()); ) request.AppendLine(line);
-                        requests.Enqueue(request.ToString());
-                        var body = Encoding.UTF8.GetBytes("{\"status\":\"success\",\"result\":[{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 2.2\"}]}");
-                        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
-                        stream.Write(head.Concat(body).ToArray(), 0, head.Length + body.Length);
-                    }
-            });
-            using (var form = StartGateway(StartAdapter(), false, "http://127.0.0.1:" + ((IPEndPoint)_server.LocalEndpoint).Port))
-            {
+                server.ServeAll("\r\n\r\n", request => { requests.Enqueue(request); return C10Gateway.Http(200, notices); });
                 WaitFor(() => requests.Count >= 3); // the service polls every second
                 Assert.StartsWith("GET /api/notifications/pending/?appVersion=2.1.3 HTTP/1.1", requests.First());
                 Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("EQ-00001:EQ-00001")), requests.First());

@@ -37,13 +37,13 @@ namespace AnalyzerGateway.Tests.NX500i
 
         public Nx500iGatewayTests()
         {
-            Serve(_http, "\r\n\r\n", request =>
+            _http.ServeAll("\r\n\r\n", request =>
             {
                 var answer = request.Contains("/api/notifications/") ? _notices : _orders;
                 _requests.Enqueue(request);
                 return answer;
             });
-            Serve(_mllp, "\x1c\r", hl7 =>
+            _mllp.ServeAll("\x1c\r", hl7 =>
             {
                 _hl7.Enqueue(hl7);
                 return Mllp($"MSH|^~\\&|hl7hc|Adapter|||20261214||ACK|1|P|2.5.1\rMSA|{_ack}|1\r");
@@ -205,9 +205,6 @@ namespace AnalyzerGateway.Tests.NX500i
         private string ErrorLog => File.Exists(ErrorLogPath) ? File.ReadAllText(ErrorLogPath) : "";
 
         private static string Envelope(string result) => "{\"status\":\"success\",\"message\":\"\",\"result\":" + result + "}";
-
-        private static void Serve(Peer peer, string end, Func<string, string> reply) =>
-            Task.Run(async () => { while (true) await peer.ServeOnce(end, reply); });
 
         private void Start()
         {
