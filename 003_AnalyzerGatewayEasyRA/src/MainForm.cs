@@ -36,7 +36,6 @@ namespace AnalyzerGateway.EasyRA
         private EasyRaResultAccumulator _accumulator;
         private ServerApiClient _serverClient;
         private OrderQueueManager _orderQueue;
-        private RemoteAdapterClient _adapterClient;
         private EasyRaSerialLink _serialLink;
         private EasyRaWorkflowService _workflowService;
         private ClientNotificationRepository _clientNotificationRepository;
@@ -163,8 +162,7 @@ namespace AnalyzerGateway.EasyRA
 
             _serverClient = new ServerApiClient(_config);
             _orderQueue = new OrderQueueManager(_orderRepository);
-            _adapterClient = new RemoteAdapterClient(_config);
-            _serialLink = new EasyRaSerialLink(_config, new EasyRaAstmParser(), _accumulator, _adapterClient, _analysisResultRepository, _errorLogger);
+            _serialLink = new EasyRaSerialLink(_config, new EasyRaAstmParser(), _accumulator, new RemoteAdapterClient(_config), _analysisResultRepository, _errorLogger);
             _serialLink.StatusChanged += (s, message) => LogToUi(message);
             _workflowService = new EasyRaWorkflowService(_config, _serverClient, _orderQueue, _serialLink, _orderRepository, _errorLogger);
             _workflowService.StatusChanged += (s, message) => LogToUi(message);

@@ -75,14 +75,13 @@ namespace ServerStub
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
+                Console.WriteLine($"HTTP {request.HttpMethod} {request.Url.PathAndQuery} equipment={equipmentId ?? "-"} -> {status} {message}");
             }
             catch (Exception ex)
             {
                 // The client's connection is already gone: this one request ends, the stand-in goes on serving.
                 Console.WriteLine($"HTTP {request.HttpMethod} {request.Url.PathAndQuery} -> ответ не отправлен: {ex.Message}");
-                return;
             }
-            Console.WriteLine($"HTTP {request.HttpMethod} {request.Url.PathAndQuery} equipment={equipmentId ?? "-"} -> {status} {message}");
         }
 
         /// <summary>Equipment id from "Basic base64(id:id)"; null when absent, malformed or user != password.</summary>
