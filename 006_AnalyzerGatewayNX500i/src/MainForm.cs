@@ -99,6 +99,13 @@ namespace AnalyzerGateway.NX500i
             }
 
             InitializeComponents();
+            // A configuration that could not be loaded has been reported and Application.Exit
+            // called; the disposed form is not run by Program.
+            if (_config == null)
+            {
+                Dispose();
+                return;
+            }
             InitializeNotifyIcon();
             _notificationLog = new DelegateClientNotificationLog(
                 m => _errorLogger?.LogWarning(m),
@@ -425,7 +432,15 @@ namespace AnalyzerGateway.NX500i
         private void InitializeComponents()
         {
             // Initialize configuration
-            _config = Nx500iConfigurationManager.LoadConfiguration();
+            try
+            {
+                _config = Nx500iConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed is reported below as a damaged configuration.
+                _config = null;
+            }
 
             // Проверяем, что конфигурация загружена
             if (_config == null)

@@ -13,7 +13,8 @@ namespace AnalyzerGateway.NX500i
             Application.SetCompatibleTextRenderingDefault(false);
             var mainForm = new MainForm();
             // Отмена первоначальной настройки: файла конфигурации нет — окно не показываем.
-            if (Nx500iConfigurationManager.ConfigFileExists())
+            // A configuration that could not be loaded leaves the form disposed: it is not shown either.
+            if (Nx500iConfigurationManager.ConfigFileExists() && !mainForm.IsDisposed)
                 Application.Run(mainForm);
         }
     }

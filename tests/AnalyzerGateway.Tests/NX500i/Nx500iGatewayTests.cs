@@ -194,6 +194,27 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Empty(_hl7);
         }
 
+        [Fact] // N1: a configuration file that cannot be loaded is reported and Program.Main runs no main form
+        public void UnloadableConfigurationIsReportedAndNoFormRuns()
+        {
+            File.WriteAllText(Nx500iConfigurationManager.GetConfigFilePath(), "");
+            string shown = null;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.EndsWith("Ошибка"));
+                    shown ??= box?.Text;
+                    box?.Close();
+                };
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.Equal("Fujifilm DRI-CHEM NX500i - Ошибка", shown);
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+        }
+
         private string Auth => "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(_config.EquipmentId + ":" + _config.EquipmentId));
 
         private string Log => _form.Controls.OfType<TextBox>().Single().Text;
