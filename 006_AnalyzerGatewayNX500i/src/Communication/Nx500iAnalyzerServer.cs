@@ -20,7 +20,6 @@ namespace AnalyzerGateway.NX500i.Communication
     public class Nx500iAnalyzerServer : IDisposable
     {
         private readonly Nx500iConfiguration _config;
-        private readonly Nx500iFrameReader _frameReader = new Nx500iFrameReader();
         private readonly Func<Task<System.Collections.Generic.List<RequestPost>>> _getPendingOrdersAsync;
         private TcpListener _listener;
         private CancellationTokenSource _cts;
@@ -111,6 +110,9 @@ namespace AnalyzerGateway.NX500i.Communication
                     // close, error or cancellation.
                     stream.ReadTimeout = _config.AnalyzerReadTimeoutMs;
                     var buffer = new byte[4096];
+                    // Each connection has its own frame reader, so partial frames of two
+                    // connections never mix.
+                    var frameReader = new Nx500iFrameReader();
 
                     while (!ct.IsCancellationRequested)
                     {
@@ -143,7 +145,7 @@ namespace AnalyzerGateway.NX500i.Communication
 
                         // The frame reader keeps partial data between reads, so one chunk may
                         // yield zero, one or several whole frames.
-                        foreach (var frame in _frameReader.Push(chunk))
+                        foreach (var frame in frameReader.Push(chunk))
                         {
                             // Frames are handled one at a time, so replies go out in the order the
                             // requests arrived.

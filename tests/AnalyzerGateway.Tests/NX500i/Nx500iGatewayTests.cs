@@ -184,6 +184,18 @@ namespace AnalyzerGateway.Tests.NX500i
             WaitUntil(() => ErrorLog.Contains("[BASErr001] Ошибка: Unsupported Fujifilm command: X"), pump: true);
         }
 
+        [Fact] // a second analyzer connection is answered on its own while the first has sent half a frame
+        public void PartialFrameOfOneConnectionDoesNotMixIntoAnother()
+        {
+            Start();
+            using (var first = new TcpClient("127.0.0.1", _config.Nx500iListenPort))
+            {
+                first.GetStream().Write(new byte[] { 0x02, (byte)'I', (byte)',', (byte)'1' }, 0, 4);
+                WaitUntil(() => Log.Contains("Получено (4 байт)"), pump: true);
+                Assert.Equal("W,9999         ,9999         ,NOBODY       ,0 ", Analyzer("W,9999         ,9999         ,NOBODY       ")[0]);
+            }
+        }
+
         [Fact] // a result frame that does not parse is saved raw and logged (BHPErr001); nothing goes to the server
         public void ResultThatDoesNotParseIsSavedRaw()
         {
