@@ -73,9 +73,10 @@ namespace AnalyzerGateway.NX500i.Protocol
             if (stxIndex > 0)
                 _buffer.RemoveRange(0, stxIndex);
 
-            // The search for ETX starts at index 1 so that the STX at 0 is skipped.
+            // The search for ETX starts at index 1 so that the STX at 0 is skipped; the frame is
+            // taken only once the BCC after its ETX has arrived too.
             var etxIndex = _buffer.IndexOf(Nx500iProtocol.ETX, 1);
-            if (etxIndex < 0)
+            if (etxIndex < 0 || etxIndex + 1 >= _buffer.Count)
                 return false;
 
             var frameLength = etxIndex + 1;
@@ -83,9 +84,8 @@ namespace AnalyzerGateway.NX500i.Protocol
             var rawFrame = _buffer.GetRange(0, frameLength).ToArray();
             _buffer.RemoveRange(0, frameLength);
 
-            // The byte after ETX, taken here as the BCC, is read only if already buffered; if it
-            // arrives in the next chunk it is lost as junk before the next STX and TrailingByte
-            // stays null.
+            // The byte after ETX, taken here as the BCC, is already buffered, even when it came in
+            // the next chunk.
             byte? trailingByte = null;
             if (_buffer.Count > 0)
             {

@@ -196,6 +196,22 @@ namespace AnalyzerGateway.Tests.NX500i
             }
         }
 
+        [Fact] // a frame's BCC (here 02, as STX) comes in the next chunk, before the next frame: that frame is answered
+        public void BccInTheNextChunkIsTakenAsTheFrameBcc()
+        {
+            Start();
+            var frame = Nx500iFrameWriter.BuildFrame("SR"); // S (test start) is only logged; BCC 'R' ^ 'S' ^ ETX = 02
+            using (var client = new TcpClient("127.0.0.1", _config.Nx500iListenPort))
+            {
+                client.GetStream().Write(frame, 0, frame.Length - 1);
+                WaitUntil(() => Log.Contains("Получено (4 байт)"), pump: true);
+                var next = new[] { frame[frame.Length - 1] }.Concat(Nx500iFrameWriter.BuildFrame("I,             ,20")).ToArray();
+                client.GetStream().Write(next, 0, next.Length);
+                WaitUntil(() => Log.Contains("Отправлено I") || Log.Contains("Unsupported"), pump: true);
+                Assert.Contains("Отправлено I", Log);
+            }
+        }
+
         [Fact] // a result frame that does not parse is saved raw and logged (BHPErr001); nothing goes to the server
         public void ResultThatDoesNotParseIsSavedRaw()
         {
