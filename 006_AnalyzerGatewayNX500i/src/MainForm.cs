@@ -1305,7 +1305,8 @@ namespace AnalyzerGateway.NX500i
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Если приложение не закрывается полностью, только скрываем его
-            if (!_isClosing)
+            // (only a close by the user hides it; Windows shutdown or Application.Exit ends the program)
+            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

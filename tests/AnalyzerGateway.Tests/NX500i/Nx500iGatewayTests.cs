@@ -85,6 +85,16 @@ namespace AnalyzerGateway.Tests.NX500i
             ConnectAnalyzer();
         }
 
+        [Fact] // N9: a close by Windows shutdown is not cancelled and the gateway stops (a close by the user only hides)
+        public void WindowsShutdownClosesTheFormAndStopsTheGateway()
+        {
+            Start();
+            var closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, new object[] { closing });
+            Assert.False(closing.Cancel);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", _config.Nx500iListenPort));
+        }
+
         [Fact] // N3 + N4: an order the server lists after the start poll is fetched on the I query, stored, queued and listed
         public void IndexQueryPollsTheServerAndListsTheNewOrderInLatinLetters()
         {
