@@ -684,6 +684,8 @@ namespace AnalyzerGateway.NX500i
                     _trayIconRenderedTrayStatus = null;
                     _trayMenu?.Dispose();
                     _trayMenu = null;
+                    // The old workflow releases its server client and analyzer server before they are replaced.
+                    _workflowService?.Dispose();
 
                     InitializeComponents();
                     InitializeNotifyIcon();
