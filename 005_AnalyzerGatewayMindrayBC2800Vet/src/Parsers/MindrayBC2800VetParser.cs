@@ -201,12 +201,13 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Parsers
 
         /// <summary>
         /// Offsets are counted from the start of the block, including the 'A'. The species code
-        /// sits at 22+77=99 for Diff and Reduced, and at 22+78=100 for Goat.
+        /// sits at 22+77=99 for Diff and Reduced, and at 22+78=100 for Goat. A Goat code at 100
+        /// wins over a Dog code at 99, which is then the Goat's '0' with a zero before it.
         /// </summary>
         private static LayoutKind DetectLayout(string body, int afterHeaderPosition)
         {
             string diffSpecies = PeekSpecies(body, HeaderWidth + DiffParamsBeforeSpecies);
-            if (diffSpecies != null && DiffSpeciesCodes.Contains(diffSpecies)) return LayoutKind.Diff;
+            if (diffSpecies != null && DiffSpeciesCodes.Contains(diffSpecies) && PeekSpecies(body, HeaderWidth + GoatParamsBeforeSpecies) != "06") return LayoutKind.Diff;
             string reducedSpecies = PeekSpecies(body, HeaderWidth + ReducedParamsBeforeSpecies);
             if (reducedSpecies != null && ReducedSpeciesCodes.Contains(reducedSpecies)) return LayoutKind.Reduced;
             string goatSpecies = PeekSpecies(body, HeaderWidth + GoatParamsBeforeSpecies);

@@ -39,6 +39,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             ["Diff"] = Header + "0123002500080090203065732" + Cbc + "0250085160021" + "    012       " + "00",
             ["Reduced"] = Header + "0123" + Skip21 + Cbc + "0250085160021" + new string(' ', 14) + "03",
             ["Goat"] = Header + "0123" + Skip21 + "0712165034006800231" + "1450484" + new string(' ', 27) + "06",
+            ["Goat0"] = Header + "0123" + Skip21 + "0712165034006800231" + "1450484" + new string(' ', 26) + "0" + "06", // "00" at Dog's offset
         };
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
@@ -143,6 +144,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
         [InlineData("Diff", true, "OBX|2|NM|LYM#||2.5|", "Dog", 19)]
         [InlineData("Reduced", false, "OBX|2|NM|RBC||7.12|", "Pig", 12)]
         [InlineData("Goat", true, "OBX|7|NM|RDW||14.50|", "Goat", 8)]
+        [InlineData("Goat0", false, "OBX|7|NM|RDW||14.50|", "Goat", 8)]
         public void FramedSampleReachesTheAdapterAsHl7AndIsSavedWithAA(string layout, bool confirmation, string obx, string species, int items)
         {
             using (var form = StartGateway(StartAdapter(), confirmation))
