@@ -96,6 +96,13 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             }
 
             InitializeComponents();
+            // A configuration that could not be loaded has been reported and Application.Exit
+            // called; the disposed form is not run by Program.
+            if (_adapterConfig == null)
+            {
+                Dispose();
+                return;
+            }
             RefreshPorts();
             LoadTrayIcons();
             // Falls back to the system icon when the embedded resource is missing.
@@ -127,10 +134,18 @@ namespace AnalyzerGateway.MindrayBC2800Vet
         private void InitializeComponents()
         {
             _parser = new MindrayBC2800VetParser();
-            _adapterConfig = MindrayBC2800VetConfigurationManager.LoadConfiguration();
+            try
+            {
+                _adapterConfig = MindrayBC2800VetConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed is reported below, as an empty one is.
+                _adapterConfig = null;
+            }
 
-            // Application.Exit does not stop the constructor, so the steps after
-            // InitializeComponents still run with a null config.
+            // Application.Exit does not stop the constructor, so it checks the config itself
+            // after InitializeComponents.
             if (_adapterConfig == null)
             {
                 MessageBox.Show("Ошибка загрузки конфигурации. Приложение будет закрыто.", 

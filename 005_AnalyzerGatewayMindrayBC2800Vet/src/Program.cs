@@ -9,10 +9,12 @@ namespace AnalyzerGateway.MindrayBC2800Vet
         static void Main()
         {
             Application.EnableVisualStyles();
-            // Must run before any window is created, so it stays ahead of the Run call that builds
-            // MainForm.
+            // Must run before any window is created, so it stays ahead of building MainForm.
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            var mainForm = new MainForm();
+            // A configuration that could not be loaded leaves the form disposed: it is not run.
+            if (!mainForm.IsDisposed)
+                Application.Run(mainForm);
         }
     }
 }

@@ -256,6 +256,22 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             }
         }
 
+        [Fact] // M1: a settings file that does not load is reported, and Program.Main runs no main form
+        public void SettingsFileThatDoesNotLoadIsReportedAndTheProgramLeaves()
+        {
+            File.WriteAllText(MindrayBC2800VetConfigurationManager.GetConfigFilePath(), "");
+            var reported = false;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => reported |= f.Text == "Ошибка")?.Close();
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.True(reported);
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+        }
+
         [Fact]
         public void ExtractorAcknowledgesEnqAndEachBodyOnlyInConfirmationMode()
         {
