@@ -268,7 +268,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet
                 errors.Add("Срок хранения логов не может превышать 365 дней");
 
             // With notifications on, either a full absolute URL with a host is required or a valid
-            // HTTP port is required. When the URL is given, the HTTP port is not checked at all.
+            // HTTP port is required. When the URL is given, the HTTP port is optional, as with
+            // notifications off.
             bool hasNotificationsUrl = !string.IsNullOrWhiteSpace(txtNotificationServerBaseUrl.Text);
             if (chkNotificationsEnabled.Checked)
             {
@@ -285,7 +286,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
                         errors.Add("URL HTTP API имеет неверный формат");
                 }
             }
-            else
+            if (!chkNotificationsEnabled.Checked || hasNotificationsUrl)
             {
                 if (!string.IsNullOrWhiteSpace(txtAdapterHttpPort.Text)
                     && (!int.TryParse(txtAdapterHttpPort.Text.Trim(), out int httpPortOpt) || httpPortOpt <= 0 || httpPortOpt > 65535))

@@ -309,6 +309,25 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             Assert.NotNull(saved.SentDateTime);
         }
 
+        [Fact] // M1: with the notification URL given, a non-numeric HTTP port is a validation error, not a crash
+        public void SettingsWithUrlRejectNonNumericHttpPort()
+        {
+            var config = new MindrayBC2800VetAdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = 5067, EquipmentId = "EQ-00001", NotificationsEnabled = true };
+            var warned = false;
+            using (var form = new SettingsForm(config))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => warned |= f.Text == "Ошибка валидации")?.Close();
+                timer.Start();
+                form.Show();
+                Field<TextBox>(form, "txtNotificationServerBaseUrl").Text = "http://127.0.0.1:8080";
+                Field<TextBox>(form, "txtAdapterHttpPort").Text = "abc";
+                form.Controls.OfType<Button>().Single(b => b.Text == "Сохранить").PerformClick();
+                Assert.True(warned);
+                Assert.NotEqual(DialogResult.OK, form.DialogResult);
+            }
+        }
+
         [Theory]
         [InlineData("AdapterHost", "", "Адрес адаптера не указан")]
         [InlineData("AdapterHost", "10.0.0.01", "Адрес адаптера имеет неверный формат (ожидается IPv4 или hostname)")]
