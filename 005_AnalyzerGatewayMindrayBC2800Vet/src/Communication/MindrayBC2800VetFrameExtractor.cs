@@ -88,13 +88,15 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Communication
             if (eotIndex + 1 >= _buffer.Count)
                 return null;
 
-            if (_buffer[eotIndex + 1] != MindrayBC2800VetSerial.Etx)
+            while (_buffer[eotIndex + 1] != MindrayBC2800VetSerial.Etx)
             {
                 // EOT без ожидаемого за ним ETX - не наш кадр, выкидываем EOT.
                 _buffer.RemoveAt(eotIndex);
-                // Returns null after dropping the stray EOT; the caller stops for this pass, and
-                // anything still buffered is examined on the next ExtractCompletedFrames call.
-                return null;
+                // The search goes on after the stray EOT, so a complete body already buffered
+                // behind it is cut and acknowledged in this pass.
+                eotIndex = IndexOf(_buffer, MindrayBC2800VetSerial.Eot, eotIndex);
+                if (eotIndex < 0 || eotIndex + 1 >= _buffer.Count)
+                    return null;
             }
 
             byte[] body = _buffer.GetRange(0, eotIndex).ToArray();
