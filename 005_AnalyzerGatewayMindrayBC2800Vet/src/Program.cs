@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using AnalyzerGateway.MindrayBC2800Vet.Configuration;
 
 namespace AnalyzerGateway.MindrayBC2800Vet
 {
@@ -9,10 +10,13 @@ namespace AnalyzerGateway.MindrayBC2800Vet
         static void Main()
         {
             Application.EnableVisualStyles();
-            // Must run before any window is created, so it stays ahead of the Run call that builds
-            // MainForm.
+            // Must run before any window is created, so it stays ahead of building MainForm.
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            var mainForm = new MainForm();
+            // First-run settings left: no config file, so the main form is not run. A configuration
+            // that could not be loaded leaves the form disposed: it is not run either.
+            if (MindrayBC2800VetConfigurationManager.ConfigFileExists() && !mainForm.IsDisposed)
+                Application.Run(mainForm);
         }
     }
 }

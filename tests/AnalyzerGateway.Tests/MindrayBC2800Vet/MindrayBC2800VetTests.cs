@@ -39,6 +39,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             ["Diff"] = Header + "0123002500080090203065732" + Cbc + "0250085160021" + "    012       " + "00",
             ["Reduced"] = Header + "0123" + Skip21 + Cbc + "0250085160021" + new string(' ', 14) + "03",
             ["Goat"] = Header + "0123" + Skip21 + "0712165034006800231" + "1450484" + new string(' ', 27) + "06",
+            ["Goat0"] = Header + "0123" + Skip21 + "0712165034006800231" + "1450484" + new string(' ', 26) + "0" + "06", // "00" at Dog's offset
         };
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agw-mindray-" + Guid.NewGuid().ToString("N"));
@@ -143,6 +144,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
         [InlineData("Diff", true, "OBX|2|NM|LYM#||2.5|", "Dog", 19)]
         [InlineData("Reduced", false, "OBX|2|NM|RBC||7.12|", "Pig", 12)]
         [InlineData("Goat", true, "OBX|7|NM|RDW||14.50|", "Goat", 8)]
+        [InlineData("Goat0", false, "OBX|7|NM|RDW||14.50|", "Goat", 8)]
         public void FramedSampleReachesTheAdapterAsHl7AndIsSavedWithAA(string layout, bool confirmation, string obx, string species, int items)
         {
             using (var form = StartGateway(StartAdapter(), confirmation))
@@ -254,6 +256,22 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             }
         }
 
+        [Fact] // M1: a settings file that does not load is reported, and Program.Main runs no main form
+        public void SettingsFileThatDoesNotLoadIsReportedAndTheProgramLeaves()
+        {
+            File.WriteAllText(MindrayBC2800VetConfigurationManager.GetConfigFilePath(), "");
+            var reported = false;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => reported |= f.Text == "Ошибка")?.Close();
+                timer.Start();
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            }
+            Application.DoEvents(); // takes the quit that Application.Exit posted
+            Assert.True(reported);
+            Assert.Empty(Application.OpenForms.OfType<MainForm>());
+        }
+
         [Fact]
         public void ExtractorAcknowledgesEnqAndEachBodyOnlyInConfirmationMode()
         {
@@ -289,6 +307,25 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             Assert.StartsWith("\vMSH|^~\\&|EQ-00001|", saved.Hl7Message);
             Assert.Equal(saved.Hl7Message, Assert.Single(_received));
             Assert.NotNull(saved.SentDateTime);
+        }
+
+        [Fact] // M1: with the notification URL given, a non-numeric HTTP port is a validation error, not a crash
+        public void SettingsWithUrlRejectNonNumericHttpPort()
+        {
+            var config = new MindrayBC2800VetAdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = 5067, EquipmentId = "EQ-00001", NotificationsEnabled = true };
+            var warned = false;
+            using (var form = new SettingsForm(config))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => warned |= f.Text == "Ошибка валидации")?.Close();
+                timer.Start();
+                form.Show();
+                Field<TextBox>(form, "txtNotificationServerBaseUrl").Text = "http://127.0.0.1:8080";
+                Field<TextBox>(form, "txtAdapterHttpPort").Text = "abc";
+                form.Controls.OfType<Button>().Single(b => b.Text == "Сохранить").PerformClick();
+                Assert.True(warned);
+                Assert.NotEqual(DialogResult.OK, form.DialogResult);
+            }
         }
 
         [Theory]
