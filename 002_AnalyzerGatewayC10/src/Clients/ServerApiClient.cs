@@ -145,18 +145,18 @@ namespace AnalyzerGateway.C10.Clients
 
                     var responseObj = new ResponseGetAll
                     {
-                        Status = jsonObj["status"]?.ToString() ?? "",
-                        Version = jsonObj["version"]?.ToString() ?? "",
-                        ResponseDate = jsonObj["responseDate"]?.ToString() ?? "",
-                        Message = jsonObj["message"]?.ToString() ?? "",
+                        Status = jsonObj.ContainsKey("status") ? jsonObj["status"]?.ToString() ?? "" : "",
+                        Version = jsonObj.ContainsKey("version") ? jsonObj["version"]?.ToString() ?? "" : "",
+                        ResponseDate = jsonObj.ContainsKey("responseDate") ? jsonObj["responseDate"]?.ToString() ?? "" : "",
+                        Message = jsonObj.ContainsKey("message") ? jsonObj["message"]?.ToString() ?? "" : "",
                         Result = new List<RequestPost>()
                     };
 
                     Debug.WriteLine($"Status: {responseObj.Status}, Message: {responseObj.Message}");
-                    Debug.WriteLine($"jsonObj[\"result\"] type: {jsonObj["result"]?.GetType().Name ?? "null"}");
+                    Debug.WriteLine($"jsonObj[\"result\"] type: {(jsonObj.ContainsKey("result") ? jsonObj["result"]?.GetType().Name : null) ?? "null"}");
 
                     // Парсинг заданий
-                    if (jsonObj["result"] != null)
+                    if (jsonObj.ContainsKey("result") && jsonObj["result"] != null)
                     {
                         // Пробуем оба способа: как object[] и как ArrayList
                         object[] ordersArray = jsonObj["result"] as object[];

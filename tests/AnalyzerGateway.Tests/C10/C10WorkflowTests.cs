@@ -66,6 +66,21 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
+        [Fact] // C4: an answer holding only "result" (no status, version, responseDate, message) still gives its orders
+        public async Task Orders_AnswerWithResultOnly()
+        {
+            using (var server = new Peer())
+            using (var gateway = new C10Gateway(server.Port))
+            {
+                server.ServeOnce("\r\n\r\n", _ => Http(200, "{\"result\":[{\"uuid\":\"" + Uuid + "\",\"uritId\":4660}]}"));
+
+                var response = await new ServerApiClient(gateway.Config).GetPendingOrdersAsync();
+
+                Assert.True(response.IsSuccess, response.Message);
+                Assert.Equal(4660, Assert.Single(response.Data).UritId);
+            }
+        }
+
         [Fact] // C3 + C5: Start listens on AnalyzerPort; OUL^R22 -> ACK -> saved -> forwarded -> order removed; a repeat is only ACKed; Stop frees the port
         public async Task Results_AckedStoredForwardedAndOrderRemoved()
         {
