@@ -547,10 +547,13 @@ namespace AnalyzerGateway.C10.Clients
                 // Читаем, пока не дойдём до конца MLLP (FS + CR)
                 while (true)
                 {
-                    // The token only cancels the read; with ReadTimeout also set, a stalled read
-                    // may surface as an IOException instead, which falls to the generic catch in
-                    // the caller rather than the ACK-timeout branch.
-                    var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    // NetworkStream.ReadAsync heeds neither the token nor ReadTimeout once the read
+                    // has started, so the read races a delay on the same token; when the token
+                    // fires, the OperationCanceledException reaches the caller's ACK-timeout branch.
+                    var readTask = stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    await Task.WhenAny(readTask, Task.Delay(Timeout.Infinite, cts.Token));
+                    cts.Token.ThrowIfCancellationRequested();
+                    var bytesRead = await readTask;
                     // Zero bytes means the peer closed the connection; whatever was collected,
                     // possibly an empty or partial frame, is returned and the caller treats empty
                     // as "no ACK".
