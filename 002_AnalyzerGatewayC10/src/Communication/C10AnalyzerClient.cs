@@ -118,6 +118,16 @@ namespace AnalyzerGateway.C10.Communication
                 
                 int bytesRead = await readTask;
 
+                // Ответ в MLLP-кадре может прийти несколькими TCP-сегментами: дочитываем до EB (0x1C)
+                int chunk = bytesRead;
+                while (chunk > 0 && responseBuffer[0] == 0x0B && Array.IndexOf(responseBuffer, (byte)0x1C, 0, bytesRead) < 0)
+                {
+                    if (bytesRead == responseBuffer.Length)
+                        Array.Resize(ref responseBuffer, responseBuffer.Length * 2);
+                    chunk = stream.Read(responseBuffer, bytesRead, responseBuffer.Length - bytesRead);
+                    bytesRead += chunk;
+                }
+
                 if (bytesRead > 0)
                 {
                     // Копируем только полученные данные
