@@ -187,6 +187,12 @@ namespace AnalyzerGateway.C10.Communication
                             {
                             }
 
+                            // Повтор сообщения после AE должен обрабатываться заново, а не считаться дубликатом
+                            lock (_processedMessageIdsLock)
+                            {
+                                _processedMessageIds.Remove(ExtractMessageControlId(segments));
+                            }
+
                             System.Diagnostics.Debug.WriteLine($"Parse error for message type {messageType}: {parseEx.Message}");
                             ParseError?.Invoke(this, new C10ParseErrorEventArgs { RawHl7Message = message, Exception = parseEx });
                         }
@@ -249,7 +255,7 @@ namespace AnalyzerGateway.C10.Communication
             int skippedBytes = 0;
             var skippedData = new List<byte>();
 
-            while (bytesRead < 10000)
+            while (bytesRead < 10000 || started)
             {
                 byte[] buffer = new byte[1];
                 int readResult;
