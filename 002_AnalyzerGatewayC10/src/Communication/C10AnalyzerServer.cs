@@ -203,7 +203,7 @@ namespace AnalyzerGateway.C10.Communication
                         if (ex is SocketException socketEx)
                         {
                             // Таймаут не должен разрывать подключение - продолжаем ожидание
-                            if (socketEx.SocketErrorCode == SocketError.TimedOut)
+                            if (socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.SocketErrorCode == SocketError.WouldBlock)
                             {
                                 // Таймаут ReadTimeout - это нормально, продолжаем ожидание
                                 continue;
@@ -262,7 +262,8 @@ namespace AnalyzerGateway.C10.Communication
                 
                 try
                 {
-                    readResult = await stream.ReadAsync(buffer, 0, 1, cancellationToken);
+                    // ReadTimeout действует только на синхронное чтение (под Mono его таймаут приходит как WouldBlock)
+                    readResult = stream.Read(buffer, 0, 1);
                 }
                 catch (IOException ioEx)
                 {
@@ -270,7 +271,7 @@ namespace AnalyzerGateway.C10.Communication
                     if (ex is SocketException socketEx)
                     {
                         // Таймаут - это нормально, не прерываем чтение
-                        if (socketEx.SocketErrorCode == SocketError.TimedOut)
+                        if (socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.SocketErrorCode == SocketError.WouldBlock)
                         {
                             // Если уже начали читать и получили что-то, прерываем
                             // Иначе продолжаем ожидание
