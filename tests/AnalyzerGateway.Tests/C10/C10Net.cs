@@ -70,14 +70,14 @@ namespace AnalyzerGateway.Tests.C10
         public static string Http(int status, string json) =>
             $"HTTP/1.1 {status} Status\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {Encoding.UTF8.GetByteCount(json)}\r\nConnection: close\r\n\r\n{json}";
 
-        /// <summary>Sends one MLLP message to host:port and returns the answer frame.</summary>
-        public static async Task<string> Exchange(int port, string hl7)
+        /// <summary>Sends one MLLP message (or the bare message) to host:port and returns the answer frame.</summary>
+        public static async Task<string> Exchange(int port, string hl7, bool mllp = true)
         {
             using (var client = new TcpClient())
             {
                 await client.ConnectAsync("127.0.0.2", port);
                 var stream = client.GetStream();
-                var bytes = Encoding.UTF8.GetBytes(Mllp(hl7));
+                var bytes = Encoding.UTF8.GetBytes(mllp ? Mllp(hl7) : hl7);
                 await stream.WriteAsync(bytes, 0, bytes.Length);
                 return await ReadUntil(stream, "\x1c\r");
             }
@@ -127,8 +127,8 @@ namespace AnalyzerGateway.Tests.C10
 
         public void Dispose() => _listener.Stop();
 
-        /// <summary>Accepts one connection, reads up to <paramref name="end"/>, answers reply(received) (or holds the line
-        /// until the peer gives up when it is null) and returns what it received.</summary>
+        /// <summary>Accepts one connection, reads up to <paramref name="end"/>, answers reply(received) (a '\f' in it sends
+        /// the rest as a later TCP segment; null holds the line until the peer gives up) and returns what it received.</summary>
         public async Task<string> ServeOnce(string end, Func<string, string?> reply)
         {
             while (true)
@@ -139,8 +139,14 @@ namespace AnalyzerGateway.Tests.C10
                 if (received == "")
                     continue; // a probe that connects and closes carries no message
                 var answer = reply(received);
-                var bytes = Encoding.UTF8.GetBytes(answer ?? "");
-                await stream.WriteAsync(bytes, 0, bytes.Length);
+                var parts = (answer ?? "").Split('\f');
+                for (var i = 0; i < parts.Length; i++)
+                {
+                    if (i > 0)
+                        await Task.Delay(200);
+                    var bytes = Encoding.UTF8.GetBytes(parts[i]);
+                    await stream.WriteAsync(bytes, 0, bytes.Length);
+                }
                 if (answer == null)
                     await C10Gateway.ReadUntil(stream, "\0");
                 return received;

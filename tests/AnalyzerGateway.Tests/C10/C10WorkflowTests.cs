@@ -2,9 +2,11 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.C10.Clients;
+using AnalyzerGateway.C10.Communication;
 using AnalyzerGateway.C10.Models;
 using AnalyzerGateway.C10.Services;
 using Xunit;
@@ -81,6 +83,20 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
+        [Fact] // C4: the analyzer's ORL^O34 coming in two TCP segments is read to the end of its frame
+        public async Task Orders_AnalyzerReplyInTwoSegments()
+        {
+            using (var analyzer = new Peer())
+            using (var gateway = new C10Gateway(analyzerPort: analyzer.Port))
+            {
+                analyzer.ServeOnce("\x1c\r", _ => "\vMSH|^~\\&|VCHECK C10||LAB||20260101||ORL^O34^ORL_O34|9|P|2.5.1\r\fMSA|AA|1234\r\x1c\r");
+
+                var reply = await new C10AnalyzerClient(gateway.Config).SendOrderAsync(Encoding.UTF8.GetBytes("MSH|^~\\&||LAB|VCHECK C10||20260101||OML^O33^OML_O33|1234|P|2.5.1\r"));
+
+                Assert.Equal(("AA", 0x1234L), (reply.Status, reply.UritId));
+            }
+        }
+
         [Fact] // C3 + C5: Start listens on AnalyzerPort; OUL^R22 -> ACK -> saved -> forwarded -> order removed; a repeat is only ACKed; Stop frees the port
         public async Task Results_AckedStoredForwardedAndOrderRemoved()
         {
@@ -116,7 +132,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C6: a result that does not parse -> AE, raw data saved, error raised with its code
+        [Fact] // C6: a result that does not parse -> AE, raw data saved, error raised with its code; sent again, it is parsed again
         public async Task GarbledResult_AnsweredAeAndStoredRaw()
         {
             using (var gateway = new C10Gateway())
@@ -133,6 +149,42 @@ namespace AnalyzerGateway.Tests.C10
                 var saved = Assert.Single(await gateway.Results.GetAnalysisResultsAsync(1, 10));
                 Assert.StartsWith("PARSE_ERROR_", saved.SpecimenId);
                 Assert.Contains("OBR|1|99999999999999999|x", saved.RawData);
+
+                Assert.Contains($"MSA|AE|{controlId}", await Exchange(gateway.Config.AnalyzerPort, Oul(controlId, "OBR|1|99999999999999999|x\r")));
+                WaitUntil(() => gateway.Results.GetTotalCountAsync().Result == 2);
+            }
+        }
+
+        [Theory] // C5: a result past 10 KB in its MLLP frame, or one without the frame on a line left open (ends at the read timeout), is read whole
+        [InlineData(true, 400)]
+        [InlineData(false, 2)]
+        public async Task Results_LongOrUnframedReadWhole(bool mllp, int count)
+        {
+            using (var gateway = new C10Gateway(timeoutMs: 500))
+            {
+                var controlId = "L" + Guid.NewGuid().ToString("N");
+                var obx = string.Concat(Enumerable.Range(1, count).Select(i => $"OBX|{i}|NM|A{i}^A{i}^VCHECK||{i}|g/dL\r"));
+                gateway.Workflow.Start();
+
+                Assert.Contains($"MSA|AA|{controlId}", Within(Exchange(gateway.Config.AnalyzerPort, Oul(controlId, $"PID|||{Uuid}^^^^^Hospital\rOBR|1\r{obx}"), mllp)));
+
+                WaitUntil(() => gateway.Results.GetTotalCountAsync().Result == 1);
+                Assert.Equal(count, (await gateway.Results.GetAnalysisResultItemsAsync(Assert.Single(await gateway.Results.GetAnalysisResultsAsync(1, 10)).Id)).Count());
+            }
+        }
+
+        [Fact] // C5: a result server that takes the message but neither answers nor closes: the send ends at TimeoutMs
+        public void ResultServerSilent_SendEndsAtTimeout()
+        {
+            using (var resultServer = new Peer())
+            using (var gateway = new C10Gateway(timeoutMs: 500))
+            {
+                gateway.Config.ResultServerPort = resultServer.Port;
+                resultServer.ServeOnce("\x1c\r", _ => null);
+
+                var response = Within(new ServerApiClient(gateway.Config).SendHl7MessageAsync(Encoding.UTF8.GetBytes(Oul("S1", ""))));
+
+                Assert.Equal((false, "Таймаут ожидания ACK от TCP сервера"), (response.IsSuccess, response.Message));
             }
         }
 
