@@ -187,6 +187,12 @@ namespace AnalyzerGateway.C10.Communication
                             {
                             }
 
+                            // Повтор сообщения после AE должен обрабатываться заново, а не считаться дубликатом
+                            lock (_processedMessageIdsLock)
+                            {
+                                _processedMessageIds.Remove(ExtractMessageControlId(segments));
+                            }
+
                             System.Diagnostics.Debug.WriteLine($"Parse error for message type {messageType}: {parseEx.Message}");
                             ParseError?.Invoke(this, new C10ParseErrorEventArgs { RawHl7Message = message, Exception = parseEx });
                         }
@@ -197,7 +203,7 @@ namespace AnalyzerGateway.C10.Communication
                         if (ex is SocketException socketEx)
                         {
                             // Таймаут не должен разрывать подключение - продолжаем ожидание
-                            if (socketEx.SocketErrorCode == SocketError.TimedOut)
+                            if (socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.SocketErrorCode == SocketError.WouldBlock)
                             {
                                 // Таймаут ReadTimeout - это нормально, продолжаем ожидание
                                 continue;
@@ -249,14 +255,15 @@ namespace AnalyzerGateway.C10.Communication
             int skippedBytes = 0;
             var skippedData = new List<byte>();
 
-            while (bytesRead < 10000)
+            while (bytesRead < 10000 || started)
             {
                 byte[] buffer = new byte[1];
                 int readResult;
                 
                 try
                 {
-                    readResult = await stream.ReadAsync(buffer, 0, 1, cancellationToken);
+                    // ReadTimeout действует только на синхронное чтение (под Mono его таймаут приходит как WouldBlock)
+                    readResult = stream.Read(buffer, 0, 1);
                 }
                 catch (IOException ioEx)
                 {
@@ -264,7 +271,7 @@ namespace AnalyzerGateway.C10.Communication
                     if (ex is SocketException socketEx)
                     {
                         // Таймаут - это нормально, не прерываем чтение
-                        if (socketEx.SocketErrorCode == SocketError.TimedOut)
+                        if (socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.SocketErrorCode == SocketError.WouldBlock)
                         {
                             // Если уже начали читать и получили что-то, прерываем
                             // Иначе продолжаем ожидание
