@@ -242,9 +242,8 @@ namespace AnalyzerGateway.EasyRA.Services
             var unreportable = new System.Collections.Generic.List<string>();
             var instrumentCodes = new System.Collections.Generic.List<string>();
             var raw = new StringBuilder();
-            // Starts at the current time and becomes the latest ReceivedAt once any fragment is
-            // later than now; fragments that are all older leave it at the current time.
-            var analysisTime = System.DateTime.Now;
+            // Becomes the latest ReceivedAt of the fragments.
+            var analysisTime = System.DateTime.MinValue;
             string sampleType = "";
 
             foreach (var row in fragments)

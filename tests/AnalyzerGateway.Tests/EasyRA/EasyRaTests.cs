@@ -100,16 +100,18 @@ namespace AnalyzerGateway.Tests.EasyRA
         public async Task IdleSpecimenIsFlushedByTheTimerWhenTheAdapterAccepts(string adapterAck, bool flushed)
         {
             var status = new ConcurrentQueue<string>();
+            var receivedAt = DateTime.Now.AddMinutes(-11);
             using (var rig = new EasyRaRig(adapterAck: adapterAck))
             {
                 await rig.Buffer.UpsertFragmentAsync(new EasyRaResultBufferRow
                 {
-                    SpecimenId = "77", TestCode = "ALB", AdapterKey = "ALB", Value = "3.1", RawFragment = "R|1|^^^ALB^1^1|3.1", ReceivedAt = DateTime.Now.AddMinutes(-11)
+                    SpecimenId = "77", TestCode = "ALB", AdapterKey = "ALB", Value = "3.1", RawFragment = "R|1|^^^ALB^1^1|3.1", ReceivedAt = receivedAt
                 });
                 using (rig.Link(status, idleCheckMs: 100))
                 {
                     Assert.True(rig.AdapterMessages.TryTake(out var hl7, 10000));
                     Assert.Contains("\rOBX|1|NM|ALB||3.1|", hl7);
+                    Assert.Contains($"\rOBR|1|77||||{receivedAt:yyyyMMddHHmmss}|", hl7); // analysed when its last fragment came, not at the flush
                     WaitFor(() => status.Any(m => m.Contains(flushed ? "отправлены адаптеру" : "[RAErr009]")));
                 }
                 Assert.Equal(flushed, await rig.Buffer.WasSentAsync("77"));
