@@ -79,7 +79,7 @@ namespace AnalyzerGateway.EasyRA.Data
                     try
                     {
                         // Очистка базы данных (проверка на 100 заявок и удаление самой ранней)
-                        await CleanOldOrdersIfNeededAsync(connection, transaction);
+                        await CleanOldOrdersIfNeededAsync(connection, transaction, order.UritId);
 
                         // Сохранение основной информации о заявке
                         using (var command = new SQLiteCommand(@"
@@ -532,16 +532,18 @@ namespace AnalyzerGateway.EasyRA.Data
         /// <summary>
         /// Очистка базы данных: если заявок больше или равно 100, удаляет самую раннюю
         /// </summary>
-        private async Task CleanOldOrdersIfNeededAsync(SQLiteConnection connection, SQLiteTransaction transaction)
+        private async Task CleanOldOrdersIfNeededAsync(SQLiteConnection connection, SQLiteTransaction transaction, long uritId)
         {
             try
             {
                 // Проверяем количество заявок
                 int count;
-                using (var countCommand = new SQLiteCommand("SELECT COUNT(*) FROM easyra_orders;", connection, transaction))
+                using (var countCommand = new SQLiteCommand("SELECT COUNT(*) FROM easyra_orders WHERE urit_id <> @urit_id;", connection, transaction))
                 {
                     // Runs inside the caller's transaction, so the count sees the same state the
-                    // insert will write into.
+                    // insert will write into; the saved order's own row is not counted, as its
+                    // replace adds no row.
+                    countCommand.Parameters.AddWithValue("@urit_id", uritId);
                     count = await Task.Run(() => Convert.ToInt32(countCommand.ExecuteScalar()));
                 }
 
@@ -582,8 +584,8 @@ namespace AnalyzerGateway.EasyRA.Data
                 throw new DatabaseException(
                     "RAErr017",
                     "DB error while cleaning old orders",
-                    @"SELECT COUNT(*) FROM easyra_orders; DELETE FROM easyra_orders WHERE urit_id = (SELECT urit_id FROM easyra_orders ORDER BY added_at ASC LIMIT 1);",
-                    "none",
+                    @"SELECT COUNT(*) FROM easyra_orders WHERE urit_id <> @urit_id; DELETE FROM easyra_orders WHERE urit_id = (SELECT urit_id FROM easyra_orders ORDER BY added_at ASC LIMIT 1);",
+                    $"@urit_id={uritId}",
                     _databaseManager.DatabasePath,
                     ex);
             }
