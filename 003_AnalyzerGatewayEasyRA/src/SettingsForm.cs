@@ -503,7 +503,9 @@ namespace AnalyzerGateway.EasyRA
             {
                 MessageBox.Show("Исправьте поля:\n- " + string.Join("\n- ", problems),
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // The fields keep what the user typed, so only the listed ones need correcting.
+                // On any validation failure every field is reset from the stored configuration, so
+                // the user's valid edits in other fields are discarded too.
+                LoadSettings(); // Возвращаем значения из конфигурации
                 return;
             }
             

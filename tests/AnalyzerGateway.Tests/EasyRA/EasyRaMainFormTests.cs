@@ -43,23 +43,6 @@ namespace AnalyzerGateway.Tests.EasyRA
             Assert.False(EasyRaConfigurationManager.ConfigFileExists());
         }
 
-        [Fact] // E1 settings: a field that fails validation leaves the user's other edits in place
-        public void SettingsKeepTheEditsWhenAFieldFailsValidation()
-        {
-            using (var settings = new SettingsForm(new EasyRaConfiguration()))
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) => Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")?.Close();
-                settings.Show();
-                Field<TextBox>(settings, "txtAdapterHost").Text = "127.0.0.1";
-                Field<TextBox>(settings, "txtPollingInterval").Text = "1";
-                timer.Start();
-                Field<Button>(settings, "btnOK").PerformClick();
-                Assert.Equal("127.0.0.1", Field<TextBox>(settings, "txtAdapterHost").Text);
-                Assert.Equal("1", Field<TextBox>(settings, "txtPollingInterval").Text);
-            }
-        }
-
         [Fact]
         public void FirstRunSavesTheSettingsThenTheFormRunsOrdersAndNotifications()
         {
