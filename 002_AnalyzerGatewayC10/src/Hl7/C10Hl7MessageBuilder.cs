@@ -31,8 +31,8 @@ namespace AnalyzerGateway.C10.Hl7
             var messageControlId = order.UritId.ToString("X"); // Hex формат
             
             // Форматируем имена: если null или пустое, используем пустую строку
-            var animalName = order.NameOfAnimal ?? "";
-            var ownerName = order.NameOfOwner ?? "";
+            var animalName = EscapeHl7(order.NameOfAnimal ?? "");
+            var ownerName = EscapeHl7(order.NameOfOwner ?? "");
             
             // MSH формат: MSH|^~\&||LAB|VCHECK C10||{datetime}||OML^O33^OML_O33|{urit_id_hex}|P|2.5.1|||NE||AL||UNICODE UTF-8|||LAB-28^IHE
             // MSH-7 должен быть просто datetime (YYYYMMDDHHmmss+HHMM), без дополнительного timestamp^HHMM!
@@ -132,6 +132,15 @@ namespace AnalyzerGateway.C10.Hl7
             mllpWrapped.Append((char)0x0D); // CR (<CR>)
 
             return Encoding.UTF8.GetBytes(mllpWrapped.ToString());
+        }
+
+        /// <summary>
+        /// Экранировать в значении поля разделители HL7 (\F\, \S\, \T\, \R\, \E\) и переводы строк
+        /// </summary>
+        private static string EscapeHl7(string value)
+        {
+            return value.Replace("\\", "\\E\\").Replace("|", "\\F\\").Replace("^", "\\S\\").Replace("&", "\\T\\")
+                .Replace("~", "\\R\\").Replace("\r", "\\X0D\\").Replace("\n", "\\X0A\\");
         }
 
         /// <summary>

@@ -129,6 +129,15 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
+        [Fact] // C4: separators and line breaks in the pet's and owner's names are escaped, so PID keeps its fields
+        public void OrderMessage_EscapesSeparatorsInNames()
+        {
+            var order = new RequestPost { UritId = 4660, Uuid = "U-1", NameOfAnimal = "Tom & Jerry|Jr", NameOfOwner = "Ivanov^I.\r\nI." };
+            var message = System.Text.Encoding.UTF8.GetString(C10Hl7MessageBuilder.BuildOmlO33(order));
+            var pid = message.Split('\r').Single(segment => segment.StartsWith("PID|")).Split('|');
+            Assert.Equal((40, "Tom \\T\\ Jerry\\F\\Jr^^^^^^L", "Ivanov\\S\\I.\\X0D\\\\X0A\\I."), (pid.Length, pid[5], pid[23]));
+        }
+
         [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
         public void DatabaseView_ShowsResultsItemsAndOrders()
         {
