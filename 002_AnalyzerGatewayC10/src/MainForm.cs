@@ -82,8 +82,8 @@ namespace AnalyzerGateway.C10
         }
 
         /// <summary>
-        /// Closing is routed through MainForm_FormClosing, which hides the window to the tray
-        /// unless _isClosing is set.
+        /// Closing is routed through MainForm_FormClosing, which hides the window to the tray when
+        /// the user closes it, unless _isClosing is set.
         /// </summary>
         private void InitializeComponent()
         {
@@ -878,13 +878,13 @@ namespace AnalyzerGateway.C10
         }
 
         /// <summary>
-        /// Closing the window without _isClosing cancels the close and hides the form to the tray.
-        /// On a real exit, the workflow is stopped before the database is disposed, so the workflow
-        /// does not use a closed connection.
+        /// Closing the window by the user without _isClosing cancels the close and hides the form to
+        /// the tray. On a real exit (also log off or shutdown), the workflow is stopped before the
+        /// database is disposed, so the workflow does not use a closed connection.
         /// </summary>
         private void MainForm_FormClosing(object? sender, FormClosingEventArgs e)
         {
-            if (!_isClosing)
+            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 this.Hide();

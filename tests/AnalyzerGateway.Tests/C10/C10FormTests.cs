@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using AnalyzerGateway.C10;
@@ -120,6 +123,33 @@ namespace AnalyzerGateway.Tests.C10
                     WaitUntil(() => request.IsCompleted, pump: true);
                     Assert.StartsWith("GET /api/research/pending/ ", request.Result);
                     ButtonOf(form, "Остановить").PerformClick();
+                }
+                finally
+                {
+                    form.Dispose();
+                    C10ConfigurationManager.DeleteConfiguration();
+                }
+            }
+        }
+
+        [Fact] // C9: a log off or shutdown closes the window (workflow stopped, port freed) instead of hiding it
+        public void SessionEnd_ClosesAndStopsTheWorkflow()
+        {
+            using (var gateway = new C10Gateway())
+            {
+                gateway.Config.DatabasePath = Path.Combine(gateway.Dir, "c10.db");
+                C10ConfigurationManager.SaveConfiguration(gateway.Config);
+                var form = new MainForm();
+                try
+                {
+                    form.Show();
+                    ButtonOf(form, "Запустить").PerformClick();
+                    var closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                    typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { closing });
+                    Assert.False(closing.Cancel);
+                    var released = new TcpListener(IPAddress.Any, gateway.Config.AnalyzerPort);
+                    released.Start();
+                    released.Stop();
                 }
                 finally
                 {
