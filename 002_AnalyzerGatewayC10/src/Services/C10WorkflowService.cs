@@ -423,9 +423,9 @@ namespace AnalyzerGateway.C10.Services
                     foreach (var order in response.Data)
                     {
                         // Проверяем, нет ли уже этого задания
-                        if (!_orderQueue.ContainsOrder(order.UritId))
+                        // AddOrderAsync is false when a concurrent poll queued the order first
+                        if (!_orderQueue.ContainsOrder(order.UritId) && await _orderQueue.AddOrderAsync(order))
                         {
-                            await _orderQueue.AddOrderAsync(order);
                             OnStatusChanged($"Добавлено задание: {order.Uuid}");
 
                             // Отправляем задание на анализатор
@@ -857,7 +857,7 @@ namespace AnalyzerGateway.C10.Services
         /// <summary>
         /// Добавление задания в очередь
         /// </summary>
-        public async Task AddOrderAsync(RequestPost order)
+        public async Task<bool> AddOrderAsync(RequestPost order)
         {
             if (order == null)
                 throw new ArgumentNullException(nameof(order));
@@ -881,8 +881,8 @@ namespace AnalyzerGateway.C10.Services
             // Сохраняем в памяти
             lock (_lock)
             {
-                // Adding an existing UritId is ignored in memory, leaving its current status as it
-                // was.
+                // Adding an existing UritId is ignored in memory and returns false, leaving its
+                // current status as it was.
                 if (!_orders.ContainsKey(order.UritId))
                 {
                     _orders[order.UritId] = new OrderItem
@@ -891,8 +891,10 @@ namespace AnalyzerGateway.C10.Services
                         Status = STATUS_NEW,
                         AddedAt = DateTime.Now
                     };
+                    return true;
                 }
             }
+            return false;
         }
 
         /// <summary>
