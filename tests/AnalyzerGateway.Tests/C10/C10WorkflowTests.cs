@@ -139,5 +139,24 @@ namespace AnalyzerGateway.Tests.C10
                 Assert.Equal((expected, message, code), (info!.Status, info.Message, info.StatusCode));
             }
         }
+
+        [Fact] // C4: two polls at once (timer and "Запросить задания") get the same order: it is queued and sent once
+        public async Task ConcurrentPolls_QueueAnOrderOnce()
+        {
+            using (var server = new Peer())
+            using (var gateway = new C10Gateway(server.Port))
+            {
+                var orders = "{\"status\":\"success\",\"version\":\"1.6\",\"responseDate\":\"\",\"message\":\"\",\"result\":[{\"uuid\":\"" + Uuid + "\",\"uritId\":4660,\"hl7Message\":\"MSH|\"}]}";
+                var both = new System.Threading.CountdownEvent(2); // each answer waits for the other request
+                server.ServeOnce("\r\n\r\n", _ => { both.Signal(); both.Wait(5000); return Http(200, orders); });
+                server.ServeOnce("\r\n\r\n", _ => { both.Signal(); both.Wait(5000); return Http(200, orders); });
+                var added = 0;
+                gateway.Workflow.StatusChanged += (s, message) => { if (message.StartsWith("Добавлено задание")) System.Threading.Interlocked.Increment(ref added); };
+
+                await Task.WhenAll(gateway.Workflow.RequestOrdersAsync(), gateway.Workflow.RequestOrdersAsync());
+
+                Assert.Equal(1, added);
+            }
+        }
     }
 }
