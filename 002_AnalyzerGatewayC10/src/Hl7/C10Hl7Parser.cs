@@ -163,9 +163,9 @@ namespace AnalyzerGateway.C10.Hl7
                             {
                                 // Ищем первый компонент до первого ^ (формат: UUID^^^^^Hospital)
                                 var uuidIndex = pid3.IndexOf('^');
-                                // If '^' is the first character, the whole field is kept rather
-                                // than an empty component.
-                                var uuidCandidate = uuidIndex > 0 ? pid3.Substring(0, uuidIndex) : pid3;
+                                // Without '^' the whole field is the candidate; an empty first
+                                // component gives an empty candidate.
+                                var uuidCandidate = uuidIndex >= 0 ? pid3.Substring(0, uuidIndex) : pid3;
                                 System.Diagnostics.Debug.WriteLine($"  PID-3 candidate: '{uuidCandidate}'");
                                 
                                 // Проверяем, что это похоже на UUID (содержит дефисы или длинное)
