@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using AnalyzerGateway.C10;
@@ -127,6 +130,42 @@ namespace AnalyzerGateway.Tests.C10
                     C10ConfigurationManager.DeleteConfiguration();
                 }
             }
+        }
+
+        [Fact] // C9: a log off or shutdown closes the window (workflow stopped, port freed) instead of hiding it
+        public void SessionEnd_ClosesAndStopsTheWorkflow()
+        {
+            using (var gateway = new C10Gateway())
+            {
+                gateway.Config.DatabasePath = Path.Combine(gateway.Dir, "c10.db");
+                C10ConfigurationManager.SaveConfiguration(gateway.Config);
+                var form = new MainForm();
+                try
+                {
+                    form.Show();
+                    ButtonOf(form, "Запустить").PerformClick();
+                    var closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                    typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { closing });
+                    Assert.False(closing.Cancel);
+                    var released = new TcpListener(IPAddress.Any, gateway.Config.AnalyzerPort);
+                    released.Start();
+                    released.Stop();
+                }
+                finally
+                {
+                    form.Dispose();
+                    C10ConfigurationManager.DeleteConfiguration();
+                }
+            }
+        }
+
+        [Fact] // C4: separators and line breaks in the pet's and owner's names are escaped, so PID keeps its fields
+        public void OrderMessage_EscapesSeparatorsInNames()
+        {
+            var order = new RequestPost { UritId = 4660, Uuid = "U-1", NameOfAnimal = "Tom & Jerry|Jr", NameOfOwner = "Ivanov^I.\r\nI." };
+            var message = System.Text.Encoding.UTF8.GetString(C10Hl7MessageBuilder.BuildOmlO33(order));
+            var pid = message.Split('\r').Single(segment => segment.StartsWith("PID|")).Split('|');
+            Assert.Equal((40, "Tom \\T\\ Jerry\\F\\Jr^^^^^^L", "Ivanov\\S\\I.\\X0D\\\\X0A\\I."), (pid.Length, pid[5], pid[23]));
         }
 
         [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
