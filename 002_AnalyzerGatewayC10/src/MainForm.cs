@@ -77,6 +77,13 @@ namespace AnalyzerGateway.C10
             
             // Инициализируем компоненты после проверки конфигурации
             InitializeComponents();
+            // A configuration that could not be loaded has been reported and Application.Exit
+            // called; the disposed form is not run by Program.
+            if (_config == null)
+            {
+                Dispose();
+                return;
+            }
             InitializeNotifyIcon();
             UpdateUI();
         }
@@ -241,7 +248,15 @@ namespace AnalyzerGateway.C10
         /// </summary>
         private void InitializeComponents()
         {
-            _config = C10ConfigurationManager.LoadConfiguration();
+            try
+            {
+                _config = C10ConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed is reported below as a damaged configuration.
+                _config = null;
+            }
             
             // No _errorLogger exists yet, so a throwaway logger with default values ("UNKNOWN",
             // "logs", 90 days) records the failure. Returning here leaves every service field

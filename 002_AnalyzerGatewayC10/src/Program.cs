@@ -15,8 +15,9 @@ namespace AnalyzerGateway.C10
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             var mainForm = new MainForm();
-            // First-run settings cancelled: no config file, so the main form is not run.
-            if (C10ConfigurationManager.ConfigFileExists())
+            // First-run settings cancelled: no config file, so the main form is not run. A configuration
+            // that could not be loaded leaves the form disposed: it is not run either.
+            if (C10ConfigurationManager.ConfigFileExists() && !mainForm.IsDisposed)
                 Application.Run(mainForm);
         }
     }
