@@ -154,7 +154,8 @@ namespace AnalyzerGateway.EasyRA.Services
                 return;
 
             // Polls are not serialized: a poll that takes longer than the interval can overlap the
-            // next one, and only ContainsOrder guards against queueing the same order twice.
+            // next one; ContainsOrder and AddOrderAsync's result keep the same order from being
+            // queued twice.
             System.Threading.Tasks.Task.Run(() => PollServerAsync());
         }
 
@@ -204,7 +205,9 @@ namespace AnalyzerGateway.EasyRA.Services
                         {
                             try
                             {
-                                await _orderQueue.AddOrderAsync(order);
+                                // False when a concurrent poll queued the order first
+                                if (!await _orderQueue.AddOrderAsync(order))
+                                    continue;
                                 OnStatusChanged($"Добавлено задание: {order.Uuid}");
                                 
                                 // Автоматически отправляем задание на анализатор

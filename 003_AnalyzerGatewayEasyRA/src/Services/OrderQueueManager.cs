@@ -67,7 +67,7 @@ namespace AnalyzerGateway.EasyRA.Services
         /// <summary>
         /// Добавить задание в очередь и сохранить в БД
         /// </summary>
-        public async Task AddOrderAsync(RequestPost order)
+        public async Task<bool> AddOrderAsync(RequestPost order)
         {
             if (order == null)
                 throw new ArgumentNullException(nameof(order));
@@ -90,7 +90,7 @@ namespace AnalyzerGateway.EasyRA.Services
             lock (_lock)
             {
                 // A repeated UritId does not replace the existing entry or reset its status,
-                // although the database save above has already run.
+                // although the database save above has already run; it returns false.
                 if (!_orders.ContainsKey(order.UritId))
                 {
                     _orders[order.UritId] = new OrderItem
@@ -99,8 +99,10 @@ namespace AnalyzerGateway.EasyRA.Services
                         Status = "NEW",
                         AddedAt = DateTime.Now
                     };
+                    return true;
                 }
             }
+            return false;
         }
         
         /// <summary>

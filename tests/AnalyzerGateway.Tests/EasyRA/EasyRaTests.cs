@@ -43,6 +43,22 @@ namespace AnalyzerGateway.Tests.EasyRA
             }
         }
 
+        [Fact] // E2: two polls at once (timer and «Запросить задания») get the same order: it is queued and downloaded once
+        public async Task ConcurrentPollsQueueAnOrderOnce()
+        {
+            using (var rig = new EasyRaRig(Order))
+            using (var link = rig.Link())
+            using (var workflow = new EasyRaWorkflowService(rig.Config, new ServerApiClient(rig.Config), new OrderQueueManager(rig.Orders), link, rig.Orders, rig.Logger))
+            {
+                var added = 0;
+                workflow.StatusChanged += (s, message) => { if (message.StartsWith("Добавлено задание")) System.Threading.Interlocked.Increment(ref added); };
+
+                await Task.WhenAll(workflow.RequestOrdersAsync(), workflow.RequestOrdersAsync());
+
+                Assert.Equal(1, added);
+            }
+        }
+
         [Fact]
         public async Task ResultsOfAnOrderedSpecimenGoToTheAdapterAndTheDatabase()
         {
