@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using EasyAnalyzerGateway.Core.Configuration;
 using EasyAnalyzerGateway.Core.Adapters;
+using EasyAnalyzerGateway.Core.Communication;
 
 namespace AnalyzerGateway.EasyStat.Configuration
 {
@@ -84,9 +85,9 @@ namespace AnalyzerGateway.EasyStat.Configuration
             {
                 errors.Add("Скорость передачи данных не указана");
             }
-            else if (!EasyAnalyzerGateway.Core.Communication.SerialPortConstants.StandardBaudRates.Contains(_config.BaudRate))
+            else if (!SerialPortConstants.StandardBaudRates.Contains(_config.BaudRate))
             {
-                errors.Add($"Скорость передачи данных должна быть одной из: {string.Join(", ", EasyAnalyzerGateway.Core.Communication.SerialPortConstants.StandardBaudRates)}");
+                errors.Add($"Скорость передачи данных должна быть одной из: {string.Join(", ", SerialPortConstants.StandardBaudRates)}");
             }
 
             if (errors.Count == 0)
