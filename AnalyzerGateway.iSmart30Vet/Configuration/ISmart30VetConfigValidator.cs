@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.Core.Communication;
 using EasyAnalyzerGateway.Core.Configuration;
@@ -96,13 +97,13 @@ namespace AnalyzerGateway.iSmart30Vet.Configuration
                 : ValidationResult.Failure(errors.ToArray());
         }
 
-        private static readonly System.Text.RegularExpressions.Regex HostnameRegex = new System.Text.RegularExpressions.Regex(
+        private static readonly Regex HostnameRegex = new Regex(
             @"^(?:(?:[a-zA-Z0-9](?:[a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])?\.)*[a-zA-Z0-9](?:[a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])?)$",
-            System.Text.RegularExpressions.RegexOptions.Compiled);
+            RegexOptions.Compiled);
 
-        private static readonly System.Text.RegularExpressions.Regex EquipmentIdRegex = new System.Text.RegularExpressions.Regex(
+        private static readonly Regex EquipmentIdRegex = new Regex(
             @"^[A-Za-z0-9_-]{5,32}$",
-            System.Text.RegularExpressions.RegexOptions.Compiled);
+            RegexOptions.Compiled);
 
         /// <summary>
         /// Быстрая проверка: строка состоит только из цифр и точек (похоже на IP).
