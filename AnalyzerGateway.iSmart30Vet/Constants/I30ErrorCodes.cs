@@ -2,15 +2,13 @@ namespace AnalyzerGateway.iSmart30Vet.Constants
 {
     /// <summary>
     /// Коды ошибок для iSmart-30Vet анализатора.
+    /// Codes are sequential from I30Err001 to I30Err013 across all groups, so a new code takes
+    /// the next free number.
     /// </summary>
     public static class I30ErrorCodes
     {
         // Ошибки инициализации COM-порта
         public const string COM_PORT_NOT_FOUND = "I30Err001";
-        /// <summary>
-        /// Codes are sequential from I30Err001 to I30Err013 across all groups, so a new code takes
-        /// the next free number.
-        /// </summary>
         public const string COM_PORT_OPEN_FAILED = "I30Err002";
         public const string COM_PORT_ERROR = "I30Err003";
 
