@@ -256,7 +256,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             }
         }
 
-        [Fact] // M1: a settings file that does not load is reported, and Program.Main runs no main form
+        [Fact] // a settings file that does not load is reported, and Program.Main runs no main form
         public void SettingsFileThatDoesNotLoadIsReportedAndTheProgramLeaves()
         {
             File.WriteAllText(MindrayBC2800VetConfigurationManager.GetConfigFilePath(), "");
@@ -309,7 +309,7 @@ namespace AnalyzerGateway.Tests.MindrayBC2800Vet
             Assert.NotNull(saved.SentDateTime);
         }
 
-        [Fact] // M1: with the notification URL given, a non-numeric HTTP port is a validation error, not a crash
+        [Fact] // with the notification URL given, a non-numeric HTTP port is a validation error, not a crash
         public void SettingsWithUrlRejectNonNumericHttpPort()
         {
             var config = new MindrayBC2800VetAdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = 5067, EquipmentId = "EQ-00001", NotificationsEnabled = true };
