@@ -107,7 +107,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             y += spacing;
 
             Label lblEquipmentId = new Label { Text = "Код оборудования:", Location = new System.Drawing.Point(20, y), Size = new System.Drawing.Size(labelWidth, 20) };
-            txtEquipmentId = new TextBox { Location = new System.Drawing.Point(150, y), Size = new System.Drawing.Size(textBoxWidth, 20), MaxLength = 128 };
+            txtEquipmentId = new TextBox { Location = new System.Drawing.Point(150, y), Size = new System.Drawing.Size(textBoxWidth, 20), MaxLength = MindrayBC2800VetEquipmentIdLimits.MaxLength };
             txtEquipmentId.TextChanged += TxtEquipmentId_TextChanged;
             Controls.Add(lblEquipmentId);
             Controls.Add(txtEquipmentId);
@@ -303,8 +303,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             else
             {
                 var eqId = txtEquipmentId.Text.Trim();
-                if (eqId.Length < 5 || eqId.Length > 128)
-                    errors.Add($"Код оборудования (должен быть от {5} до {128} символов)");
+                if (eqId.Length < MindrayBC2800VetEquipmentIdLimits.MinLength || eqId.Length > MindrayBC2800VetEquipmentIdLimits.MaxLength)
+                    errors.Add($"Код оборудования (должен быть от {MindrayBC2800VetEquipmentIdLimits.MinLength} до {MindrayBC2800VetEquipmentIdLimits.MaxLength} символов)");
                 else if (!IsValidEquipmentId(eqId))
                     errors.Add("Код оборудования (разрешены только A-Z, a-z, 0-9, -, _)");
             }
@@ -387,9 +387,9 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             }
 
             var equipmentId = txtEquipmentId.Text.Trim();
-            if (equipmentId.Length < 5 || equipmentId.Length > 128 || !IsValidEquipmentId(equipmentId))
+            if (equipmentId.Length < MindrayBC2800VetEquipmentIdLimits.MinLength || equipmentId.Length > MindrayBC2800VetEquipmentIdLimits.MaxLength || !IsValidEquipmentId(equipmentId))
             {
-                MessageBox.Show($"Код оборудования должен быть от {5} до {128} символов (A-Z, a-z, 0-9, -, _)", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show($"Код оборудования должен быть от {MindrayBC2800VetEquipmentIdLimits.MinLength} до {MindrayBC2800VetEquipmentIdLimits.MaxLength} символов (A-Z, a-z, 0-9, -, _)", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtEquipmentId.Focus();
                 return;
             }
@@ -669,7 +669,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             {
                 textBox.BackColor = System.Drawing.Color.White;
             }
-            else if (filteredText.Length >= 5 && filteredText.Length <= 128)
+            else if (filteredText.Length >= MindrayBC2800VetEquipmentIdLimits.MinLength && filteredText.Length <= MindrayBC2800VetEquipmentIdLimits.MaxLength)
             {
                 textBox.BackColor = System.Drawing.Color.LightGreen;
             }
@@ -698,7 +698,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
         /// </summary>
         private bool IsValidEquipmentId(string id)
         {
-            if (string.IsNullOrEmpty(id) || id.Length < 5 || id.Length > 128)
+            if (string.IsNullOrEmpty(id) || id.Length < MindrayBC2800VetEquipmentIdLimits.MinLength || id.Length > MindrayBC2800VetEquipmentIdLimits.MaxLength)
                 return false;
 
             foreach (char c in id)

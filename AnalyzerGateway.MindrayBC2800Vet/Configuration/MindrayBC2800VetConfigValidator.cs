@@ -13,7 +13,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Configuration
             RegexOptions.Compiled);
 
         private static readonly Regex EquipmentIdRegex = new Regex(
-            string.Format("^[A-Za-z0-9_-]{{{0},{1}}}$", 5, 128),
+            string.Format("^[A-Za-z0-9_-]{{{0},{1}}}$", MindrayBC2800VetEquipmentIdLimits.MinLength, MindrayBC2800VetEquipmentIdLimits.MaxLength),
             RegexOptions.Compiled);
 
         private readonly AdapterConfiguration _config;
@@ -50,12 +50,12 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Configuration
             {
                 errors.Add("Код оборудования не указан");
             }
-            else if (_config.EquipmentId.Length < 5 ||
-                     _config.EquipmentId.Length > 128)
+            else if (_config.EquipmentId.Length < MindrayBC2800VetEquipmentIdLimits.MinLength ||
+                     _config.EquipmentId.Length > MindrayBC2800VetEquipmentIdLimits.MaxLength)
             {
                 // The length is checked before the pattern so that a more specific message can be
                 // reported. The pattern also enforces 5 to 128 characters.
-                errors.Add(string.Format("Код оборудования должен быть от {0} до {1} символов", 5, 128));
+                errors.Add(string.Format("Код оборудования должен быть от {0} до {1} символов", MindrayBC2800VetEquipmentIdLimits.MinLength, MindrayBC2800VetEquipmentIdLimits.MaxLength));
             }
             else if (!EquipmentIdRegex.IsMatch(_config.EquipmentId))
             {
