@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Drawing;
 using System.Windows.Forms;
 using AnalyzerGateway.MindrayBC2800Vet.Configuration;
+using AnalyzerGateway.MindrayBC2800Vet.Notifications;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.Core.Data;
 
@@ -147,7 +148,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             Label lblPolling = new Label { Text = "Опрос уведомл. (сек):", Location = new System.Drawing.Point(20, y), Size = new System.Drawing.Size(labelWidth, 20) };
             txtNotificationsPollingInterval = new TextBox { Location = new System.Drawing.Point(150, y), Size = new System.Drawing.Size(100, 20), MaxLength = 4 };
             // These bounds must match the 15 and 3600 checks in LoadSettings and BtnOK_Click.
-            Label lblPollingHint = new Label { Text = string.Format("({0}-{1})", (object)15, (object)3600), Location = new System.Drawing.Point(260, y), Size = new System.Drawing.Size(160, 20), ForeColor = System.Drawing.Color.Gray, Font = new System.Drawing.Font(this.Font.FontFamily, 8) };
+            Label lblPollingHint = new Label { Text = string.Format("({0}-{1})", MindrayBC2800VetNotificationConstants.MinNotificationsPollingIntervalSeconds, MindrayBC2800VetNotificationConstants.MaxNotificationsPollingIntervalSeconds), Location = new System.Drawing.Point(260, y), Size = new System.Drawing.Size(160, 20), ForeColor = System.Drawing.Color.Gray, Font = new System.Drawing.Font(this.Font.FontFamily, 8) };
             Controls.Add(lblPolling);
             Controls.Add(txtNotificationsPollingInterval);
             Controls.Add(lblPollingHint);
@@ -229,7 +230,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             int notifSec = _config.NotificationsPollingIntervalSeconds;
             // A stored interval outside 15 to 3600 seconds is shown as 60, so the field always
             // opens with a value that passes validation.
-            if (notifSec < 15 || notifSec > 3600) notifSec = 60;
+            if (notifSec < MindrayBC2800VetNotificationConstants.MinNotificationsPollingIntervalSeconds || notifSec > MindrayBC2800VetNotificationConstants.MaxNotificationsPollingIntervalSeconds) notifSec = MindrayBC2800VetAdapterConfiguration.DefaultNotificationsPollingIntervalSeconds;
             txtNotificationsPollingInterval.Text = notifSec.ToString();
         }
 
@@ -295,8 +296,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet
 
             // An empty box fails TryParse here, so the interval is always required, unlike the
             // HTTP port.
-            if (!int.TryParse(txtNotificationsPollingInterval.Text.Trim(), out int notifPolling) || notifPolling < 15 || notifPolling > 3600)
-                errors.Add($"Опрос уведомлений (от {15} до {3600} секунд)");
+            if (!int.TryParse(txtNotificationsPollingInterval.Text.Trim(), out int notifPolling) || notifPolling < MindrayBC2800VetNotificationConstants.MinNotificationsPollingIntervalSeconds || notifPolling > MindrayBC2800VetNotificationConstants.MaxNotificationsPollingIntervalSeconds)
+                errors.Add($"Опрос уведомлений (от {MindrayBC2800VetNotificationConstants.MinNotificationsPollingIntervalSeconds} до {MindrayBC2800VetNotificationConstants.MaxNotificationsPollingIntervalSeconds} секунд)");
 
             if (string.IsNullOrWhiteSpace(txtEquipmentId.Text))
                 errors.Add("Код оборудования");

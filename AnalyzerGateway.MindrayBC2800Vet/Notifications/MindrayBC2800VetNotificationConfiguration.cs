@@ -16,6 +16,6 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Notifications
         /// With no configuration, notifications are on and polled every 60 seconds.
         /// </summary>
         public bool NotificationsEnabled => _config?.NotificationsEnabled ?? true;
-        public int NotificationsPollingIntervalSeconds => _config?.NotificationsPollingIntervalSeconds ?? 60;
+        public int NotificationsPollingIntervalSeconds => _config?.NotificationsPollingIntervalSeconds ?? MindrayBC2800VetAdapterConfiguration.DefaultNotificationsPollingIntervalSeconds;
     }
 }
