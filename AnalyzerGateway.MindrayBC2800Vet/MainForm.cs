@@ -156,7 +156,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
 
             // 19200 by default when missing or unsupported in settings
             if (_adapterConfig.BaudRate <= 0 || !MindrayBC2800VetSerial.IsSupportedBaudRate(_adapterConfig.BaudRate))
-                _adapterConfig.BaudRate = 19200;
+                _adapterConfig.BaudRate = MindrayBC2800VetSerial.DefaultBaudRate;
 
             // The extractor uses the send callback to answer the analyzer. The second callback
             // writes extractor messages to the results pane.
@@ -790,8 +790,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet
             else
             {
                 if (_adapterConfig != null)
-                    _adapterConfig.BaudRate = 19200;
-                cmbBaudRate.SelectedItem = 19200;
+                    _adapterConfig.BaudRate = MindrayBC2800VetSerial.DefaultBaudRate;
+                cmbBaudRate.SelectedItem = MindrayBC2800VetSerial.DefaultBaudRate;
             }
 
             if (chkConfirmation != null && _adapterConfig != null)
@@ -993,7 +993,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
 
             // Primary BC-2800Vet: 7N1.
             // 8N1 is only a driver fallback after all 7N1 attempts fail.
-            foreach (var dataBits in new[] { 7, 8 })
+            foreach (var dataBits in new[] { MindrayBC2800VetSerial.DataBits, 8 })
             {
                 for (var attempt = 1; attempt <= 3; attempt++)
                 {
@@ -1028,7 +1028,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
                             txtOutput!.Clear();
                             txtOutput.AppendText($"=== Started listening on {portName} ===\r\n");
                             txtOutput.AppendText($"Line: {baudRate} baud, {lineLabel}, DTR/RTS=on, confirmation={confirmationEnabled}, open={_portManager.IsOpen}\r\n");
-                            if (dataBits != 7)
+                            if (dataBits != MindrayBC2800VetSerial.DataBits)
                             {
                                 txtOutput.AppendText("WARNING: opened as 8N1 (driver rejected 7N1). Check if analyzer still sends data.\r\n");
                             }

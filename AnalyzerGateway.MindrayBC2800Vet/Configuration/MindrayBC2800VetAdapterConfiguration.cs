@@ -1,3 +1,4 @@
+using AnalyzerGateway.MindrayBC2800Vet.Communication;
 using EasyAnalyzerGateway.ClientNotifications.Configuration;
 using EasyAnalyzerGateway.Core.Adapters;
 
@@ -10,7 +11,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Configuration
     {
         public MindrayBC2800VetAdapterConfiguration()
         {
-            BaudRate = 19200;
+            BaudRate = MindrayBC2800VetSerial.DefaultBaudRate;
         }
 
         public const bool DefaultNotificationsEnabled = true;
