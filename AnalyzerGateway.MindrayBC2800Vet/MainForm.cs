@@ -1107,8 +1107,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet
                 _frameExtractor!.ConfirmationEnabled =
                     _adapterConfig != null && _adapterConfig.ConfirmationEnabled;
 
-                string hexData = MindrayBC2800VetFrameExtractor.FormatBytesForDisplay(data);
-                txtOutput!.AppendText(hexData);
+                string displayText = MindrayBC2800VetFrameExtractor.FormatBytesForDisplay(data);
+                txtOutput!.AppendText(displayText);
                 txtOutput.SelectionStart = txtOutput.Text.Length;
                 txtOutput.ScrollToCaret();
 

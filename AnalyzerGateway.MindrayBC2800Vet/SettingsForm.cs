@@ -283,7 +283,7 @@ namespace AnalyzerGateway.MindrayBC2800Vet
                 }
                 else
                 {
-                    if (!Uri.TryCreate(txtNotificationServerBaseUrl.Text.Trim(), UriKind.Absolute, out var u) || string.IsNullOrEmpty(u.Host))
+                    if (!Uri.TryCreate(txtNotificationServerBaseUrl.Text.Trim(), UriKind.Absolute, out var uri) || string.IsNullOrEmpty(uri.Host))
                         errors.Add("URL HTTP API имеет неверный формат");
                 }
             }

@@ -92,9 +92,9 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Parsers
             if (markerIndex > 0) text = text.Substring(markerIndex);
             if (text.Length < 1) return null;
             // Разбираются только блоки 'A'.
-            char t = text[0];
-            if (t == 'B' || t == 'C') return null;
-            if (t != (char)0x41) return null;
+            char blockType = text[0];
+            if (blockType == 'B' || blockType == 'C') return null;
+            if (blockType != (char)0x41) return null;
             // Position 1 is the first header field, Sample ID. All header and body widths are
             // measured from here.
             FieldCursor cursor = new FieldCursor(text, 1); // пропустить 'A'
@@ -351,8 +351,8 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Parsers
             // gives 0.029. A later field with the same code overwrites the earlier one.
             if (long.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out integerValue))
             {
-                double div = decimalPlaces > 0 ? integerValue / Math.Pow(10, decimalPlaces) : integerValue;
-                result.Results[code] = FormatValue(div, decimalPlaces);
+                double scaledValue = decimalPlaces > 0 ? integerValue / Math.Pow(10, decimalPlaces) : integerValue;
+                result.Results[code] = FormatValue(scaledValue, decimalPlaces);
                 return;
             }
 
