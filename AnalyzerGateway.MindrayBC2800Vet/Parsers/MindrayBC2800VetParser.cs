@@ -87,14 +87,14 @@ namespace AnalyzerGateway.MindrayBC2800Vet.Parsers
             // before the block. All later offsets count from that marker.
             string text = rawMessage.Trim();
             // Маркер результата — 'A'; ищем его, а не берём text[0].
-            int markerIndex = text.IndexOf((char)0x41);
+            int markerIndex = text.IndexOf('A');
             if (markerIndex < 0) return null;
             if (markerIndex > 0) text = text.Substring(markerIndex);
             if (text.Length < 1) return null;
             // Разбираются только блоки 'A'.
             char blockType = text[0];
             if (blockType == 'B' || blockType == 'C') return null;
-            if (blockType != (char)0x41) return null;
+            if (blockType != 'A') return null;
             // Position 1 is the first header field, Sample ID. All header and body widths are
             // measured from here.
             FieldCursor cursor = new FieldCursor(text, 1); // пропустить 'A'
