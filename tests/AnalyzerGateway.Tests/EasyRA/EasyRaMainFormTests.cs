@@ -23,7 +23,7 @@ namespace AnalyzerGateway.Tests.EasyRA
             Assert.True(condition());
         }
 
-        [Fact] // E1 first run: «Выход» in the settings saves nothing and Program.Main runs no main form
+        [Fact] // first run: «Выход» in the settings saves nothing and Program.Main runs no main form
         public void FirstRunExitLeaves()
         {
             File.Delete(EasyRaConfigurationManager.GetConfigFilePath());

@@ -43,7 +43,7 @@ namespace AnalyzerGateway.Tests.EasyRA
             }
         }
 
-        [Fact] // E2: two polls at once (timer and «Запросить задания») get the same order: it is queued and downloaded once
+        [Fact] // two polls at once (timer and «Запросить задания») get the same order: it is queued and downloaded once
         public async Task ConcurrentPollsQueueAnOrderOnce()
         {
             using (var rig = new EasyRaRig(Order))
