@@ -55,8 +55,8 @@ namespace AnalyzerGateway.EasyRA.Configuration
             {
                 errors.Add("Код оборудования не указан");
             }
-            else if (_config.EquipmentId.Length < 5 || 
-                     _config.EquipmentId.Length > 128)
+            else if (_config.EquipmentId.Length < EasyRaEquipmentIdLimits.MinLength || 
+                     _config.EquipmentId.Length > EasyRaEquipmentIdLimits.MaxLength)
             {
                 errors.Add("Код оборудования должен быть от 5 до 128 символов");
             }

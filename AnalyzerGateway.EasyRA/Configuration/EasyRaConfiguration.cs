@@ -1,3 +1,4 @@
+using AnalyzerGateway.EasyRA.Constants;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.ClientNotifications.Configuration;
 using System;
@@ -15,27 +16,27 @@ namespace AnalyzerGateway.EasyRA.Configuration
         /// <summary>
         /// URL базового сервера для получения заявок
         /// </summary>
-        public string ServerBaseUrl { get; set; } = "http://203.0.113.10:2233";
+        public string ServerBaseUrl { get; set; } = EasyRaConstants.DEFAULT_SERVER_BASE_URL;
 
         /// <summary>
         /// Интервал опроса новых заявок (в секундах)
         /// </summary>
-        public int PollingIntervalSeconds { get; set; } = 30;
+        public int PollingIntervalSeconds { get; set; } = EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS;
 
         /// <summary>
         /// Включить/выключить слежение за новыми заказами
         /// </summary>
-        public bool NotificationsEnabled { get; set; } = true;
+        public bool NotificationsEnabled { get; set; } = EasyRaConstants.DEFAULT_NOTIFICATIONS_ENABLED;
 
       /// <summary>
         /// Период времени слежения за новыми заказами (в секундах)
         /// </summary>
-        public int NotificationsPollingIntervalSeconds { get; set; } = 60;
+        public int NotificationsPollingIntervalSeconds { get; set; } = EasyRaConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
 
      /// <summary>
         /// Таймаут простоя при отправке результата анализа (минуты). 8–30 мин, по умолчанию 10.
   /// </summary>
-        public int ResultIdleTimeoutMinutes { get; set; } = 10;
+        public int ResultIdleTimeoutMinutes { get; set; } = EasyRaConstants.DEFAULT_RESULT_IDLE_TIMEOUT_MINUTES;
 
         /// <summary>
         /// Конструктор конфигурации EasyRA
@@ -47,17 +48,17 @@ namespace AnalyzerGateway.EasyRA.Configuration
             // keeps these values.
             BaudRate = 19200;
             DatabasePath = "data/easyra.db";
-            AdapterHost = "203.0.113.10";
-        AdapterPort = 5067;
+            AdapterHost = EasyRaConstants.DEFAULT_ADAPTER_HOST;
+        AdapterPort = EasyRaConstants.DEFAULT_ADAPTER_PORT;
      
-            ServerBaseUrl = "http://203.0.113.10:2233";
-            PollingIntervalSeconds = 30;
+            ServerBaseUrl = EasyRaConstants.DEFAULT_SERVER_BASE_URL;
+            PollingIntervalSeconds = EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS;
      LogRetentionDays = 90;
     
             // Инициализация новых свойств
-            NotificationsEnabled = true;
-            NotificationsPollingIntervalSeconds = 60;
-        ResultIdleTimeoutMinutes = 10;
+            NotificationsEnabled = EasyRaConstants.DEFAULT_NOTIFICATIONS_ENABLED;
+            NotificationsPollingIntervalSeconds = EasyRaConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
+        ResultIdleTimeoutMinutes = EasyRaConstants.DEFAULT_RESULT_IDLE_TIMEOUT_MINUTES;
         }
 
         /// <summary>
@@ -68,8 +69,8 @@ namespace AnalyzerGateway.EasyRA.Configuration
             // Out-of-range values fall back to 10 instead of being clamped; 7 gives 10, not 8. The
             // range 8 to 30 is inclusive.
             int v = ResultIdleTimeoutMinutes;
-     if (v < 8 || v > 30)
-     return 10;
+     if (v < EasyRaConstants.MIN_RESULT_IDLE_TIMEOUT_MINUTES || v > EasyRaConstants.MAX_RESULT_IDLE_TIMEOUT_MINUTES)
+     return EasyRaConstants.DEFAULT_RESULT_IDLE_TIMEOUT_MINUTES;
             return v;
         }
     }
