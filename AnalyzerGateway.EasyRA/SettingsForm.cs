@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using AnalyzerGateway.EasyRA.Configuration;
 using AnalyzerGateway.EasyRA.Clients;
+using AnalyzerGateway.EasyRA.Constants;
 using AnalyzerGateway.EasyRA.Models;
 using EasyAnalyzerGateway.Core.Data;
 
@@ -158,7 +159,7 @@ namespace AnalyzerGateway.EasyRA
             };
             var lblResultIdleTimeoutHint = new Label
             {
-                Text = string.Format("({0}-{1}, если заказ не закрыт)", 8, 30),
+                Text = string.Format("({0}-{1}, если заказ не закрыт)", EasyRaConstants.MIN_RESULT_IDLE_TIMEOUT_MINUTES, EasyRaConstants.MAX_RESULT_IDLE_TIMEOUT_MINUTES),
                 Location = new Point(280, y),
                 Size = new Size(280, 20),
                 ForeColor = Color.Gray,
@@ -216,7 +217,7 @@ namespace AnalyzerGateway.EasyRA
             {
                 Location = new Point(valueX, y),
                 Size = new Size(valueWidth, 20),
-                MaxLength = 128
+                MaxLength = EasyRaEquipmentIdLimits.MaxLength
             };
             txtEquipmentId.TextChanged += TxtEquipmentId_TextChanged;
             this.Controls.Add(lblEquipmentId);
@@ -275,7 +276,7 @@ namespace AnalyzerGateway.EasyRA
             };
             var lblNotifIntervalHint = new Label
             {
-                Text = string.Format("({0}-{1})", 15, 3600),
+                Text = string.Format("({0}-{1})", EasyRaConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS, EasyRaConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS),
                 Location = new Point(280, y),
                 Size = new Size(200, 20),
                 ForeColor = Color.Gray,
@@ -379,12 +380,12 @@ namespace AnalyzerGateway.EasyRA
 
         private void LoadSettings()
         {
-            txtAdapterHost.Text = _config.AdapterHost ?? "203.0.113.10";
+            txtAdapterHost.Text = _config.AdapterHost ?? EasyRaConstants.DEFAULT_ADAPTER_HOST;
             // Non-positive stored values are treated as unset and replaced by defaults; the same
             // rule applies to polling interval and baud rate.
-            txtAdapterPort.Text = (_config.AdapterPort > 0 ? _config.AdapterPort : 5067).ToString();
-            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:2233";
-            txtPollingInterval.Text = (_config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds : 30).ToString();
+            txtAdapterPort.Text = (_config.AdapterPort > 0 ? _config.AdapterPort : EasyRaConstants.DEFAULT_ADAPTER_PORT).ToString();
+            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? EasyRaConstants.DEFAULT_SERVER_BASE_URL;
+            txtPollingInterval.Text = (_config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds : EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS).ToString();
             txtResultIdleTimeoutMinutes.Text = _config.GetResultIdleTimeoutMinutes().ToString();
 
             // The port list is refreshed on every load; InitializeUI has already filled it once.
@@ -423,8 +424,8 @@ namespace AnalyzerGateway.EasyRA
                 chkNotificationsEnabled.Checked = _config.NotificationsEnabled;
             int np = _config.NotificationsPollingIntervalSeconds;
             // Stored values outside the 15-3600 range accepted by validation are shown as 60.
-            if (np < 15 || np > 3600)
-                np = 60;
+            if (np < EasyRaConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || np > EasyRaConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                np = EasyRaConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
             if (txtNotificationsPollingInterval != null)
                 txtNotificationsPollingInterval.Text = np.ToString();
         }
@@ -456,11 +457,11 @@ namespace AnalyzerGateway.EasyRA
                 string equipmentId = txtEquipmentId.Text.Trim();
                 // Length is checked on the trimmed value; the TextChanged filter already strips
                 // spaces, so trimming changes nothing in normal input.
-                if (equipmentId.Length < 5 || equipmentId.Length > 128)
+                if (equipmentId.Length < EasyRaEquipmentIdLimits.MinLength || equipmentId.Length > EasyRaEquipmentIdLimits.MaxLength)
                 {
                     problems.Add(string.Format("Код оборудования (должен быть от {0} до {1} символов)",
-                        5,
-                        128));
+                        EasyRaEquipmentIdLimits.MinLength,
+                        EasyRaEquipmentIdLimits.MaxLength));
                 }
                 else if (!IsValidEquipmentId(equipmentId))
                 {
@@ -476,27 +477,27 @@ namespace AnalyzerGateway.EasyRA
                 if (!Uri.TryCreate(txtServerBaseUrl.Text.Trim(), UriKind.Absolute, out Uri uri) || 
                     !uri.Scheme.StartsWith("http"))
                     problems.Add("URL сервера должен быть валидным HTTP/HTTPS адресом");
-                else if (!int.TryParse(txtPollingInterval.Text.Trim(), out int polling) || polling < 5 || polling > 300)
+                else if (!int.TryParse(txtPollingInterval.Text.Trim(), out int polling) || polling < EasyRaConstants.MIN_POLLING_INTERVAL_SECONDS || polling > EasyRaConstants.MAX_POLLING_INTERVAL_SECONDS)
                     problems.Add("Интервал опроса: число от 5 до 300 секунд");
             }
 
             // Null-conditional access lets TryParse receive null, which it reports as failure
             // rather than throwing.
             if (!int.TryParse(txtResultIdleTimeoutMinutes?.Text?.Trim(), out int idleMin) ||
-                idleMin < 8 ||
-                idleMin > 30)
-                problems.Add(string.Format("Тишина перед отправкой: от {0} до {1} минут", 8, 30));
+                idleMin < EasyRaConstants.MIN_RESULT_IDLE_TIMEOUT_MINUTES ||
+                idleMin > EasyRaConstants.MAX_RESULT_IDLE_TIMEOUT_MINUTES)
+                problems.Add(string.Format("Тишина перед отправкой: от {0} до {1} минут", EasyRaConstants.MIN_RESULT_IDLE_TIMEOUT_MINUTES, EasyRaConstants.MAX_RESULT_IDLE_TIMEOUT_MINUTES));
 
             if (chkNotificationsEnabled != null && chkNotificationsEnabled.Checked)
             {
                 if (string.IsNullOrWhiteSpace(txtServerBaseUrl.Text))
                     problems.Add("Для уведомлений укажите URL сервера (REST)");
                 else if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int npc) ||
-                    npc < 15 ||
-                    npc > 3600)
+                    npc < EasyRaConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS ||
+                    npc > EasyRaConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
                     problems.Add(string.Format("Интервал опроса уведомлений: от {0} до {1} секунд",
-                        15,
-                        3600));
+                        EasyRaConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS,
+                        EasyRaConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS));
             }
 
             if (problems.Count > 0)
@@ -519,13 +520,13 @@ namespace AnalyzerGateway.EasyRA
             // no URL was set) is stored as 30.
             _config.PollingIntervalSeconds = !string.IsNullOrWhiteSpace(txtPollingInterval.Text) && 
                 int.TryParse(txtPollingInterval.Text.Trim(), out int pollingInterval) && 
-                pollingInterval >= 5 && pollingInterval <= 300 ? pollingInterval : 30;
+                pollingInterval >= EasyRaConstants.MIN_POLLING_INTERVAL_SECONDS && pollingInterval <= EasyRaConstants.MAX_POLLING_INTERVAL_SECONDS ? pollingInterval : EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS;
             // Validation already enforced 8-30, so the fallback of 10 is reached only if the field
             // is missing.
             _config.ResultIdleTimeoutMinutes = !string.IsNullOrWhiteSpace(txtResultIdleTimeoutMinutes?.Text) &&
                 int.TryParse(txtResultIdleTimeoutMinutes.Text.Trim(), out int idleM) &&
-                idleM >= 8 &&
-                idleM <= 30 ? idleM : 10;
+                idleM >= EasyRaConstants.MIN_RESULT_IDLE_TIMEOUT_MINUTES &&
+                idleM <= EasyRaConstants.MAX_RESULT_IDLE_TIMEOUT_MINUTES ? idleM : EasyRaConstants.DEFAULT_RESULT_IDLE_TIMEOUT_MINUTES;
             _config.ComPort = cmbComPort.SelectedIndex >= 0 ? cmbComPort.Text.Trim() : null;
             _config.BaudRate = int.Parse(cmbBaudRate.Text.Trim());
             _config.EquipmentId = txtEquipmentId.Text.Trim();
@@ -537,10 +538,10 @@ namespace AnalyzerGateway.EasyRA
             _config.NotificationsPollingIntervalSeconds = txtNotificationsPollingInterval != null &&
                 !string.IsNullOrWhiteSpace(txtNotificationsPollingInterval.Text) &&
                 int.TryParse(txtNotificationsPollingInterval.Text.Trim(), out int notificationsPolling) &&
-                notificationsPolling >= 15 &&
-                notificationsPolling <= 3600
+                notificationsPolling >= EasyRaConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS &&
+                notificationsPolling <= EasyRaConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS
                     ? notificationsPolling
-                    : 60;
+                    : EasyRaConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
 
             DialogResult = DialogResult.OK;
             Close();
@@ -594,8 +595,8 @@ namespace AnalyzerGateway.EasyRA
                 // save.
                 textBox.BackColor = Color.White; // Пустое поле - обычный фон
             }
-            else if (filteredText.Length < 5 ||
-                     filteredText.Length > 128)
+            else if (filteredText.Length < EasyRaEquipmentIdLimits.MinLength ||
+                     filteredText.Length > EasyRaEquipmentIdLimits.MaxLength)
             {
                 textBox.BackColor = Color.LightYellow; // Подсветка если длина вне диапазона
             }
@@ -624,8 +625,8 @@ namespace AnalyzerGateway.EasyRA
         private bool IsValidEquipmentId(string id)
         {
             if (string.IsNullOrEmpty(id) ||
-                id.Length < 5 ||
-                id.Length > 128)
+                id.Length < EasyRaEquipmentIdLimits.MinLength ||
+                id.Length > EasyRaEquipmentIdLimits.MaxLength)
                 return false;
             
             foreach (char c in id)
