@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.EasyRA.Configuration;
+using AnalyzerGateway.EasyRA.Constants;
 using AnalyzerGateway.EasyRA.Models;
 using EasyAnalyzerGateway.ClientNotifications.Api;
 
@@ -25,7 +26,7 @@ namespace AnalyzerGateway.EasyRA.Clients
         {
             if (config == null) throw new ArgumentNullException(nameof(config));
             _baseUrl = config.ServerBaseUrl?.TrimEnd('/');
-            _httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(config.TimeoutMs > 0 ? config.TimeoutMs : 30000) };
+            _httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(config.TimeoutMs > 0 ? config.TimeoutMs : EasyRaConstants.DEFAULT_CONNECTION_TIMEOUT_MS) };
 
             // Basic Auth: код оборудования как имя пользователя и пароль
             if (!string.IsNullOrEmpty(config.EquipmentId))

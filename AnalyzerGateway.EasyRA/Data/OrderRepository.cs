@@ -1,4 +1,5 @@
 using EasyAnalyzerGateway.Core.Data;
+using AnalyzerGateway.EasyRA.Constants;
 using AnalyzerGateway.EasyRA.Models;
 using System;
 using System.Collections.Generic;
@@ -548,7 +549,7 @@ namespace AnalyzerGateway.EasyRA.Data
                 }
 
                 // Если заявок больше или равно 100, удаляем самую раннюю
-                if (count >= 100)
+                if (count >= EasyRaConstants.MAX_DATABASE_RECORDS)
                 {
                     // Удаляем связанные тесты
                     using (var deleteTestsCommand = new SQLiteCommand(@"

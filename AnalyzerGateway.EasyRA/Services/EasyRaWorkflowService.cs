@@ -6,6 +6,7 @@ using AnalyzerGateway.EasyRA.Astm;
 using AnalyzerGateway.EasyRA.Clients;
 using AnalyzerGateway.EasyRA.Configuration;
 using AnalyzerGateway.EasyRA.Communication;
+using AnalyzerGateway.EasyRA.Constants;
 using EasyAnalyzerGateway.Core.Data;
 using EasyAnalyzerGateway.Core.Logging;
 using AnalyzerGateway.EasyRA.Models;
@@ -135,10 +136,10 @@ namespace AnalyzerGateway.EasyRA.Services
             int intervalSeconds = _config.PollingIntervalSeconds;
             // Any value under 5, including zero or an unset setting, falls back to 30 seconds
             // rather than 5; values above 300 are capped at 300.
-            if (intervalSeconds < 5)
-                intervalSeconds = 30; // Минимум 5 секунд
-            if (intervalSeconds > 300)
-                intervalSeconds = 300; // Максимум 5 минут
+            if (intervalSeconds < EasyRaConstants.MIN_POLLING_INTERVAL_SECONDS)
+                intervalSeconds = EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS; // Минимум 5 секунд
+            if (intervalSeconds > EasyRaConstants.MAX_POLLING_INTERVAL_SECONDS)
+                intervalSeconds = EasyRaConstants.MAX_POLLING_INTERVAL_SECONDS; // Максимум 5 минут
             
             return intervalSeconds * 1000; // Переводим в миллисекунды
         }
@@ -325,7 +326,7 @@ namespace AnalyzerGateway.EasyRA.Services
                 }
                 
                 // Отправляем ENQ и ждем ACK
-                int timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : 30000;
+                int timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : EasyRaConstants.DEFAULT_CONNECTION_TIMEOUT_MS;
                 bool ackReceived = await _comSender.SendEnqAndWaitForAckAsync(timeoutMs);
                 
                 if (!ackReceived)
@@ -422,7 +423,7 @@ namespace AnalyzerGateway.EasyRA.Services
 
             while (index < astmBytes.Length)
             {
-                if (astmBytes[index] != 0x02)
+                if (astmBytes[index] != EasyRaAstmBuilder.STX)
                 {
                     index++;
                     continue;
@@ -432,8 +433,8 @@ namespace AnalyzerGateway.EasyRA.Services
                 // The bound keeps nextIndex + 4 inside the array.
                 while (nextIndex < astmBytes.Length - 4)
                 {
-                    if ((astmBytes[nextIndex] == 0x17 ||
-                         astmBytes[nextIndex] == 0x03) &&
+                    if ((astmBytes[nextIndex] == EasyRaAstmBuilder.ETB ||
+                         astmBytes[nextIndex] == EasyRaAstmBuilder.ETX) &&
                         astmBytes[nextIndex + 3] == 0x0D &&
                         astmBytes[nextIndex + 4] == 0x0A)
                     {
