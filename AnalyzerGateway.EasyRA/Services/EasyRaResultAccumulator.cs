@@ -299,7 +299,7 @@ namespace AnalyzerGateway.EasyRA.Services
                     ReceivedInstrumentCodes = instrumentCodes
                 },
                 CombinedRaw = raw.ToString(),
-                OrderUritId = order != null && order.UritId > 0 ? (long?)order.UritId : uritId,
+                OrderUritId = order != null && order.UritId > 0 ? order.UritId : uritId,
                 OrderUuid = order != null ? order.Uuid : null
             };
         }
