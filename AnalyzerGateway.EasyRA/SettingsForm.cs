@@ -380,11 +380,11 @@ namespace AnalyzerGateway.EasyRA
 
         private void LoadSettings()
         {
-            txtAdapterHost.Text = _config.AdapterHost ?? EasyRaConstants.DEFAULT_ADAPTER_HOST;
+            txtAdapterHost.Text = _config.AdapterHost ?? "203.0.113.10";
             // Non-positive stored values are treated as unset and replaced by defaults; the same
             // rule applies to polling interval and baud rate.
             txtAdapterPort.Text = (_config.AdapterPort > 0 ? _config.AdapterPort : EasyRaConstants.DEFAULT_ADAPTER_PORT).ToString();
-            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? EasyRaConstants.DEFAULT_SERVER_BASE_URL;
+            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:2233";
             txtPollingInterval.Text = (_config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds : EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS).ToString();
             txtResultIdleTimeoutMinutes.Text = _config.GetResultIdleTimeoutMinutes().ToString();
 

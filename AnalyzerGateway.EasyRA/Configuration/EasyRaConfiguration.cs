@@ -16,7 +16,7 @@ namespace AnalyzerGateway.EasyRA.Configuration
         /// <summary>
         /// URL базового сервера для получения заявок
         /// </summary>
-        public string ServerBaseUrl { get; set; } = EasyRaConstants.DEFAULT_SERVER_BASE_URL;
+        public string ServerBaseUrl { get; set; } = "http://203.0.113.10:2233";
 
         /// <summary>
         /// Интервал опроса новых заявок (в секундах)
@@ -26,7 +26,7 @@ namespace AnalyzerGateway.EasyRA.Configuration
         /// <summary>
         /// Включить/выключить слежение за новыми заказами
         /// </summary>
-        public bool NotificationsEnabled { get; set; } = EasyRaConstants.DEFAULT_NOTIFICATIONS_ENABLED;
+        public bool NotificationsEnabled { get; set; } = true;
 
       /// <summary>
         /// Период времени слежения за новыми заказами (в секундах)
@@ -48,15 +48,15 @@ namespace AnalyzerGateway.EasyRA.Configuration
             // keeps these values.
             BaudRate = 19200;
             DatabasePath = "data/easyra.db";
-            AdapterHost = EasyRaConstants.DEFAULT_ADAPTER_HOST;
+            AdapterHost = "203.0.113.10";
         AdapterPort = EasyRaConstants.DEFAULT_ADAPTER_PORT;
      
-            ServerBaseUrl = EasyRaConstants.DEFAULT_SERVER_BASE_URL;
+            ServerBaseUrl = "http://203.0.113.10:2233";
             PollingIntervalSeconds = EasyRaConstants.DEFAULT_POLLING_INTERVAL_SECONDS;
      LogRetentionDays = 90;
     
             // Инициализация новых свойств
-            NotificationsEnabled = EasyRaConstants.DEFAULT_NOTIFICATIONS_ENABLED;
+            NotificationsEnabled = true;
             NotificationsPollingIntervalSeconds = EasyRaConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
         ResultIdleTimeoutMinutes = EasyRaConstants.DEFAULT_RESULT_IDLE_TIMEOUT_MINUTES;
         }
