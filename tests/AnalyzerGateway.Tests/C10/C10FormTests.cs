@@ -24,7 +24,7 @@ namespace AnalyzerGateway.Tests.C10
 
         private static Button ButtonOf(Control form, string text) => All<Button>(form).First(b => b.Text == text);
 
-        [Fact] // C1 first run: dialog, OK saves c10_config.json; C3 Start/Stop; C7 server status and log; C9 close hides
+        [Fact] // first run: dialog, OK saves c10_config.json; Start/Stop; server status and log; close hides
         public void MainForm_FirstRunSavesSettingsStartsAndHidesOnClose()
         {
             using (var gateway = new C10Gateway())
@@ -74,7 +74,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C1 first run cancelled: nothing saved, Program.Main runs no main form
+        [Fact] // first run cancelled: nothing saved, Program.Main runs no main form
         public void FirstRunCancelLeaves()
         {
             C10ConfigurationManager.DeleteConfiguration();
@@ -94,7 +94,7 @@ namespace AnalyzerGateway.Tests.C10
             Assert.False(C10ConfigurationManager.ConfigFileExists());
         }
 
-        [Fact] // C2: a settings save rebuilds the services: Start then polls the newly saved server
+        [Fact] // a settings save rebuilds the services: Start then polls the newly saved server
         public void SettingsSaveRebuildsTheServices()
         {
             using (var gateway = new C10Gateway())
@@ -132,7 +132,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C9: a log off or shutdown closes the window (workflow stopped, port freed) instead of hiding it
+        [Fact] // a log off or shutdown closes the window (workflow stopped, port freed) instead of hiding it
         public void SessionEnd_ClosesAndStopsTheWorkflow()
         {
             using (var gateway = new C10Gateway())
@@ -159,7 +159,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C4: separators and line breaks in the pet's and owner's names are escaped, so PID keeps its fields
+        [Fact] // separators and line breaks in the pet's and owner's names are escaped, so PID keeps its fields
         public void OrderMessage_EscapesSeparatorsInNames()
         {
             var order = new RequestPost { UritId = 4660, Uuid = "U-1", NameOfAnimal = "Tom & Jerry|Jr", NameOfOwner = "Ivanov^I.\r\nI." };
@@ -168,7 +168,7 @@ namespace AnalyzerGateway.Tests.C10
             Assert.Equal((40, "Tom \\T\\ Jerry\\F\\Jr^^^^^^L", "Ivanov\\S\\I.\\X0D\\\\X0A\\I."), (pid.Length, pid[5], pid[23]));
         }
 
-        [Fact] // C8: "Просмотр БД" lists the results with the selected one's items, and the orders
+        [Fact] // "Просмотр БД" lists the results with the selected one's items, and the orders
         public void DatabaseView_ShowsResultsItemsAndOrders()
         {
             using (var gateway = new C10Gateway())

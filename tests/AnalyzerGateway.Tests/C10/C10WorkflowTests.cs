@@ -21,7 +21,7 @@ namespace AnalyzerGateway.Tests.C10
         private static string Oul(string controlId, string body) =>
             $"MSH|^~\\&|VCHECK C10||LAB||20260101120000||OUL^R22^OUL_R22|{controlId}|P|2.5.1\r{body}";
 
-        [Theory] // C2: "check server" = GET /api/research/pending/ with Basic EquipmentId:EquipmentId
+        [Theory] // "check server" = GET /api/research/pending/ with Basic EquipmentId:EquipmentId
         [InlineData(200, "{}", true, null)]
         [InlineData(401, "{\"message\":\"Неверный код оборудования\"}", false, "Неверный код оборудования")]
         public async Task ServerCheck_CallsPendingOrdersWithBasicAuth(int status, string json, bool success, string? message)
@@ -39,7 +39,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Theory] // C4: polled order stored, queued, its hl7Message sent over MLLP; ORL^O34 AA -> ACKED, AE (NAK) -> ERROR
+        [Theory] // polled order stored, queued, its hl7Message sent over MLLP; ORL^O34 AA -> ACKED, AE (NAK) -> ERROR
         [InlineData("AA", "ACKED")]
         [InlineData("AE", "ERROR")]
         public async Task Orders_PolledStoredAndSentToAnalyzer(string ackCode, string expectedStatus)
@@ -68,7 +68,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C4: an answer holding only "result" (no status, version, responseDate, message) still gives its orders
+        [Fact] // an answer holding only "result" (no status, version, responseDate, message) still gives its orders
         public async Task Orders_AnswerWithResultOnly()
         {
             using (var server = new Peer())
@@ -83,7 +83,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C4: the analyzer's ORL^O34 coming in two TCP segments is read to the end of its frame
+        [Fact] // the analyzer's ORL^O34 coming in two TCP segments is read to the end of its frame
         public async Task Orders_AnalyzerReplyInTwoSegments()
         {
             using (var analyzer = new Peer())
@@ -97,7 +97,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C3 + C5: Start listens on AnalyzerPort; OUL^R22 -> ACK -> saved -> forwarded -> order removed; a repeat is only ACKed; Stop frees the port
+        [Fact] // Start listens on AnalyzerPort; OUL^R22 -> ACK -> saved -> forwarded -> order removed; a repeat is only ACKed; Stop frees the port
         public async Task Results_AckedStoredForwardedAndOrderRemoved()
         {
             using (var resultServer = new Peer())
@@ -132,7 +132,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C6: a result that does not parse -> AE, raw data saved, error raised with its code; sent again, it is parsed again
+        [Fact] // a result that does not parse -> AE, raw data saved, error raised with its code; sent again, it is parsed again
         public async Task GarbledResult_AnsweredAeAndStoredRaw()
         {
             using (var gateway = new C10Gateway())
@@ -155,7 +155,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Theory] // C5: a result past 10 KB in its MLLP frame, or one without the frame on a line left open (ends at the read timeout), is read whole
+        [Theory] // a result past 10 KB in its MLLP frame, or one without the frame on a line left open (ends at the read timeout), is read whole
         [InlineData(true, 400)]
         [InlineData(false, 2)]
         public async Task Results_LongOrUnframedReadWhole(bool mllp, int count)
@@ -173,7 +173,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C5: a result server that takes the message but neither answers nor closes: the send ends at TimeoutMs
+        [Fact] // a result server that takes the message but neither answers nor closes: the send ends at TimeoutMs
         public void ResultServerSilent_SendEndsAtTimeout()
         {
             using (var resultServer = new Peer())
@@ -188,7 +188,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Theory] // C7: what UpdateServerStatus reports for 401, 500 and no answer in time
+        [Theory] // what UpdateServerStatus reports for 401, 500 and no answer in time
         [InlineData(401, C10WorkflowService.ServerConnectionStatus.Online, "Нет доступа", 401)]
         [InlineData(500, C10WorkflowService.ServerConnectionStatus.Online, null, 500)]
         [InlineData(0, C10WorkflowService.ServerConnectionStatus.Offline, null, null)]
@@ -207,7 +207,7 @@ namespace AnalyzerGateway.Tests.C10
             }
         }
 
-        [Fact] // C4: two polls at once (timer and "Запросить задания") get the same order: it is queued and sent once
+        [Fact] // two polls at once (timer and "Запросить задания") get the same order: it is queued and sent once
         public async Task ConcurrentPolls_QueueAnOrderOnce()
         {
             using (var server = new Peer())
