@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using AnalyzerGateway.C10.Configuration;
 using AnalyzerGateway.C10.Clients;
+using AnalyzerGateway.C10.Constants;
 
 namespace AnalyzerGateway.C10
 {
@@ -158,7 +159,7 @@ namespace AnalyzerGateway.C10
             };
             var lblPollingIntervalInfo = new Label
             {
-                Text = $"(стандартное значение: {30} сек)",
+                Text = $"(стандартное значение: {C10Constants.DEFAULT_POLLING_INTERVAL_SECONDS} сек)",
                 Location = new Point(320, yPos),
                 Size = new Size(300, 20),
                 ForeColor = Color.Gray,
@@ -180,7 +181,7 @@ namespace AnalyzerGateway.C10
             { 
                 Location = new Point(210, yPos), 
                 Size = new Size(controlWidth, 20),
-                MaxLength = 100
+                MaxLength = C10Constants.MAX_EQUIPMENT_ID_LENGTH
             };
             Controls.Add(lblEquipmentId);
             Controls.Add(txtEquipmentId);
@@ -283,9 +284,9 @@ namespace AnalyzerGateway.C10
             txtAnalyzerHost.Text = _config.AnalyzerHost ?? "";
             // Zero or negative stored values count as unset and show the default instead. Both
             // port fields use the same default.
-            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : 5067.ToString();
+            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : C10Constants.DEFAULT_ANALYZER_PORT.ToString();
             txtResultServerPort.Text = _config.ResultServerPort > 0 ? _config.ResultServerPort.ToString() : 5067.ToString();
-            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : 30.ToString();
+            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : C10Constants.DEFAULT_POLLING_INTERVAL_SECONDS.ToString();
             txtEquipmentId.Text = _config.EquipmentId ?? "";
             txtLogRetentionDays.Text = _config.LogRetentionDays > 0 ? _config.LogRetentionDays.ToString() : "90";
             txtDatabasePath.Text = _config.DatabasePath ?? "data/c10client.db";
@@ -314,8 +315,8 @@ namespace AnalyzerGateway.C10
 
             if (string.IsNullOrWhiteSpace(txtEquipmentId.Text))
                 invalidFields.Add("Код оборудования");
-            else if (txtEquipmentId.Text.Length < 5 || txtEquipmentId.Text.Length > 100)
-                invalidFields.Add($"Код оборудования ({5}-{100} символов)");
+            else if (txtEquipmentId.Text.Length < C10Constants.MIN_EQUIPMENT_ID_LENGTH || txtEquipmentId.Text.Length > C10Constants.MAX_EQUIPMENT_ID_LENGTH)
+                invalidFields.Add($"Код оборудования ({C10Constants.MIN_EQUIPMENT_ID_LENGTH}-{C10Constants.MAX_EQUIPMENT_ID_LENGTH} символов)");
 
             // Zero days is accepted. MaxLength 3 on the box caps input at 999, and this check
             // narrows it to 0-365.

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.C10.Configuration;
+using AnalyzerGateway.C10.Constants;
 using AnalyzerGateway.C10.Hl7;
 using AnalyzerGateway.C10.Models;
 
@@ -336,7 +337,7 @@ namespace AnalyzerGateway.C10.Clients
                 {
                     // A non-positive TimeoutMs falls back to 30000 ms here. The HttpClient in the
                     // constructor, by contrast, receives TimeoutMs unchanged.
-                    var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : 30000;
+                    var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : C10Constants.DEFAULT_CONNECTION_TIMEOUT_MS;
 
                     var connectTask = client.ConnectAsync(targetHost, targetPort);
                     // TcpClient.ConnectAsync has no timeout parameter, so it races against a

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AnalyzerGateway.C10.Constants;
 using AnalyzerGateway.C10.Core.Configuration;
 using ValidationResult = EasyAnalyzerGateway.Core.Configuration.ValidationResult;
 
@@ -67,9 +68,9 @@ namespace AnalyzerGateway.C10.Configuration
             }
             else
             {
-                if (_config.EquipmentId.Length < 5 || _config.EquipmentId.Length > 100)
+                if (_config.EquipmentId.Length < C10Constants.MIN_EQUIPMENT_ID_LENGTH || _config.EquipmentId.Length > C10Constants.MAX_EQUIPMENT_ID_LENGTH)
                 {
-                    errors.Add($"Код оборудования должен быть от {5} до {100} символов");
+                    errors.Add($"Код оборудования должен быть от {C10Constants.MIN_EQUIPMENT_ID_LENGTH} до {C10Constants.MAX_EQUIPMENT_ID_LENGTH} символов");
                 }
                 else if (!IsValidEquipmentId(_config.EquipmentId))
                 {
