@@ -576,7 +576,7 @@ namespace AnalyzerGateway.C10.Clients
                     // Termination is judged only on the last two bytes of what has arrived so far.
                     // A frame end that lands mid-chunk, followed by more bytes, is not detected
                     // and reading continues until the peer closes or the token fires.
-                    if (data[len - 2] == 0x1C && data[len - 1] == 0x0D)
+                    if (data[len - 2] == C10Constants.MLLP_END && data[len - 1] == C10Constants.MLLP_CR)
                     {
                         break;
                     }

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using AnalyzerGateway.C10.Hl7;
 using AnalyzerGateway.C10.Configuration;
+using AnalyzerGateway.C10.Constants;
 
 namespace AnalyzerGateway.C10.Communication
 {
@@ -120,7 +121,7 @@ namespace AnalyzerGateway.C10.Communication
 
                 // Ответ в MLLP-кадре может прийти несколькими TCP-сегментами: дочитываем до EB (0x1C)
                 int chunk = bytesRead;
-                while (chunk > 0 && responseBuffer[0] == 0x0B && Array.IndexOf(responseBuffer, (byte)0x1C, 0, bytesRead) < 0)
+                while (chunk > 0 && responseBuffer[0] == C10Constants.MLLP_START && Array.IndexOf(responseBuffer, C10Constants.MLLP_END, 0, bytesRead) < 0)
                 {
                     if (bytesRead == responseBuffer.Length)
                         Array.Resize(ref responseBuffer, responseBuffer.Length * 2);
@@ -167,22 +168,22 @@ namespace AnalyzerGateway.C10.Communication
             var result = new System.Collections.Generic.List<byte>();
 
             // SB - Start Block (0x0B)
-            result.Add((byte)0x0B);
+            result.Add(C10Constants.MLLP_START);
 
             // Добавляем само HL7-сообщение
             result.AddRange(hl7Message);
 
             // Если в конце сообщения нет CR, добавляем его
-            if (hl7Message.Length == 0 || hl7Message[hl7Message.Length - 1] != 0x0D)
+            if (hl7Message.Length == 0 || hl7Message[hl7Message.Length - 1] != C10Constants.MLLP_CR)
             {
-                result.Add((byte)0x0D); // CR
+                result.Add(C10Constants.MLLP_CR); // CR
             }
 
             // EB - End Block (0x1C)
-            result.Add((byte)0x1C);
+            result.Add(C10Constants.MLLP_END);
 
             // CR - Carriage Return (0x0D)
-            result.Add((byte)0x0D);
+            result.Add(C10Constants.MLLP_CR);
 
             return result.ToArray();
         }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AnalyzerGateway.C10.Hl7;
 using AnalyzerGateway.C10.Configuration;
+using AnalyzerGateway.C10.Constants;
 
 namespace AnalyzerGateway.C10.Communication
 {
@@ -310,7 +311,7 @@ namespace AnalyzerGateway.C10.Communication
 
                 if (!started)
                 {
-                    if (currentByte == 0x0B)
+                    if (currentByte == C10Constants.MLLP_START)
                     {
                         started = true;
                         isMllpWrapped = true;
@@ -348,11 +349,11 @@ namespace AnalyzerGateway.C10.Communication
                 }
                 else
                 {
-                    if (isMllpWrapped && currentByte == 0x1C)
+                    if (isMllpWrapped && currentByte == C10Constants.MLLP_END)
                     {
                         byte[] crBuffer = new byte[1];
                         int crResult = await stream.ReadAsync(crBuffer, 0, 1, cancellationToken);
-                        if (crResult > 0 && crBuffer[0] == 0x0D)
+                        if (crResult > 0 && crBuffer[0] == C10Constants.MLLP_CR)
                         {
                             break;
                         }
@@ -434,13 +435,13 @@ namespace AnalyzerGateway.C10.Communication
                 return "";
 
             int start = 0;
-            if (message.Length > 0 && message[0] == 0x0B)
+            if (message.Length > 0 && message[0] == C10Constants.MLLP_START)
             {
                 start = 1;
             }
 
             int end = message.Length;
-            if (message.Length >= 2 && message[message.Length - 2] == 0x1C && message[message.Length - 1] == 0x0D)
+            if (message.Length >= 2 && message[message.Length - 2] == C10Constants.MLLP_END && message[message.Length - 1] == C10Constants.MLLP_CR)
             {
                 end = message.Length - 2;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
+using AnalyzerGateway.C10.Constants;
 using AnalyzerGateway.C10.Models;
 
 namespace AnalyzerGateway.C10.Hl7
@@ -97,10 +98,10 @@ namespace AnalyzerGateway.C10.Hl7
             var mllpWrapped = new StringBuilder();
             // MLLP framing: VT start byte, then FS and CR as the end block; RemoveMllpWrapper
             // strips exactly these.
-            mllpWrapped.Append((char)0x0B); // VT
+            mllpWrapped.Append((char)C10Constants.MLLP_START); // VT
             mllpWrapped.Append(messageContent);
-            mllpWrapped.Append((char)0x1C); // FS
-            mllpWrapped.Append((char)0x0D); // CR
+            mllpWrapped.Append((char)C10Constants.MLLP_END); // FS
+            mllpWrapped.Append((char)C10Constants.MLLP_CR); // CR
 
             return Encoding.UTF8.GetBytes(mllpWrapped.ToString());
         }
@@ -126,10 +127,10 @@ namespace AnalyzerGateway.C10.Hl7
             // MLLP-обертка
             var messageContent = sb.ToString();
             var mllpWrapped = new StringBuilder();
-            mllpWrapped.Append((char)0x0B); // VT (<VT>)
+            mllpWrapped.Append((char)C10Constants.MLLP_START); // VT (<VT>)
             mllpWrapped.Append(messageContent);
-            mllpWrapped.Append((char)0x1C); // FS (<FS>)
-            mllpWrapped.Append((char)0x0D); // CR (<CR>)
+            mllpWrapped.Append((char)C10Constants.MLLP_END); // FS (<FS>)
+            mllpWrapped.Append((char)C10Constants.MLLP_CR); // CR (<CR>)
 
             return Encoding.UTF8.GetBytes(mllpWrapped.ToString());
         }

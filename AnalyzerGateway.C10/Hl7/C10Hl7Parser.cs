@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using AnalyzerGateway.C10.Constants;
 
 namespace AnalyzerGateway.C10.Hl7
 {
@@ -322,7 +323,7 @@ namespace AnalyzerGateway.C10.Hl7
 
             // Удалить начало: 0x0B (VT)
             int start = 0;
-            if (message[0] == 0x0B)
+            if (message[0] == C10Constants.MLLP_START)
             {
                 start = 1;
             }
@@ -332,8 +333,8 @@ namespace AnalyzerGateway.C10.Hl7
             // The trailer is removed only when both FS and CR are present; a lone FS is left in
             // the text.
             if (message.Length >= 2 &&
-                message[message.Length - 2] == 0x1C &&
-                message[message.Length - 1] == 0x0D)
+                message[message.Length - 2] == C10Constants.MLLP_END &&
+                message[message.Length - 1] == C10Constants.MLLP_CR)
             {
                 length = message.Length - 2;
             }
