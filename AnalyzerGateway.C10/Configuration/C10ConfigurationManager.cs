@@ -45,8 +45,7 @@ namespace AnalyzerGateway.C10.Configuration
             try
             {
                 string json = File.ReadAllText(configPath, Encoding.UTF8);
-                var config = Serializer.Deserialize<C10Configuration>(json);
-                return config;
+                return Serializer.Deserialize<C10Configuration>(json);
             }
             catch (Exception ex)
             {
