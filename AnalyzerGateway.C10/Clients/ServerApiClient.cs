@@ -607,8 +607,8 @@ namespace AnalyzerGateway.C10.Clients
                         // indexes 1 and 3. A line such as "MSA|AE|123|Bad" gives status "AE" and
                         // message "Bad".
                         var status = parts.Length > 1 ? parts[1] : null;
-                        var error = parts.Length > 3 ? parts[3] : null;
-                        return new AckInfo(status, error);
+                        var message = parts.Length > 3 ? parts[3] : null;
+                        return new AckInfo(status, message);
                     }
                 }
             }
