@@ -71,7 +71,7 @@ namespace AnalyzerGateway.Tests.NX500i
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        [Fact] // N2: the form starts the gateway on load (listener, start poll); Stop closes the analyzer port, Start opens it again
+        [Fact] // the form starts the gateway on load (listener, start poll); Stop closes the analyzer port, Start opens it again
         public void FormStartsItselfStopClosesTheAnalyzerPortAndStartOpensIt()
         {
             Start();
@@ -85,7 +85,7 @@ namespace AnalyzerGateway.Tests.NX500i
             ConnectAnalyzer();
         }
 
-        [Fact] // N9: a close by Windows shutdown is not cancelled and the gateway stops (a close by the user only hides)
+        [Fact] // a close by Windows shutdown is not cancelled and the gateway stops (a close by the user only hides)
         public void WindowsShutdownClosesTheFormAndStopsTheGateway()
         {
             Start();
@@ -95,7 +95,7 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", _config.Nx500iListenPort));
         }
 
-        [Fact] // N3 + N4: an order the server lists after the start poll is fetched on the I query, stored, queued and listed
+        [Fact] // an order the server lists after the start poll is fetched on the I query, stored, queued and listed
         public void IndexQueryPollsTheServerAndListsTheNewOrderInLatinLetters()
         {
             _orders = Http(200, Envelope("[]"));
@@ -108,7 +108,7 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Equal("u-5001 new GLU,BUN,CRE", Sql("SELECT uuid || ' ' || status || ' ' || (SELECT group_concat(test_code) FROM nx500i_order_tests) FROM nx500i_orders"));
         }
 
-        [Fact] // N5: the W query gets the order's tests and the order turns "analyzing"
+        [Fact] // the W query gets the order's tests and the order turns "analyzing"
         public void SampleQueryListsTheOrderTestsAndMarksItAnalyzing()
         {
             Start();
@@ -118,7 +118,7 @@ namespace AnalyzerGateway.Tests.NX500i
             WaitUntil(() => Sql("SELECT status FROM nx500i_orders") == "analyzing", pump: true);
         }
 
-        [Theory] // N6: R frame -> ORU^R01 to the result port -> saved with its items and MSH-10 -> order closed only on AA
+        [Theory] // R frame -> ORU^R01 to the result port -> saved with its items and MSH-10 -> order closed only on AA
         [InlineData("AA", "sent to server", "Результаты отправлены: uritId=5001")]
         [InlineData("AE", "results received", "ОШИБКА: ACK статус: AE")]
         public void ResultGoesToTheServerAsOruIsSavedAndClosesTheOrderOnlyOnAccept(string ack, string status, string logLine)
@@ -136,7 +136,7 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Equal(oru.Split('|')[9], Sql("SELECT message_control_id FROM nx500i_result_metadata"));
         }
 
-        [Fact] // N7: a notice shows on the button until the history is read; polled again it is not stored twice
+        [Fact] // a notice shows on the button until the history is read; polled again it is not stored twice
         public void NoticeShowsOnTheButtonUntilTheHistoryIsReadAndIsStoredOnce()
         {
             const string notices = "{\"id\":\"n-1\",\"title\":\"Обновление\",\"message\":\"Вышла версия 1.1\"},{\"id\":9,\"title\":\"служебное\",\"isVisual\":false}";
@@ -169,7 +169,7 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Contains("[Уведомления] новых уведомлений: 1", Log);
         }
 
-        [Fact] // N7: a notice server that fails is written to the error log
+        [Fact] // a notice server that fails is written to the error log
         public void NoticeServerFailureGoesToTheErrorLog()
         {
             _notices = Http(500, "{\"status\":\"error\",\"message\":\"база недоступна\",\"result\":null}");
@@ -232,7 +232,7 @@ namespace AnalyzerGateway.Tests.NX500i
             Assert.Empty(_hl7);
         }
 
-        [Fact] // N1: a configuration file that cannot be loaded is reported and Program.Main runs no main form
+        [Fact] // a configuration file that cannot be loaded is reported and Program.Main runs no main form
         public void UnloadableConfigurationIsReportedAndNoFormRuns()
         {
             File.WriteAllText(Nx500iConfigurationManager.GetConfigFilePath(), "");
