@@ -36,8 +36,7 @@ namespace AnalyzerGateway.NX500i.Configuration
             try
             {
                 var json = File.ReadAllText(path, Encoding.UTF8);
-                var config = Serializer.Deserialize<Nx500iConfiguration>(json);
-                return config;
+                return Serializer.Deserialize<Nx500iConfiguration>(json);
             }
             catch (Exception ex)
             {

@@ -76,8 +76,7 @@ namespace AnalyzerGateway.NX500i.Protocol
                 sb.Append(Nx500iFrameWriter.PadField(code, 8));
             }
 
-            byte[] frame = Nx500iFrameWriter.BuildFrame(sb.ToString());
-            return frame;
+            return Nx500iFrameWriter.BuildFrame(sb.ToString());
         }
 
         /// <summary>
