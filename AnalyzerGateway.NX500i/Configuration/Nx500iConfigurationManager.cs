@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Core.Configuration;
 using ValidationResult = EasyAnalyzerGateway.Core.Configuration.ValidationResult;
 
@@ -128,10 +129,10 @@ namespace AnalyzerGateway.NX500i.Configuration
                 errors.Add("Интервал опроса должен быть от 0 до 300 секунд (0 = отключён)");
             }
 
-            if (_config.NotificationsPollingIntervalSeconds < 15 ||
-                _config.NotificationsPollingIntervalSeconds > 3600)
+            if (_config.NotificationsPollingIntervalSeconds < Nx500iConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS ||
+                _config.NotificationsPollingIntervalSeconds > Nx500iConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
             {
-                errors.Add($"Интервал опроса уведомлений должен быть от {15} до {3600} секунд");
+                errors.Add($"Интервал опроса уведомлений должен быть от {Nx500iConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} до {Nx500iConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} секунд");
             }
 
             if (string.IsNullOrWhiteSpace(_config.EquipmentId))
@@ -142,9 +143,9 @@ namespace AnalyzerGateway.NX500i.Configuration
             {
                 // Length is checked before characters, so an over-long id reports only the length
                 // error.
-                if (_config.EquipmentId.Length < 5 || _config.EquipmentId.Length > 100)
+                if (_config.EquipmentId.Length < Nx500iConstants.MIN_EQUIPMENT_ID_LENGTH || _config.EquipmentId.Length > Nx500iConstants.MAX_EQUIPMENT_ID_LENGTH)
                 {
-                    errors.Add($"Код оборудования должен быть от {5} до {100} символов");
+                    errors.Add($"Код оборудования должен быть от {Nx500iConstants.MIN_EQUIPMENT_ID_LENGTH} до {Nx500iConstants.MAX_EQUIPMENT_ID_LENGTH} символов");
                 }
                 else if (!IsValidEquipmentId(_config.EquipmentId))
                 {
