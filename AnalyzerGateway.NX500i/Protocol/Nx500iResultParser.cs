@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Models;
 
 namespace AnalyzerGateway.NX500i.Protocol
@@ -21,8 +22,8 @@ namespace AnalyzerGateway.NX500i.Protocol
             // Splitting on every comma means a comma inside a value shifts all later fields; the
             // header is fixed at 12 fields (indices 0 to 11).
             string[] fields = payload.Split(',');
-            if (fields.Length < 12)
-                throw new FormatException(string.Format(CultureInfo.InvariantCulture, "Expected at least {0} header fields, got {1}.", 12, fields.Length));
+            if (fields.Length < Nx500iConstants.HEADER_FIELD_COUNT)
+                throw new FormatException(string.Format(CultureInfo.InvariantCulture, "Expected at least {0} header fields, got {1}.", Nx500iConstants.HEADER_FIELD_COUNT, fields.Length));
 
             var message = new Nx500iAnalysisMessage
             {
@@ -39,14 +40,14 @@ namespace AnalyzerGateway.NX500i.Protocol
                 Field11 = TrimField(fields[11]),
             };
 
-            var index = 12;
+            var index = Nx500iConstants.HEADER_FIELD_COUNT;
             // Test blocks are 8 fields each starting at index 12; a trailing partial block is
             // dropped. Example: 30 fields give blocks at 12 and 20, and fields 28 and 29 are
             // ignored.
-            while (index + 8 <= fields.Length)
+            while (index + Nx500iConstants.TEST_BLOCK_FIELD_COUNT <= fields.Length)
             {
                 message.Tests.Add(ParseTestBlock(fields, index));
-                index += 8;
+                index += Nx500iConstants.TEST_BLOCK_FIELD_COUNT;
             }
 
             // A payload with a valid header but no complete test block is rejected rather than
