@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Models;
 
 namespace AnalyzerGateway.NX500i.Protocol
@@ -21,7 +22,7 @@ namespace AnalyzerGateway.NX500i.Protocol
         /// <summary>
         /// Upper bound on index blocks per reply, applied even when the caller asks for more.
         /// </summary>
-        private const int MaxIndexRecords = 20;
+        private const int MaxIndexRecords = Nx500iConstants.MAX_WORKLIST_INDEXES_PER_REPLY;
 
         /// <summary>
         /// Формирует ответ на Index Request.
@@ -60,20 +61,20 @@ namespace AnalyzerGateway.NX500i.Protocol
                 .Where(code => !string.IsNullOrWhiteSpace(code))
                 .Select(NormalizeTestCode)
                 .Where(code => !string.IsNullOrWhiteSpace(code))
-                .Take(20)
+                .Take(Nx500iConstants.MAX_TESTS_PER_SAMPLE)
                 .ToList();
 
             var sb = new StringBuilder();
             sb.Append("W").Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(sampleNo) ? GetSampleNo(order) : sampleNo, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(patientId) ? GetPatientId(order) : patientId, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(patientName) ? GetPatientName(order) : patientName, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(testCodes.Count.ToString(), 2));
+            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(sampleNo) ? GetSampleNo(order) : sampleNo, Nx500iConstants.FIELD_SAMPLE_NO)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(patientId) ? GetPatientId(order) : patientId, Nx500iConstants.FIELD_PATIENT_ID)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(string.IsNullOrWhiteSpace(patientName) ? GetPatientName(order) : patientName, Nx500iConstants.FIELD_PATIENT_NAME)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(testCodes.Count.ToString(), Nx500iConstants.FIELD_NUMBER_OF_TESTS));
 
             foreach (string code in testCodes)
             {
                 sb.Append(',');
-                sb.Append(Nx500iFrameWriter.PadField(code, 8));
+                sb.Append(Nx500iFrameWriter.PadField(code, Nx500iConstants.FIELD_TEST_NAME));
             }
 
             return Nx500iFrameWriter.BuildFrame(sb.ToString());
@@ -88,7 +89,7 @@ namespace AnalyzerGateway.NX500i.Protocol
             var sb = new StringBuilder();
             sb.Append("I").Append(',');
             AppendIndexCount(sb, 0).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(searchSampleNo ?? string.Empty, 13));
+            sb.Append(Nx500iFrameWriter.PadField(searchSampleNo ?? string.Empty, Nx500iConstants.FIELD_SAMPLE_NO));
             return Nx500iFrameWriter.BuildFrame(sb.ToString());
         }
 
@@ -100,10 +101,10 @@ namespace AnalyzerGateway.NX500i.Protocol
         {
             var sb = new StringBuilder();
             sb.Append("W").Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(sampleNo, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(patientId, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(patientName, 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField("0", 2));
+            sb.Append(Nx500iFrameWriter.PadField(sampleNo, Nx500iConstants.FIELD_SAMPLE_NO)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(patientId, Nx500iConstants.FIELD_PATIENT_ID)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(patientName, Nx500iConstants.FIELD_PATIENT_NAME)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField("0", Nx500iConstants.FIELD_NUMBER_OF_TESTS));
             return Nx500iFrameWriter.BuildFrame(sb.ToString());
         }
 
@@ -217,18 +218,18 @@ namespace AnalyzerGateway.NX500i.Protocol
 
         private static StringBuilder AppendIndexCount(StringBuilder sb, int count)
         {
-            sb.Append(Nx500iFrameWriter.PadField(count.ToString(), 2));
+            sb.Append(Nx500iFrameWriter.PadField(count.ToString(), Nx500iConstants.FIELD_NUMBER_OF_INDEXES));
             return sb;
         }
 
         private static void AppendIndexBlock(StringBuilder sb, RequestPost order)
         {
-            sb.Append(Nx500iFrameWriter.PadField(GetSampleNo(order), 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(GetPatientId(order), 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadField(GetPatientName(order), 13)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadNumericField(GetSpeciesCode(order), 2)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadNumericField(GetSexCode(order), 1)).Append(',');
-            sb.Append(Nx500iFrameWriter.PadNumericField(GetAgeCode(order), 3));
+            sb.Append(Nx500iFrameWriter.PadField(GetSampleNo(order), Nx500iConstants.FIELD_SAMPLE_NO)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(GetPatientId(order), Nx500iConstants.FIELD_PATIENT_ID)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadField(GetPatientName(order), Nx500iConstants.FIELD_PATIENT_NAME)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadNumericField(GetSpeciesCode(order), Nx500iConstants.FIELD_SPECIES)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadNumericField(GetSexCode(order), Nx500iConstants.FIELD_SEX)).Append(',');
+            sb.Append(Nx500iFrameWriter.PadNumericField(GetAgeCode(order), Nx500iConstants.FIELD_AGE));
         }
 
         public static string GetSampleNo(RequestPost order)
@@ -294,7 +295,7 @@ namespace AnalyzerGateway.NX500i.Protocol
         private static string NormalizeTestCode(string code)
         {
             string trimmed = (code ?? string.Empty).Trim();
-            return trimmed.Length <= 8 ? trimmed : trimmed.Substring(0, 8);
+            return trimmed.Length <= Nx500iConstants.FIELD_TEST_NAME ? trimmed : trimmed.Substring(0, Nx500iConstants.FIELD_TEST_NAME);
         }
     }
 }
