@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AnalyzerGateway.NX500i.Configuration;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Hl7;
 using AnalyzerGateway.NX500i.Models;
 using EasyAnalyzerGateway.ClientNotifications.Api;
@@ -178,7 +179,7 @@ namespace AnalyzerGateway.NX500i.Clients
             {
                 var buffer = new byte[1024];
                 int read;
-                while (Array.IndexOf(ms.ToArray(), (byte)0x1C) < 0 && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                while (Array.IndexOf(ms.ToArray(), Nx500iConstants.MLLP_END) < 0 && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
                     ms.Write(buffer, 0, read);
                 return ms.ToArray();
             }

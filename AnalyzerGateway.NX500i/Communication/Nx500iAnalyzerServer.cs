@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AnalyzerGateway.NX500i.Configuration;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Hl7;
 using AnalyzerGateway.NX500i.Models;
 using AnalyzerGateway.NX500i.Protocol;
@@ -325,9 +326,9 @@ namespace AnalyzerGateway.NX500i.Communication
         /// </summary>
         private static string TryExtractPayloadText(byte[] frame)
         {
-            if (frame == null || frame.Length < 3 || frame[0] != 0x02) return null;
+            if (frame == null || frame.Length < 3 || frame[0] != Nx500iConstants.STX) return null;
 
-            var etx = Array.IndexOf(frame, (byte)0x03, 1);
+            var etx = Array.IndexOf(frame, Nx500iConstants.ETX, 1);
             // An ETX at position 1 means an empty payload, so nothing is logged.
             if (etx <= 1) return null;
 

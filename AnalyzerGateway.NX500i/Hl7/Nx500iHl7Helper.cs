@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using AnalyzerGateway.NX500i.Constants;
 
 namespace AnalyzerGateway.NX500i.Hl7
 {
@@ -41,11 +42,11 @@ namespace AnalyzerGateway.NX500i.Hl7
 
             // The leading VT byte is optional; with no FS byte, everything to the end of the
             // message is decoded, including any trailing CR.
-            int start = message[0] == 0x0B ? 1 : 0;
+            int start = message[0] == Nx500iConstants.MLLP_START ? 1 : 0;
             int end = message.Length;
             for (int i = start; i < message.Length; i++)
             {
-                if (message[i] == 0x1C)
+                if (message[i] == Nx500iConstants.MLLP_END)
                 {
                     end = i;
                     break;
