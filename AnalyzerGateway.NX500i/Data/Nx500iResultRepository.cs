@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.Linq;
 using System.Threading.Tasks;
+using AnalyzerGateway.NX500i.Constants;
 using AnalyzerGateway.NX500i.Core.Data;
 using AnalyzerGateway.NX500i.Core.Models;
 using AnalyzerGateway.NX500i.Hl7;
@@ -229,7 +230,7 @@ namespace AnalyzerGateway.NX500i.Data
 
                 // Only the parse-error save path in this file calls this method, so the normal
                 // save path does not enforce the cap here.
-                if (count >= 100)
+                if (count >= Nx500iConstants.MAX_DATABASE_RECORDS)
                 {
                     // Delete oldest record
                     var selectOldestSql = @"
