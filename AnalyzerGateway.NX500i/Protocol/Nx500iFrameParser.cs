@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Nx500iProtocol = AnalyzerGateway.NX500i.Constants.Nx500iConstants;
+using AnalyzerGateway.NX500i.Constants;
 
 namespace AnalyzerGateway.NX500i.Protocol
 {
@@ -62,7 +62,7 @@ namespace AnalyzerGateway.NX500i.Protocol
         {
             frame = null;
 
-            var stxIndex = _buffer.IndexOf(Nx500iProtocol.STX);
+            var stxIndex = _buffer.IndexOf(Nx500iConstants.STX);
             if (stxIndex < 0)
             {
                 // Bytes with no STX can never start a frame, so they are dropped.
@@ -75,7 +75,7 @@ namespace AnalyzerGateway.NX500i.Protocol
 
             // The search for ETX starts at index 1 so that the STX at 0 is skipped; the frame is
             // taken only once the BCC after its ETX has arrived too.
-            var etxIndex = _buffer.IndexOf(Nx500iProtocol.ETX, 1);
+            var etxIndex = _buffer.IndexOf(Nx500iConstants.ETX, 1);
             if (etxIndex < 0 || etxIndex + 1 >= _buffer.Count)
                 return false;
 
@@ -126,11 +126,11 @@ namespace AnalyzerGateway.NX500i.Protocol
             var payloadBytes = Encoding.ASCII.GetBytes(payload);
             var frame = new List<byte>(payloadBytes.Length + 3)
     {
-      Nx500iProtocol.STX
+      Nx500iConstants.STX
     };
 
             frame.AddRange(payloadBytes);
-            frame.Add(Nx500iProtocol.ETX);
+            frame.Add(Nx500iConstants.ETX);
             // The BCC is the XOR of everything after STX up to and including ETX; for payload "A"
             // (0x41) it is 0x41 ^ 0x03 = 0x42.
             frame.Add(ComputeBcc(frame, 1, frame.Count - 1));
